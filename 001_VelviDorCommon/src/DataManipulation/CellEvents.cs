@@ -1,4 +1,3 @@
-using VelviDor.Common.Logics.Interface;
 using System;
 using System.Globalization;
 
@@ -12,7 +11,21 @@ namespace VelviDor.Common.DataManipulation
     public enum CellState
     {
         NoData,
-        IdentificationStarted
+        IdentificationStarted,
+        EmptyPosition,
+        Editable,
+        AnalysisError,
+        CalibratorOk,
+        DeviceProcessed,
+        R,
+        ZerolineSpectrum,
+        WhiteSpectrum,
+        CompleteRed,
+        CompleteYellow,
+        CompleteGreen,
+        Calibrated,
+        Identification,
+        Resistance
     }
 
 

@@ -8,11 +8,6 @@ using System.Windows;
 using AForge.Video.DirectShow;
 using Velvidor.Common.Calc;
 using VelviDor.Common.Helpers;
-using VelviDor.Common.Logics;
-using VelviDor.Common.Logics.Interface;
-using VelviDor.Common.Logics.Model;
-using VelviDor.Common.Logics.Model.Enum;
-using VelviDor.Common.Logics.Store.Model;
 using VelviDor.Common.Properties;
 using VelviDor.Common.ViewModels;
 using VelviDor.Common.Windows;
@@ -31,7 +26,6 @@ using iTextSharp.text.pdf;
 using iTextSharp.text.xml;
 using Microsoft.Win32;
 using MathNet.Numerics.LinearAlgebra.Double;
-using VelviDor.Common.Logics.Util;
 
 namespace VelviDor.Common.DataManipulation
 {

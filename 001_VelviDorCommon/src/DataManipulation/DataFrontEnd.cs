@@ -317,13 +317,13 @@ namespace VelviDor.Common.DataManipulation
             if (AppSettings.PlateTabDirection == PlateTabDirection.Horizontal)
             {
                 cells =
-                _cellList.Where(c => c.PlateCellState < CellState.ZerolineSpectrum).OrderBy(c => c.PlateRow).
+                _cellList.Where(c => c.PlateCellState < CellState.DeviceProcessed).OrderBy(c => c.PlateRow).
                     ThenBy(c => c.PlateColumn);
             }
             else
             {
                 cells =
-                _cellList.Where(c => c.PlateCellState < CellState.ZerolineSpectrum).OrderBy(c => c.PlateColumn).
+                _cellList.Where(c => c.PlateCellState < CellState.DeviceProcessed).OrderBy(c => c.PlateColumn).
                     ThenBy(c => c.PlateRow);
             }
             foreach (var cell in cells)

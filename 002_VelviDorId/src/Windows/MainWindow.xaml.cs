@@ -16,7 +16,7 @@ using VelviDor.Common.Models;
 using VelviDor.Common.ViewModels;
 using VelviDor.Common.Windows;
 using VelviDor.Id.Properties;
-using Microsoft.Windows.Controls.Ribbon;
+using System.Windows.Controls.Ribbon;
 using Path = System.IO.Path;
 using System.Windows.Interop;
 

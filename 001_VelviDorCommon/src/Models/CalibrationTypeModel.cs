@@ -1,0 +1,8 @@
+namespace VelviDor.Common.Models
+{
+    public class CalibrationTypeModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+}
