@@ -33,6 +33,7 @@ namespace VelviDor.Common.Windows
         public static bool IsDebugEnabled { get; set; }
         public static DebugInfoConsole Instance { get { throw new NotImplementedException(); } }
         public event DependencyPropertyChangedEventHandler PopulateConsoleButtonState;
+        public void WriteLine(string text) { throw new NotImplementedException(); }
     }
 
     /// <summary>The progress window shown while libraries and archives load.</summary>
