@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Text;
 using iTextSharp.text;
+using iTextSharp.text.html.simpleparser;
 using iTextSharp.text.pdf;
 using iTextSharp.tool.xml.html;
 using iTextSharp.tool.xml.parser;
@@ -28,9 +29,19 @@ namespace iTextSharp.tool.xml
             _pipeline = pipeline;
         }
 
+        /// <summary>Parses the HTML text and adds its elements to the document at the pipeline's end.</summary>
         public void Content(string text)
         {
-            throw new NotImplementedException();
+            var pipeline = _pipeline;
+            while (!(pipeline is PdfWriterPipeline))
+            {
+                pipeline = pipeline.Next;
+            }
+            var document = ((PdfWriterPipeline)pipeline).Document;
+            foreach (var element in HtmlWorker.ParseToList(new StringReader(text), new StyleSheet()))
+            {
+                document.Add(element);
+            }
         }
     }
 
@@ -89,9 +100,15 @@ namespace iTextSharp.tool.xml.parser
             _listener = listener;
         }
 
+        /// <summary>Reads the whole text and hands it to the listener; the reader is closed.</summary>
         public virtual void Parse(TextReader reader)
         {
-            throw new NotImplementedException();
+            string text;
+            using (reader)
+            {
+                text = reader.ReadToEnd();
+            }
+            _listener.Content(text);
         }
     }
 }

@@ -605,8 +605,10 @@ namespace VelviDor.Common.DataManipulation {
       
       // русские буквы видны в pdf-файле
       string arial = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "ARIAL.TTF");
-      // Arial is registered so that Cyrillic text renders in the PDF.
-      FontFactory.Register(arial);
+      // Arial is registered so that Cyrillic text renders in the PDF; a system without the file
+      // (the Fonts folder under Mono) writes the PDF with the built-in fonts.
+      if (File.Exists(arial))
+        FontFactory.Register(arial);
 
       //Связываем поток с файловым потоком 
       PdfWriter Writer = PdfWriter.GetInstance(doc, new FileStream(fileName, FileMode.Create)); 
