@@ -26,5 +26,29 @@ namespace VelviDor.Tests
             var text = Encoding.ASCII.GetString(reader.GetPageContent(1));
             Assert.Contains("Escherichia coli LT1", text);
         }
+
+        [Fact]
+        public void AboutDialogOpensItsBox()
+        {
+            using (var closer = new DialogCloser())
+            {
+                DataFrontEnd.AboutDialog();
+                Assert.Single(closer.Captions);
+            }
+        }
+
+        [Fact]
+        public void SelectXmlFileInDirGivesNullWhenThePickerIsClosed()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "VelviDorReportTests", "lis");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "a.xml"), "<a/>");
+            File.WriteAllText(Path.Combine(dir, "b.xml"), "<b/>");
+            using (var closer = new DialogCloser())
+            {
+                Assert.Null(DataFrontEnd.SelectXmlFileInDir(dir));
+                Assert.Single(closer.Captions);
+            }
+        }
     }
 }
