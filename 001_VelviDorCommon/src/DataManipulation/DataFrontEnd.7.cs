@@ -13,7 +13,7 @@ namespace VelviDor.Common.DataManipulation
             if (progress_bar != null) progress_bar.set_progress_limits(minimum, maximum);
         }
 
-        public static void IncreasePositionProgressBar() { throw new NotImplementedException(); }
+        public static void IncreasePositionProgressBar() { if (progress_bar == null) return; throw new NotImplementedException(); }
 
         public static void CloseProgressBar()
         {

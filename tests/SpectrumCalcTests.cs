@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using Velvidor.Common.Calc;
+using VelviDor.Common.DataManipulation;
+using VelviDor.Common.Helpers;
+using Xunit;
+
+namespace VelviDor.Tests
+{
+    /// <summary>Identification, calibration and library comparison over the sample library in R/.</summary>
+    [Collection("Serial")]
+    public class SpectrumCalcTests
+    {
+        private const string Species = "Klebsiella pneumoniae LT4018";
+        private const string OtherSpecies = "Staphylococcus aureus LT4016";
+
+        public SpectrumCalcTests()
+        {
+            Assert.True(DataFrontEnd.LoadLocalSettings(false));
+            DataFrontEnd.LoadSynonimsExclusions();
+            DataFrontEnd.LoadFCMZ();
+        }
+
+        private static List<Tuple<double, double>> LibraryPeaks(string name)
+        {
+            return SpecCalc.spectralLib.get_slib()[name].get_mass_intens();
+        }
+
+        /// <summary>A new folder under the active folder; returns its name.</summary>
+        private static string NewSubdirectory()
+        {
+            var name = "spectrum-tests-" + Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.Combine(PathHelper.PathToActiveFolder, name));
+            return name;
+        }
+
+        /// <summary>
+        /// An instrument spectrum (3000..18000, one point per dalton) with the peaks as Gaussians
+        /// (resolution 500) at shift(mass), countsPerUnit counts per library unit, over a falling
+        /// baseline with noise.
+        /// </summary>
+        private static string WriteSpectrum(string path, IEnumerable<Tuple<double, double>> peaks, double countsPerUnit,
+            Func<double, double> shift, int seed)
+        {
+            var random = new Random(seed);
+            var spectrum = new Spectrum();
+            var list = peaks.ToList();
+            for (double m = 3000; m < 18000; m++)
+            {
+                double y = 50 + 600 * Math.Exp(-(m - 3000) / 2500);
+                foreach (var peak in list)
+                {
+                    double centre = shift(peak.Item1);
+                    double d = (m - centre) / (centre / 500 / 2.355);
+                    y += countsPerUnit * peak.Item2 * Math.Exp(-d * d / 2);
+                }
+                y += 15 * Math.Sqrt(-2 * Math.Log(1 - random.NextDouble())) * Math.Cos(2 * Math.PI * random.NextDouble());
+                spectrum.add_one_point(m, y, false, false);
+            }
+            spectrum.SaveSpectrumXml(path);
+            return path;
+        }
+
+        private static void WriteIdentityConstants()
+        {
+            Directory.CreateDirectory(RInitParams.TempBSDir);
+            File.WriteAllText(Path.Combine(RInitParams.TempBSDir, RInitParams.BisCalibratorOutput), "a\tb\tc\n0\t1\t0\n2\n");
+        }
+
+        private static string Identify(string spectrumFile, out bool accepted)
+        {
+            var outputDir = Path.Combine(PathHelper.PathToActiveFolder, NewSubdirectory()) + Path.DirectorySeparatorChar;
+            WriteIdentityConstants();
+            accepted = DataFrontEnd.RunAlgoSpectrumLocal(outputDir, spectrumFile);
+            return outputDir;
+        }
+
+        [Fact]
+        public void IdentificationPutsTheSpeciesOfTheSpectrumFirstAndGreen()
+        {
+            var file = WriteSpectrum(Path.Combine(PathHelper.PathToActiveFolder, NewSubdirectory(), "C05.xml"),
+                LibraryPeaks(Species), 40, m => m, 1);
+            bool accepted;
+            var outputDir = Identify(file, out accepted);
+
+            Assert.True(accepted);
+            var best = File.ReadAllLines(Path.Combine(outputDir, RInitParams.BisOutScore))[1].Split('\t');
+            Assert.Equal(Species, best[0]);
+            Assert.True(Helper.ToDouble(best[1]) >= DataFrontEnd.BisYellow, best[1]);
+        }
+
+        [Fact]
+        public void WeakSpectrumIsRefusedBeforeAnyScore()
+        {
+            var file = WriteSpectrum(Path.Combine(PathHelper.PathToActiveFolder, NewSubdirectory(), "C06.xml"),
+                LibraryPeaks(Species), 2, m => m, 3);
+            bool accepted;
+            var outputDir = Identify(file, out accepted);
+
+            Assert.False(accepted);
+            Assert.False(File.Exists(Path.Combine(outputDir, RInitParams.BisOutScore)));
+        }
+
+        [Fact]
+        public void CalibrationWritesConstantsThatMapShiftedCalibrantPeaksBack()
+        {
+            var standard = SpecCalc.spectralLib.get_slib().Keys.Single(k => k.Contains(RInitParams.BS_Strain));
+            Func<double, double> shift = m => m * 1.0004 + 1.5;
+            var saved = DataFrontEnd.ActiveSubdirectory;
+            DataFrontEnd.ActiveSubdirectory = NewSubdirectory();
+            try
+            {
+                var file = WriteSpectrum(Path.Combine(PathHelper.PathToActiveFolder, DataFrontEnd.ActiveSubdirectory, "A01.xml"),
+                    LibraryPeaks(standard), 40, shift, 2);
+                DataFrontEnd.RunAlgoCalibrateLocal(file);
+
+                var lines = File.ReadAllLines(Path.Combine(RInitParams.TempBSDir, RInitParams.BisCalibratorOutput));
+                var abc = lines[1].Split('\t').Select(Helper.ToDouble).ToArray();
+                var calibrants = File.ReadAllLines(Path.Combine(RInitParams.WorkingDir, RInitParams.CalibPeaksFile)).Skip(1)
+                    .Select(line => Helper.ToDouble(line.Split('\t')[1]));
+                foreach (var mass in calibrants)
+                {
+                    double observed = shift(mass);
+                    Assert.InRange(abc[2] + abc[1] * observed + abc[0] * observed * observed, mass - 1, mass + 1);
+                }
+                // The standard strain is identified in the recalibrated spectrum.
+                Assert.True(Helper.ToDouble(lines[2]) >= DataFrontEnd.Calibration_BisYellow, lines[2]);
+            }
+            finally
+            {
+                DataFrontEnd.ActiveSubdirectory = saved;
+                DataFrontEnd.DoWriteCurrentCalibrator = false;
+            }
+        }
+
+        [Fact]
+        public void CompareCellsScoresTwoWellsOfOneSpeciesAboveTwoSpecies()
+        {
+            var saved = DataFrontEnd.ActiveSubdirectory;
+            DataFrontEnd.SetPlateActive("spectrum-tests-" + Guid.NewGuid().ToString("N"), false);
+            try
+            {
+                var random = new Random(5);
+                var wells = new[] { Species, Species, OtherSpecies };
+                for (int column = 1; column <= wells.Length; column++)
+                {
+                    var wellName = new CellEventArgs(1, column).WellName;
+                    var dir = Path.Combine(PathHelper.PathToActiveFolder, DataFrontEnd.ActiveSubdirectory, wellName);
+                    Directory.CreateDirectory(dir);
+                    var lines = LibraryPeaks(wells[column - 1]).Select(p => string.Format("{0:F0}\t{1:F0}",
+                        p.Item1 + random.NextDouble() * 4 - 2, p.Item2 * (0.7 + random.NextDouble() * 0.6)));
+                    File.WriteAllLines(Path.Combine(dir, RInitParams.BisOutPeaks), new[] { "mass\tintensity" }.Concat(lines));
+                }
+
+                double sameSpecies = DataFrontEnd.CompareCells(1, 1, 1, 2);
+                Assert.True(sameSpecies > DataFrontEnd.BisYellow, sameSpecies.ToString());
+                Assert.True(sameSpecies > DataFrontEnd.CompareCells(1, 1, 1, 3));
+            }
+            finally
+            {
+                DataFrontEnd.ActiveSubdirectory = saved;
+            }
+        }
+
+        [Fact]
+        public void LibraryWrittenByConvertfromTexttoEncryptIsLoaded()
+        {
+            var spdb = Path.Combine(RInitParams.WorkingDir, RInitParams.BisPatternArchive);
+            var original = File.ReadAllBytes(spdb);
+            var text = Path.GetTempFileName();
+            File.WriteAllLines(text, new[] { "4510.2\t35\tBacillus subtilis LT4F00", "3880.5\t100\tBacillus subtilis LT4F00" });
+            try
+            {
+                DataFrontEnd.ConvertfromTexttoEncrypt(text, spdb);
+                SpecCalc.spectralLib = null;
+
+                Assert.True(DataFrontEnd.LoadLocalSettings(true));
+                Assert.Equal(new[] { "Bacillus subtilis LT4F00" }, SpecCalc.currentLib.get_slib().Keys);
+                Assert.Equal(new[] { Tuple.Create(3880.5, 100.0), Tuple.Create(4510.2, 35.0) },
+                    LibraryPeaks("Bacillus subtilis LT4F00"));
+            }
+            finally
+            {
+                File.WriteAllBytes(spdb, original);
+                SpecCalc.spectralLib = null;
+                DataFrontEnd.LoadLocalSettings(true);
+            }
+        }
+
+        [Fact]
+        public void DamagedKeyFileIsRefused()
+        {
+            var keyFile = Path.Combine(RInitParams.WorkingDir, "deskey");
+            var key = File.ReadAllBytes(keyFile);
+            File.WriteAllBytes(keyFile, key.Take(5).ToArray());
+            try
+            {
+                using (var closer = new DialogCloser())
+                {
+                    Assert.False(DataFrontEnd.LoadLocalSettings(true));
+                }
+                Assert.Throws<CryptographicException>(() =>
+                    DataFrontEnd.ConvertfromTexttoEncrypt(Path.GetTempFileName(), Path.GetTempFileName()));
+            }
+            finally
+            {
+                File.WriteAllBytes(keyFile, key);
+                DataFrontEnd.LoadLocalSettings(true);
+            }
+        }
+    }
+}
