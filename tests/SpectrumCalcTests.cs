@@ -12,10 +12,12 @@ namespace VelviDor.Tests
 {
     /// <summary>Identification, calibration and library comparison over the sample library in R/.</summary>
     [Collection("Serial")]
-    public class SpectrumCalcTests
+    public class SpectrumCalcTests : IDisposable
     {
         private const string Species = "Klebsiella pneumoniae LT4018";
         private const string OtherSpecies = "Staphylococcus aureus LT4016";
+
+        private readonly List<string> _folders = new List<string>();
 
         public SpectrumCalcTests()
         {
@@ -24,16 +26,25 @@ namespace VelviDor.Tests
             DataFrontEnd.LoadFCMZ();
         }
 
+        public void Dispose()
+        {
+            foreach (var folder in _folders)
+            {
+                Directory.Delete(Path.Combine(PathHelper.PathToActiveFolder, folder), true);
+            }
+        }
+
         private static List<Tuple<double, double>> LibraryPeaks(string name)
         {
             return SpecCalc.spectralLib.get_slib()[name].get_mass_intens();
         }
 
-        /// <summary>A new folder under the active folder; returns its name.</summary>
-        private static string NewSubdirectory()
+        /// <summary>A new folder under the active folder, removed after the test; returns its name.</summary>
+        private string NewSubdirectory()
         {
             var name = "spectrum-tests-" + Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(Path.Combine(PathHelper.PathToActiveFolder, name));
+            _folders.Add(name);
             return name;
         }
 
@@ -70,7 +81,7 @@ namespace VelviDor.Tests
             File.WriteAllText(Path.Combine(RInitParams.TempBSDir, RInitParams.BisCalibratorOutput), "a\tb\tc\n0\t1\t0\n2\n");
         }
 
-        private static string Identify(string spectrumFile, out bool accepted)
+        private string Identify(string spectrumFile, out bool accepted)
         {
             var outputDir = Path.Combine(PathHelper.PathToActiveFolder, NewSubdirectory()) + Path.DirectorySeparatorChar;
             WriteIdentityConstants();
@@ -137,12 +148,39 @@ namespace VelviDor.Tests
         }
 
         [Fact]
+        public void SavedSpectrumIsReadWhole()
+        {
+            var saved = DataFrontEnd.ActiveSubdirectory;
+            DataFrontEnd.ActiveSubdirectory = NewSubdirectory();
+            try
+            {
+                var dir = Path.Combine(PathHelper.PathToActiveFolder, DataFrontEnd.ActiveSubdirectory, "B02");
+                Directory.CreateDirectory(dir);
+                var spectrum = new Spectrum();
+                spectrum.add_one_point(2999.5, 7, false, false);
+                spectrum.add_one_point(3000.25, 12.5, false, false);
+                spectrum.add_one_point(3001, 9, false, false);
+                spectrum.SaveSpectrumXml(Path.Combine(dir, "B02.xml"));
+
+                var points = DataFrontEnd.GetRawSpectrumData(2, 2).ToList();
+                Assert.Equal(new[] { 2999.5, 3000.25, 3001 }, points.Select(p => p.X));
+                Assert.Equal(new[] { 7, 12.5, 9 }, points.Select(p => p.Y));
+                Assert.Equal(2, Spectrum.LoadXml(Path.Combine(dir, "B02.xml"), 3000).GetCount());
+            }
+            finally
+            {
+                DataFrontEnd.ActiveSubdirectory = saved;
+            }
+        }
+
+        [Fact]
         public void CompareCellsScoresTwoWellsOfOneSpeciesAboveTwoSpecies()
         {
             var saved = DataFrontEnd.ActiveSubdirectory;
-            DataFrontEnd.SetPlateActive("spectrum-tests-" + Guid.NewGuid().ToString("N"), false);
             try
             {
+                DataFrontEnd.SetPlateActive("spectrum-tests-" + Guid.NewGuid().ToString("N"), false);
+                _folders.Add(DataFrontEnd.ActiveSubdirectory);
                 var random = new Random(5);
                 var wells = new[] { Species, Species, OtherSpecies };
                 for (int column = 1; column <= wells.Length; column++)
