@@ -81,10 +81,10 @@ namespace VelviDor.Tests
             File.WriteAllText(Path.Combine(RInitParams.TempBSDir, RInitParams.BisCalibratorOutput), "a\tb\tc\n0\t1\t0\n2\n");
         }
 
+        /// <summary>Identifies the spectrum with the calibration constants in TempBSDir; returns the output folder.</summary>
         private string Identify(string spectrumFile, out bool accepted)
         {
             var outputDir = Path.Combine(PathHelper.PathToActiveFolder, NewSubdirectory()) + Path.DirectorySeparatorChar;
-            WriteIdentityConstants();
             accepted = DataFrontEnd.RunAlgoSpectrumLocal(outputDir, spectrumFile);
             return outputDir;
         }
@@ -94,13 +94,22 @@ namespace VelviDor.Tests
         {
             var file = WriteSpectrum(Path.Combine(PathHelper.PathToActiveFolder, NewSubdirectory(), "C05.xml"),
                 LibraryPeaks(Species), 40, m => m, 1);
+            WriteIdentityConstants();
+            AssertIdentifiedGreen(file, Species);
+        }
+
+        private void AssertIdentifiedGreen(string spectrumFile, string species)
+        {
             bool accepted;
-            var outputDir = Identify(file, out accepted);
+            var outputDir = Identify(spectrumFile, out accepted);
 
             Assert.True(accepted);
             var best = File.ReadAllLines(Path.Combine(outputDir, RInitParams.BisOutScore))[1].Split('\t');
-            Assert.Equal(Species, best[0]);
+            Assert.Equal(species, best[0]);
             Assert.True(Helper.ToDouble(best[1]) >= DataFrontEnd.BisYellow, best[1]);
+            // Peak intensities are on the libraries' 0..100 scale.
+            Assert.Equal(100, File.ReadAllLines(Path.Combine(outputDir, RInitParams.BisOutPeaks)).Skip(1)
+                .Max(line => Helper.ToDouble(line.Split('\t')[1])));
         }
 
         [Fact]
@@ -108,6 +117,7 @@ namespace VelviDor.Tests
         {
             var file = WriteSpectrum(Path.Combine(PathHelper.PathToActiveFolder, NewSubdirectory(), "C06.xml"),
                 LibraryPeaks(Species), 2, m => m, 3);
+            WriteIdentityConstants();
             bool accepted;
             var outputDir = Identify(file, out accepted);
 
@@ -119,7 +129,7 @@ namespace VelviDor.Tests
         public void CalibrationWritesConstantsThatMapShiftedCalibrantPeaksBack()
         {
             var standard = SpecCalc.spectralLib.get_slib().Keys.Single(k => k.Contains(RInitParams.BS_Strain));
-            Func<double, double> shift = m => m * 1.0004 + 1.5;
+            Func<double, double> shift = m => m * 1.001 + 0.5;
             var saved = DataFrontEnd.ActiveSubdirectory;
             DataFrontEnd.ActiveSubdirectory = NewSubdirectory();
             try
@@ -139,6 +149,10 @@ namespace VelviDor.Tests
                 }
                 // The standard strain is identified in the recalibrated spectrum.
                 Assert.True(Helper.ToDouble(lines[2]) >= DataFrontEnd.Calibration_BisYellow, lines[2]);
+
+                // A sample measured with the same shift is identified through these constants.
+                AssertIdentifiedGreen(WriteSpectrum(Path.Combine(PathHelper.PathToActiveFolder, DataFrontEnd.ActiveSubdirectory,
+                    "A02.xml"), LibraryPeaks(Species), 40, shift, 4), Species);
             }
             finally
             {
@@ -189,7 +203,7 @@ namespace VelviDor.Tests
                     var dir = Path.Combine(PathHelper.PathToActiveFolder, DataFrontEnd.ActiveSubdirectory, wellName);
                     Directory.CreateDirectory(dir);
                     var lines = LibraryPeaks(wells[column - 1]).Select(p => string.Format("{0:F0}\t{1:F0}",
-                        p.Item1 + random.NextDouble() * 4 - 2, p.Item2 * (0.7 + random.NextDouble() * 0.6)));
+                        p.Item1 + random.NextDouble() * 6 - 3, p.Item2 * (0.7 + random.NextDouble() * 0.6)));
                     File.WriteAllLines(Path.Combine(dir, RInitParams.BisOutPeaks), new[] { "mass\tintensity" }.Concat(lines));
                 }
 
@@ -239,6 +253,7 @@ namespace VelviDor.Tests
                 using (var closer = new DialogCloser())
                 {
                     Assert.False(DataFrontEnd.LoadLocalSettings(true));
+                    Assert.NotEmpty(closer.Captions);
                 }
                 Assert.Throws<CryptographicException>(() =>
                     DataFrontEnd.ConvertfromTexttoEncrypt(Path.GetTempFileName(), Path.GetTempFileName()));

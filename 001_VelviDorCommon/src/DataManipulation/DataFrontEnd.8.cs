@@ -62,12 +62,17 @@ namespace VelviDor.Common.DataManipulation
         }
 
         /// <summary>
-        /// Sets up the DES provider of the libraries from the key file. A damaged key file (a key
-        /// or vector of the wrong length, or a weak key) throws CryptographicException.
+        /// Sets up the DES provider of the libraries from the key file. A damaged key file (not
+        /// the 16 bytes of key and vector, or a weak key) throws CryptographicException.
         /// </summary>
         private static void LoadDes()
         {
-            byte[] keyData = File.ReadAllBytes(Path.Combine(RInitParams.WorkingDir, DesKeyFile));
+            var keyPath = Path.Combine(RInitParams.WorkingDir, DesKeyFile);
+            byte[] keyData = File.ReadAllBytes(keyPath);
+            if (keyData.Length != 16)
+            {
+                throw new CryptographicException("Damaged key file: " + keyPath);
+            }
             var provider = new DESCryptoServiceProvider();
             provider.Key = keyData.Take(8).ToArray();
             provider.IV = keyData.Skip(8).ToArray();
