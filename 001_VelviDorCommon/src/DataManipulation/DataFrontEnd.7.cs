@@ -6,14 +6,26 @@ namespace VelviDor.Common.DataManipulation
     /// <summary>DataFrontEnd's own dialogs: progress, reports, cluster wizard, about, file picker.</summary>
     public static partial class DataFrontEnd
     {
-        public static void ShowProgressBar() { throw new NotImplementedException(); }
+        /// <summary>Opens the progress window unless it is open already.</summary>
+        public static void ShowProgressBar()
+        {
+            if (progress_bar != null) return;
+            progress_bar = new Progress();
+            progress_bar.Show();
+            progress_bar.Refresh();
+        }
 
         public static void SetLimitsProgressBar(int minimum, int maximum)
         {
             if (progress_bar != null) progress_bar.set_progress_limits(minimum, maximum);
         }
 
-        public static void IncreasePositionProgressBar() { throw new NotImplementedException(); }
+        /// <summary>Moves the open progress window one step on; nothing happens when none is open.</summary>
+        public static void IncreasePositionProgressBar()
+        {
+            if (progress_bar == null) return;
+            progress_bar.set_progress_position(progress_bar.Position + 1);
+        }
 
         public static void CloseProgressBar()
         {

@@ -1,8 +1,16 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Security;
+using VelviDor.Common.Properties;
 
 namespace VelviDor.Common.Helpers
 {
+    /// <summary>
+    /// The program's folders and file operations that log their failure instead of throwing, as
+    /// the acquisition cycle calls them from its timer.
+    /// </summary>
     public static class PathHelper
     {
         /// <summary>The program's folder, ending with a separator.</summary>
@@ -25,24 +33,100 @@ namespace VelviDor.Common.Helpers
                 : dir + Path.DirectorySeparatorChar;
         }
 
+        /// <summary>Creates the folder (and its parents) unless it exists; false when it cannot be made.</summary>
         public static bool CreateDirectory(string path)
         {
-            throw new NotImplementedException();
+            try
+            {
+                Directory.CreateDirectory(path);
+                return true;
+            }
+            catch (PathTooLongException e)
+            {
+                Log.LogError(e, FormatMessage(Resources.MsgPathTooLongTemplate, path));
+            }
+            catch (ArgumentException e)
+            {
+                Log.LogError(e, FormatMessage(Resources.MsgInvalidPathTemplate, path));
+            }
+            catch (NotSupportedException e)
+            {
+                Log.LogError(e, FormatMessage(Resources.MsgInvalidPathTemplate, path));
+            }
+            catch (IOException e)
+            {
+                Log.LogError(e, Resources.MsgFailedToCreateFolder + " " + path);
+            }
+            catch (UnauthorizedAccessException e)
+            {
+                Log.LogError(e, Resources.MsgFailedToCreateFolder + " " + path);
+            }
+            return false;
         }
 
+        /// <summary>Deletes the file if it exists; a failure is logged.</summary>
         public static void DeleteFile(string path)
         {
-            throw new NotImplementedException();
+            try
+            {
+                File.Delete(path);
+            }
+            catch (PathTooLongException e)
+            {
+                Log.LogError(e, FormatMessage(Resources.MsgPathTooLongTemplate, path));
+            }
+            catch (ArgumentException e)
+            {
+                Log.LogError(e, FormatMessage(Resources.MsgInvalidPathTemplate, path));
+            }
+            catch (NotSupportedException e)
+            {
+                Log.LogError(e, FormatMessage(Resources.MsgInvalidPathTemplate, path));
+            }
+            catch (IOException e)
+            {
+                Log.LogError(e, Resources.MsgFailedToDeleteFileIsBusy + " " + path);
+            }
+            catch (UnauthorizedAccessException e)
+            {
+                Log.LogError(e, Resources.MsgSecurityIssueDeletingFile + " " + path);
+            }
+            catch (SecurityException e)
+            {
+                Log.LogError(e, Resources.MsgSecurityIssueDeletingFile + " " + path);
+            }
         }
 
+        /// <summary>Deletes the folder with all it holds, if it exists; a failure is logged.</summary>
         public static void TryDeleteDirectory(string path)
         {
-            throw new NotImplementedException();
+            try
+            {
+                if (Directory.Exists(path))
+                {
+                    Directory.Delete(path, true);
+                }
+            }
+            catch (IOException e)
+            {
+                Log.LogError(e, path);
+            }
+            catch (UnauthorizedAccessException e)
+            {
+                Log.LogError(e, path);
+            }
         }
 
+        /// <summary>Each character that a file name may not hold becomes an underscore.</summary>
         public static string ReplaceForbiddenSymbolsInFileName(string fileName)
         {
-            throw new NotImplementedException();
+            var forbidden = Path.GetInvalidFileNameChars();
+            return new string(fileName.Select(c => forbidden.Contains(c) ? '_' : c).ToArray());
+        }
+
+        private static string FormatMessage(string template, string path)
+        {
+            return string.Format(CultureInfo.CurrentCulture, template, path);
         }
     }
 }
