@@ -76,15 +76,16 @@ namespace VelviDor.Common.Helpers
         }
 
         /// <summary>
-        /// Debug aid: gives every well of the plate that is not a calibrator its well name as
-        /// sample, so a plate can be run on test spectra without typing.
+        /// Debug aid: gives every empty well of the plate that is not a calibrator its well name
+        /// as sample, so a plate can be run on test spectra without typing. The cell views show
+        /// their PlateCellViewModel (DataContext).
         /// </summary>
         public static void FillDummySamples(IEnumerable<PlateCellView> cells)
         {
             foreach (var cell in cells)
             {
                 var cellViewModel = cell.DataContext as PlateCellViewModel;
-                if (cellViewModel == null || cellViewModel.IsCalibrator)
+                if (cellViewModel == null || cellViewModel.IsCalibrator || !string.IsNullOrEmpty(cellViewModel.Sample))
                 {
                     continue;
                 }

@@ -71,6 +71,10 @@ namespace VelviDor.Common.Helpers
             {
                 File.Delete(path);
             }
+            catch (DirectoryNotFoundException)
+            {
+                // No folder, no file: nothing to delete, as for a missing file.
+            }
             catch (PathTooLongException e)
             {
                 Log.LogError(e, FormatMessage(Resources.MsgPathTooLongTemplate, path));
