@@ -75,7 +75,63 @@ namespace Velvidor.Common.Calc
             return spectrum;
         }
 
-        public static Spectrum LoadFidAcqu(string fidFile, string acquFile) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Reads a Bruker flex acquisition. The fid file holds the raw intensities as 32-bit
+        /// integers, little-endian or, when BYTORDA is 1, big-endian; point i was recorded at the
+        /// time of flight DELAY + i * DW (ns), for TD points. The acqu file gives these values and
+        /// the calibration constants ML1, ML2, ML3 as JCAMP-DX "##$NAME= value" lines. A time of
+        /// flight t belongs to the mass m with t = ML2 + sqrt(10^12 / ML1) * sqrt(m) + ML3 * m,
+        /// the flex quadratic calibration; sqrt(m) is its positive root.
+        /// </summary>
+        public static Spectrum LoadFidAcqu(string fidFile, string acquFile)
+        {
+            var parameters = ReadAcquParameters(acquFile);
+            double a = parameters["ML3"];
+            double b = Math.Sqrt(1e12 / parameters["ML1"]);
+            double t0 = parameters["ML2"];
+            double delay = parameters["DELAY"];
+            double dw = parameters["DW"];
+            bool bigEndian = parameters["BYTORDA"] == 1;
+
+            var data = File.ReadAllBytes(fidFile);
+            int count = Math.Min((int)parameters["TD"], data.Length / 4);
+            var spectrum = new Spectrum();
+            for (int i = 0; i < count; i++)
+            {
+                int o = 4 * i;
+                int raw = bigEndian
+                    ? (data[o] << 24) | (data[o + 1] << 16) | (data[o + 2] << 8) | data[o + 3]
+                    : data[o] | (data[o + 1] << 8) | (data[o + 2] << 16) | (data[o + 3] << 24);
+                double c = t0 - (delay + i * dw);
+                double root = a == 0 ? -c / b : (-b + Math.Sqrt(b * b - 4 * a * c)) / (2 * a);
+                spectrum.add_one_point(root * root, raw, false, false);
+            }
+            return spectrum;
+        }
+
+        /// <summary>
+        /// The numeric "##$NAME= value" parameters of a JCAMP-DX parameter file, by name; text
+        /// values ("&lt;...&gt;") and the other lines are passed over.
+        /// </summary>
+        private static Dictionary<string, double> ReadAcquParameters(string acquFile)
+        {
+            var parameters = new Dictionary<string, double>();
+            foreach (var line in File.ReadLines(acquFile))
+            {
+                if (!line.StartsWith("##$", StringComparison.Ordinal))
+                {
+                    continue;
+                }
+                var parts = line.Substring(3).Split(new[] { '=' }, 2);
+                double value;
+                if (parts.Length == 2 && double.TryParse(parts[1].Trim(), NumberStyles.Float,
+                        CultureInfo.InvariantCulture, out value))
+                {
+                    parameters[parts[0].Trim()] = value;
+                }
+            }
+            return parameters;
+        }
 
         /// <summary>
         /// Reads a text spectrum, one "mass TAB intensity" line per point; lines that do not hold
