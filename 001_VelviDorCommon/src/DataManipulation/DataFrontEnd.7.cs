@@ -142,7 +142,7 @@ namespace VelviDor.Common.DataManipulation
                     {
                         new CellEventArgs(cell.PlateRow, cell.PlateColumn).WellName,
                         Resources.Calibrator,
-                        cell.CalibrationType != null ? cell.CalibrationType.Name : cell.Sample,
+                        cell.Caption,
                         "",
                         Resources.Title_calibation
                     },
