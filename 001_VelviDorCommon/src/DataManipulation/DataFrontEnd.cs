@@ -40,8 +40,9 @@ namespace VelviDor.Common.DataManipulation
             { 
            _timer.Start();
             } 
-            // This subscribes DoCycle again on every call, so a reused timer ends up with several
-            // handlers and each tick runs DoCycle once per subscription.
+            // DoCycle is taken off first, so a reused timer keeps one subscription and each tick
+            // runs DoCycle once.
+            _timer.Elapsed -= DoCycle;
             _timer.Elapsed += DoCycle;
             _timer.Enabled = true;
         }
@@ -113,7 +114,7 @@ namespace VelviDor.Common.DataManipulation
                 }
 
                
-                string pathXmlWithECode = Path.Combine(RInitParams.XMLExchangeDir, EGroupFinalFilename);
+                string pathXmlWithECode = Path.Combine(RInitParams.RUNDIR1, EGroupFinalFilename);
                 string pathXmlWithECodeTmp = Path.Combine(PathHelper.PathToExe, EGroupFinalFilename);
 
                 // While the exchange XML for the current group exists, the cycle does not process
