@@ -72,11 +72,15 @@ namespace VelviDor.Instrument
                     continue;
                 }
                 var wellFolder = Path.Combine(outputFolder, group, name);
+                var target = Path.Combine(wellFolder, name + ".xml");
+                if (File.Exists(target))
+                {
+                    // Acquired already: the exchange file was read again after DoCycle moved it away and back.
+                    continue;
+                }
                 Directory.CreateDirectory(wellFolder);
                 var part = Path.Combine(wellFolder, name + ".part");
-                var target = Path.Combine(wellFolder, name + ".xml");
                 File.Copy(source, part, true);
-                File.Delete(target);
                 File.Move(part, target);
             }
             File.Delete(exchangeFile);

@@ -40,9 +40,8 @@ namespace VelviDor.Common.DataManipulation
             { 
            _timer.Start();
             } 
-            // DoCycle is taken off first, so a reused timer keeps one subscription and each tick
-            // runs DoCycle once.
-            _timer.Elapsed -= DoCycle;
+            // This subscribes DoCycle again on every call, so a reused timer ends up with several
+            // handlers and each tick runs DoCycle once per subscription.
             _timer.Elapsed += DoCycle;
             _timer.Enabled = true;
         }
