@@ -46,9 +46,12 @@ namespace VelviDor.Tests
             {
                 try
                 {
-                    Assert.True(DataFrontEnd.LoadLocalSettings(false));
-                    DataFrontEnd.LoadSynonimsExclusions();
-                    DataFrontEnd.LoadFCMZ();
+                    using (new DialogCloser())
+                    {
+                        Assert.True(DataFrontEnd.LoadLocalSettings(false));
+                        DataFrontEnd.LoadSynonimsExclusions();
+                        DataFrontEnd.LoadFCMZ();
+                    }
 
                     WriteSpectrum("A01", RInitParams.BS_Strain, 40);
                     WriteSpectrum("A02", Klebsiella, 40);
