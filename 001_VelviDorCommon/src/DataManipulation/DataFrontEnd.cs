@@ -113,7 +113,7 @@ namespace VelviDor.Common.DataManipulation
                 }
 
                
-                string pathXmlWithECode = Path.Combine(RInitParams.XMLExchangeDir, EGroupFinalFilename);
+                string pathXmlWithECode = Path.Combine(RInitParams.RUNDIR1, EGroupFinalFilename);
                 string pathXmlWithECodeTmp = Path.Combine(PathHelper.PathToExe, EGroupFinalFilename);
 
                 // While the exchange XML for the current group exists, the cycle does not process
