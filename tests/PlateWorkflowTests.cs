@@ -35,14 +35,25 @@ namespace VelviDor.Tests
         /// One run through RunPlate, kept for the tests: calibrator A01, two species A02 and A03,
         /// a weak spectrum in the last well A04.
         /// </summary>
-        public sealed class FinishedPlate : IDisposable
+        public class FinishedPlate : IDisposable
         {
             private readonly Tuple<CalibrationTypeModel, DateTime> _calibratorBefore = DB.CurrentCalibrator;
             private readonly byte[] _calibratorFileBefore = File.Exists(RInitParams.CurrentCalibratorFilePath)
                 ? File.ReadAllBytes(RInitParams.CurrentCalibratorFilePath) : null;
             private readonly long? _activeBefore = AppSettings.ActivePlateId;
 
-            public FinishedPlate()
+            public FinishedPlate() : this(() =>
+            {
+                WriteSpectrum("A02", Klebsiella, 40);
+                WriteSpectrum("A03", Staphylococcus, 40);
+                WriteSpectrum("A04", Klebsiella, 2);
+                return NewPlate("run", true, Klebsiella, Staphylococcus, "weak");
+            })
+            {
+            }
+
+            /// <summary>A run of the plate that newPlate writes the sample spectra for and enters.</summary>
+            protected FinishedPlate(Func<PlateViewModel> newPlate)
             {
                 try
                 {
@@ -54,10 +65,7 @@ namespace VelviDor.Tests
                     }
 
                     WriteSpectrum("A01", RInitParams.BS_Strain, 40);
-                    WriteSpectrum("A02", Klebsiella, 40);
-                    WriteSpectrum("A03", Staphylococcus, 40);
-                    WriteSpectrum("A04", Klebsiella, 2);
-                    Plate = NewPlate("run", true, Klebsiella, Staphylococcus, "weak");
+                    Plate = newPlate();
                     Run = RunToEnd(() => Assert.True(RunPlate(Plate)));
                     Template = Plate.LoadPlateFromFile(RepeatTemplate);
                     Archive = Path.Combine(AppSettings.PathToArchive, DataFrontEnd.ActiveSubdirectory + ".zip");
@@ -112,7 +120,7 @@ namespace VelviDor.Tests
         /// peaks of the species as Gaussians, countsPerUnit counts per library unit, over a falling
         /// baseline with noise; served by the stand-in as the well's spectrum.
         /// </summary>
-        private static void WriteSpectrum(string well, string species, double countsPerUnit)
+        internal static void WriteSpectrum(string well, string species, double countsPerUnit)
         {
             var peaks = SpecCalc.spectralLib.get_slib().First(s => s.Key.Contains(species)).Value.get_mass_intens();
             var random = new Random(well.GetHashCode());
@@ -133,7 +141,7 @@ namespace VelviDor.Tests
         }
 
         /// <summary>A new plate as the user enters it: the calibrator in A01, samples from A02 on.</summary>
-        private static PlateViewModel NewPlate(string description, bool calibrator, params string[] samples)
+        internal static PlateViewModel NewPlate(string description, bool calibrator, params string[] samples)
         {
             var plate = PlateViewModel.New;
             plate.Description = description + " " + Guid.NewGuid();

@@ -179,9 +179,9 @@ namespace VelviDor.Common.DataManipulation
                     if (lines == 0)
                     {
                         var mixture = GetMixtureData(cell.PlateRow, cell.PlateColumn);
-                        if (!string.IsNullOrEmpty(mixture))
+                        if (!string.IsNullOrWhiteSpace(mixture))
                         {
-                            comment = comment + " " + mixture;
+                            comment = comment + " " + mixture.Trim();
                         }
                     }
                     report.Rows.Add(new ReportRow
