@@ -5,9 +5,11 @@ using System.Linq;
 using System.Reflection;
 using System.Xml.Serialization;
 using Velvidor.Common.Calc;
+using VelviDor.Common;
 using VelviDor.Common.DataManipulation;
 using VelviDor.Common.Helpers;
 using VelviDor.Common.Models;
+using VelviDor.Common.ViewModels;
 using Xunit;
 
 namespace VelviDor.Tests
@@ -34,15 +36,25 @@ namespace VelviDor.Tests
             return Ml2 + Math.Sqrt(1e12 / Ml1) * Math.Sqrt(mass) + ml3 * mass;
         }
 
+        /// <summary>The mass at a time of flight: TimeOfFlight solved for sqrt(mass).</summary>
+        private static double MassAt(double time, double ml3)
+        {
+            double b = Math.Sqrt(1e12 / Ml1), c = Ml2 - time;
+            double root = ml3 == 0 ? -c / b : (-b + Math.Sqrt(b * b - 4 * ml3 * c)) / (2 * ml3);
+            return root * root;
+        }
+
         /// <summary>
-        /// A Bruker well folder (well/1/1SLin/fid and acqu) whose point 0 lies at mass 4000 and
-        /// point 1000 at mass 9000; intensities 1000 * sin(i / 50), so some are negative.
+        /// A Bruker well folder (well/1/1SLin/fid and acqu) whose point 0 lies at mass low and
+        /// point 1000 at mass high; intensities 1000 * sin(i / 50), so some are negative, or the
+        /// signal at the point's mass.
         /// </summary>
-        private static string WriteFlexWell(string wellDir, double ml3 = Ml3, bool bigEndian = false, int points = 1200)
+        private static string WriteFlexWell(string wellDir, double ml3 = Ml3, bool bigEndian = false, int points = 1200,
+            double low = 4000, double high = 9000, Func<double, double> signal = null)
         {
             var raw = Directory.CreateDirectory(Path.Combine(wellDir, "1", "1SLin")).FullName;
-            double delay = TimeOfFlight(4000, ml3);
-            double dw = (TimeOfFlight(9000, ml3) - delay) / 1000;
+            double delay = TimeOfFlight(low, ml3);
+            double dw = (TimeOfFlight(high, ml3) - delay) / 1000;
             File.WriteAllLines(Path.Combine(raw, "acqu"), new[]
             {
                 "##TITLE= XMASS Parameter file", "##JCAMPDX= 5.0",
@@ -55,7 +67,7 @@ namespace VelviDor.Tests
             var bytes = new List<byte>();
             for (int i = 0; i < points + 10; i++)
             {
-                var b = BitConverter.GetBytes(Intensity(i));
+                var b = BitConverter.GetBytes(signal == null ? Intensity(i) : (int)Math.Round(signal(MassAt(delay + i * dw, ml3))));
                 bytes.AddRange(bigEndian ? b.Reverse() : b);
             }
             File.WriteAllBytes(Path.Combine(raw, "fid"), bytes.ToArray());
@@ -134,8 +146,7 @@ namespace VelviDor.Tests
                 }
                 Assert.Equal(before, DataFrontEnd.path_to_converted);
 
-                typeof(DataFrontEnd).GetMethod("ConvertBrukerDirectory", BindingFlags.NonPublic | BindingFlags.Static)
-                    .Invoke(null, new object[] { run });
+                ConvertBrukerDirectory(run);
 
                 Assert.Equal(run, DataFrontEnd.path_to_converted);
                 PlateModel1 plate;
@@ -151,6 +162,103 @@ namespace VelviDor.Tests
             {
                 DataFrontEnd.path_to_converted = before;
             }
+        }
+
+        /// <summary>What the dialog of ConvertBrukerDirectory_new leads to for the folder chosen.</summary>
+        private static void ConvertBrukerDirectory(string run)
+        {
+            typeof(DataFrontEnd).GetMethod("ConvertBrukerDirectory", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { run });
+        }
+
+        /// <summary>
+        /// A Bruker plate run without the instrument (CreateXmlForSAI "0", where MainWindow offers
+        /// Ctrl+B): the run folder converted and loaded into the new plate as MainWindow's
+        /// CreatePlate does, samples typed into the columns given, the plate run through RunPlate on
+        /// a saved calibrator.
+        /// </summary>
+        private static PlateWorkflowTests.RunEvents RunBrukerPlate(string run, PlateViewModel plate, params int[] typed)
+        {
+            var mode = typeof(DataFrontEnd).GetField("CreateXmlForSAI");
+            var modeBefore = DataFrontEnd.CreateXmlForSAI;
+            var standardBefore = DataFrontEnd.CheckStandard;
+            var convertedBefore = DataFrontEnd.path_to_converted;
+            using (new SavedCalibratorState())
+            {
+                try
+                {
+                    mode.SetValue(null, "0");
+                    DataFrontEnd.CheckStandard = "0";
+                    LibrarySpectra.Write(RInitParams.CurrentCalibratorFilePath, RInitParams.BS_Strain, 40, 0);
+                    DB.CurrentCalibrator = Tuple.Create(DB.CalibrationTypes.First(), DateTime.Now);
+
+                    ConvertBrukerDirectory(run);
+                    var model = plate.LoadPlateFromFile(Path.Combine(DataFrontEnd.path_to_converted, "converted.xml"));
+                    foreach (var cellModel in model.PlateCellsforXml)
+                    {
+                        var cell = plate.Cells.Single(c => c.PlateRow == cellModel.PlateRow && c.PlateColumn == cellModel.PlateColumn);
+                        cell.Sample = cellModel.Sample;
+                        cell.IsCalibrator = cellModel.IsCalibrator;
+                    }
+                    plate.Description = model.PlateTitle;
+                    foreach (var column in typed)
+                    {
+                        PlateWorkflowTests.Cell(plate, column).Sample = "typed";
+                    }
+
+                    return PlateWorkflowTests.RunToEnd(() => Assert.True(PlateWorkflowTests.RunPlate(plate)), 2);
+                }
+                finally
+                {
+                    DataFrontEnd.AcquisitionInProgress = false;
+                    mode.SetValue(null, modeBefore);
+                    DataFrontEnd.CheckStandard = standardBefore;
+                    DataFrontEnd.path_to_converted = convertedBefore;
+                }
+            }
+        }
+
+        /// <summary>A run folder's well spectrum of the species, 3000 Da at point 0 to some 21000 Da.</summary>
+        private static void WriteFlexWell(string wellDir, string species)
+        {
+            WriteFlexWell(wellDir, points: 10000, low: 3000, high: 4100,
+                signal: LibrarySpectra.Signal(species, 40, Path.GetFileName(wellDir).GetHashCode()));
+        }
+
+        [Fact]
+        public void BrukerPlateRunsToTheSpeciesOfItsWells()
+        {
+            LibrarySpectra.Load();
+            var run = Path.Combine(_root, "Bruker " + Guid.NewGuid().ToString("N"));
+            WriteFlexWell(Path.Combine(run, "0_A1"), PlateWorkflowTests.Klebsiella);
+            WriteFlexWell(Path.Combine(run, "0_A12"), PlateWorkflowTests.Staphylococcus);
+            var plate = PlateViewModel.New;
+
+            var events = RunBrukerPlate(run, plate);
+
+            Assert.False(events.Aborted);
+            foreach (var column in new[] { 1, 12 })
+            {
+                Assert.Equal(CellState.Identification, PlateWorkflowTests.Cell(plate, column).CellState);
+                Assert.Equal(CellState.CompleteGreen, PlateWorkflowTests.Cell(plate, column).Model.CellState);
+            }
+            Assert.Contains(PlateWorkflowTests.Klebsiella, PlateWorkflowTests.BestSpecies(1));
+            Assert.Contains(PlateWorkflowTests.Staphylococcus, PlateWorkflowTests.BestSpecies(12));
+        }
+
+        /// <summary>A sample in a well the run holds no data for stops the plate after the calibrator.</summary>
+        [Fact]
+        public void WellWithoutDataInTheRunAbortsTheBrukerPlate()
+        {
+            LibrarySpectra.Load();
+            var run = Path.Combine(_root, "Bruker " + Guid.NewGuid().ToString("N"));
+            WriteFlexWell(Path.Combine(run, "0_A1"), PlateWorkflowTests.Klebsiella);
+            var plate = PlateViewModel.New;
+
+            var events = RunBrukerPlate(run, plate, 2);
+
+            Assert.True(events.Aborted);
+            Assert.All(new[] { 1, 2 }, column => Assert.Equal(CellState.NoData, PlateWorkflowTests.Cell(plate, column).Model.CellState));
         }
 
         /// <summary>

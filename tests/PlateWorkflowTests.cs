@@ -21,8 +21,8 @@ namespace VelviDor.Tests
     [Collection("Serial")]
     public class PlateWorkflowTests : IClassFixture<PlateWorkflowTests.FinishedPlate>
     {
-        private const string Klebsiella = "Klebsiella pneumoniae";
-        private const string Staphylococcus = "Staphylococcus aureus";
+        internal const string Klebsiella = "Klebsiella pneumoniae";
+        internal const string Staphylococcus = "Staphylococcus aureus";
 
         private readonly FinishedPlate _run;
 
@@ -37,21 +37,13 @@ namespace VelviDor.Tests
         /// </summary>
         public sealed class FinishedPlate : IDisposable
         {
-            private readonly Tuple<CalibrationTypeModel, DateTime> _calibratorBefore = DB.CurrentCalibrator;
-            private readonly byte[] _calibratorFileBefore = File.Exists(RInitParams.CurrentCalibratorFilePath)
-                ? File.ReadAllBytes(RInitParams.CurrentCalibratorFilePath) : null;
-            private readonly long? _activeBefore = AppSettings.ActivePlateId;
+            private readonly SavedCalibratorState _before = new SavedCalibratorState();
 
             public FinishedPlate()
             {
                 try
                 {
-                    using (new DialogCloser())
-                    {
-                        Assert.True(DataFrontEnd.LoadLocalSettings(false));
-                        DataFrontEnd.LoadSynonimsExclusions();
-                        DataFrontEnd.LoadFCMZ();
-                    }
+                    LibrarySpectra.Load();
 
                     WriteSpectrum("A01", RInitParams.BS_Strain, 40);
                     WriteSpectrum("A02", Klebsiella, 40);
@@ -82,16 +74,7 @@ namespace VelviDor.Tests
                 DataFrontEnd.KillSAI();
                 DataFrontEnd.RemoveLockFile();
                 DataFrontEnd.AcquisitionInProgress = false;
-                DB.CurrentCalibrator = _calibratorBefore;
-                if (_calibratorFileBefore == null)
-                {
-                    File.Delete(RInitParams.CurrentCalibratorFilePath);
-                }
-                else
-                {
-                    File.WriteAllBytes(RInitParams.CurrentCalibratorFilePath, _calibratorFileBefore);
-                }
-                AppSettings.ActivePlateId = _activeBefore;
+                _before.Dispose();
             }
         }
 
@@ -114,22 +97,9 @@ namespace VelviDor.Tests
         /// </summary>
         private static void WriteSpectrum(string well, string species, double countsPerUnit)
         {
-            var peaks = SpecCalc.spectralLib.get_slib().First(s => s.Key.Contains(species)).Value.get_mass_intens();
-            var random = new Random(well.GetHashCode());
-            var spectrum = new Spectrum();
-            for (double m = 3000; m < 18000; m++)
-            {
-                double y = 50 + 600 * Math.Exp(-(m - 3000) / 2500) + 15 * (random.NextDouble() - 0.5);
-                foreach (var peak in peaks)
-                {
-                    double d = (m - peak.Item1) / (peak.Item1 / 500 / 2.355);
-                    y += countsPerUnit * peak.Item2 * Math.Exp(-d * d / 2);
-                }
-                spectrum.add_one_point(m, y, false, false);
-            }
             var folder = Path.Combine(PathHelper.PathToExe, "Spectra");
             Directory.CreateDirectory(folder);
-            spectrum.SaveSpectrumXml(Path.Combine(folder, well + ".xml"));
+            LibrarySpectra.Write(Path.Combine(folder, well + ".xml"), species, countsPerUnit, well.GetHashCode());
         }
 
         /// <summary>A new plate as the user enters it: the calibrator in A01, samples from A02 on.</summary>
@@ -146,7 +116,7 @@ namespace VelviDor.Tests
         }
 
         /// <summary>What MainWindow's Run button does around PlateViewModel.RunPlate.</summary>
-        private static bool RunPlate(PlateViewModel plate, bool instrument = true)
+        internal static bool RunPlate(PlateViewModel plate, bool instrument = true)
         {
             DataFrontEnd.abort_acquisition = false;
             DataFrontEnd.StopAcquAction = 0;
@@ -169,7 +139,7 @@ namespace VelviDor.Tests
         /// thing a run writes, and showed its closing message. The handlers do what MainWindow's
         /// do: the finished plate is saved, an abort stops the cycle.
         /// </summary>
-        private static RunEvents RunToEnd(Action start, int messages = 1)
+        internal static RunEvents RunToEnd(Action start, int messages = 1)
         {
             var events = new RunEvents();
             EventHandler completed = (s, e) =>
@@ -217,7 +187,7 @@ namespace VelviDor.Tests
             }
         }
 
-        private static PlateCellViewModel Cell(PlateViewModel plate, int column)
+        internal static PlateCellViewModel Cell(PlateViewModel plate, int column)
         {
             return plate.Cells.Single(c => c.PlateRow == 1 && c.PlateColumn == column);
         }
@@ -235,7 +205,7 @@ namespace VelviDor.Tests
             Assert.Equal(CellState.ZerolineSpectrum, Cell(plate, 4).Model.CellState);
         }
 
-        private static string BestSpecies(int column)
+        internal static string BestSpecies(int column)
         {
             return DataFrontEnd.GetBacteriaData(1, column).First().PatternId;
         }
