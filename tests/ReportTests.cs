@@ -93,6 +93,8 @@ namespace VelviDor.Tests
             var text = Encoding.ASCII.GetString(new PdfReader(bytes).GetPageContent(1));
             Assert.Contains("Klebsiella", text);
             Assert.Contains("Staphylococcus", text);
+            // The title is set larger than the 12 pt text.
+            Assert.Matches(@"/F\d+ 18 Tf\s*\(" + Regex.Escape(Resources.ID_title) + @"\)Tj", text);
             File.Delete(pdf);
         }
 

@@ -38,7 +38,11 @@ namespace iTextSharp.tool.xml
                 pipeline = pipeline.Next;
             }
             var document = ((PdfWriterPipeline)pipeline).Document;
-            foreach (var element in HtmlWorker.ParseToList(new StringReader(text), new StyleSheet()))
+            // HtmlWorker takes a heading's number for its size (5 pt for h2); the report's title is
+            // an h2, set at 1.5 times the 12 pt text as a browser's default style sheet sets it.
+            var styles = new StyleSheet();
+            styles.LoadTagStyle("h2", "size", "18pt");
+            foreach (var element in HtmlWorker.ParseToList(new StringReader(text), styles))
             {
                 document.Add(element);
             }

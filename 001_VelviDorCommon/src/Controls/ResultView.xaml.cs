@@ -110,8 +110,9 @@ namespace VelviDor.Common.Controls
                 try
                 {
                     TitleText.Text = Properties.Resources.ResultsPage_Title + ": " + well;
+                    // Both read the well's score file row by row: the shown name and the library key.
                     PatternList.ItemsSource = DataFrontEnd.GetBacteriaDataID(well.Row, well.Column)
-                        .Select(p => new PatternRow(p)).ToList();
+                        .Zip(DataFrontEnd.GetBacteriaData(well.Row, well.Column), (p, plain) => new PatternRow(p, plain.PatternId)).ToList();
                     MixtureText.Text = DataFrontEnd.GetMixtureData(well.Row, well.Column);
                     _spectrum = DataFrontEnd.GetSpectrumPointsData(well.Row, well.Column).ToArray();
                     _peaks = DataFrontEnd.GetPeaksData(well.Row, well.Column).ToArray();
@@ -131,7 +132,7 @@ namespace VelviDor.Common.Controls
             if (row != null)
             {
                 // Null when the pattern is not in the library (the message is shown there).
-                var peaks = DataFrontEnd.GetPatternPeaks(row.Pattern.PatternId);
+                var peaks = DataFrontEnd.GetPatternPeaks(row.LibraryId);
                 if (peaks != null)
                 {
                     _patternPeaks = peaks.ToArray();
@@ -211,15 +212,18 @@ namespace VelviDor.Common.Controls
         /// <summary>An identification row with the colour of its state.</summary>
         private sealed class PatternRow
         {
-            public PatternRow(Pattern pattern)
+            public PatternRow(Pattern pattern, string libraryId)
             {
                 Pattern = pattern;
+                LibraryId = libraryId;
                 Brush = pattern.State == CellState.CompleteGreen ? CellBrushes.CompleteGreen
                     : pattern.State == CellState.CompleteYellow ? CellBrushes.CompleteYellow
                     : CellBrushes.CompleteRed;
             }
 
             public Pattern Pattern { get; private set; }
+            /// <summary>The plain "genus species strain" id that the library is keyed by.</summary>
+            public string LibraryId { get; private set; }
             public Brush Brush { get; private set; }
         }
     }

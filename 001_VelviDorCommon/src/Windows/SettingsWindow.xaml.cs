@@ -37,7 +37,7 @@ namespace VelviDor.Common.Windows
             CalibratorSerialText.Text = DB.GetStringParamFromStaticDB2("calser");
             var expiry = DB.GetStringParamFromStaticDB2("calexp");
             DateTime expiryDate;
-            if (DateTime.TryParse(expiry, CultureInfo.CurrentCulture, DateTimeStyles.None, out expiryDate)
+            if (DateTime.TryParseExact(expiry, "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out expiryDate)
                 && expiryDate < DateTime.Today)
             {
                 expiry += "  " + Properties.Resources.SettingsWindow_Expired;
