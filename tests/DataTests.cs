@@ -3,12 +3,13 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Xml.Serialization;
+using System.Windows.Forms;
 using VelviDor.Common;
 using VelviDor.Common.DataManipulation;
 using VelviDor.Common.Helpers;
 using VelviDor.Common.Models;
 using VelviDor.Common.Properties;
+using VelviDor.Common.ViewModels;
 using Xunit;
 
 namespace VelviDor.Tests
@@ -156,43 +157,38 @@ namespace VelviDor.Tests
         }
 
         [Fact]
-        public void PlateTemplateIsWrittenAndReadBack()
+        public void PlateSavedAsTemplateFillsANewPlate()
         {
-            // Written as RunFinished writes the template of wells to repeat.
-            var template = new PlateModel1
-            {
-                PlateTitle = "plate red",
-                PlateCellsforXml = new[]
-                {
-                    new PlateCellModel { PlateRow = 2, PlateColumn = 3, Sample = "S7", CellState = CellState.Editable },
-                    new PlateCellModel { IsCalibrator = true, Sample = "", CellState = CellState.Editable,
-                                         CalibrationType = new CalibrationTypeModel { Id = 1, Name = "std" } }
-                }.ToList()
-            };
-            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
-            var serializer = new XmlSerializer(typeof(PlateModel1));
+            // Save as MainWindow's Save button does, the user taking the offered name in Templates/.
+            var plate = PlateWorkflowTests.NewPlate("template", true, "S7", "S8");
+            var file = Path.Combine(RInitParams.MainDir, "Templates", plate.Description + ".xml");
             try
             {
-                using (var fs = new FileStream(file, FileMode.Create))
+                using (new System.Threading.Timer(_ => AcceptOpenDialog(), null, 500, 500))
                 {
-                    serializer.Serialize(fs, template);
-                }
-                PlateModel1 read;
-                using (var fs = new FileStream(file, FileMode.Open))
-                {
-                    read = (PlateModel1)serializer.Deserialize(fs);
+                    plate.SavePlatetoXml();
                 }
 
-                Assert.Equal("plate red", read.PlateTitle);
-                var cell = read.PlateCellsforXml[0];
-                Assert.Equal(new object[] { 2, 3, "S7", CellState.Editable, false },
-                    new object[] { cell.PlateRow, cell.PlateColumn, cell.Sample, cell.CellState, cell.IsCalibrator });
-                Assert.True(read.PlateCellsforXml[1].IsCalibrator);
-                Assert.Equal("std", read.PlateCellsforXml[1].CalibrationType.Name);
+                // Load as MainWindow's Load button does before CreatePlate fills the cells.
+                var model = PlateViewModel.New.LoadPlateFromFile(file);
+                Assert.Equal(plate.Description, model.PlateTitle);
+                var filled = model.PlateCellsforXml.Where(c => c.IsCalibrator || c.Sample != "")
+                    .Select(c => Tuple.Create(c.PlateRow, c.PlateColumn, c.IsCalibrator, c.Sample));
+                Assert.Equal(new[] { Tuple.Create(1, 1, true, ""), Tuple.Create(1, 2, false, "S7"), Tuple.Create(1, 3, false, "S8") }, filled);
+                Assert.Null(plate.LoadPlateFromFile(file + ".missing"));
             }
             finally
             {
                 File.Delete(file);
+            }
+        }
+
+        /// <summary>Presses the default button of the open dialog, as a user pressing Enter.</summary>
+        private static void AcceptOpenDialog()
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.AcceptButton != null).ToArray())
+            {
+                form.BeginInvoke((Action)(() => form.AcceptButton.PerformClick()));
             }
         }
     }

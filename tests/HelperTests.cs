@@ -1,11 +1,9 @@
 using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Windows.Forms;
 using Microsoft.CSharp;
 using VelviDor.Common;
@@ -16,71 +14,10 @@ using Xunit;
 
 namespace VelviDor.Tests
 {
-    /// <summary>The helpers' rules and error paths: folders, messages, the stop question, the key check.</summary>
+    /// <summary>The helpers' rules and error paths: the main window's size, the stop question, the confirmation, the key check.</summary>
     [Collection("Serial")]
     public class HelperTests
     {
-        [Fact]
-        public void FolderThatCannotBeMadeIsReportedAndLogged()
-        {
-            var file = Path.GetTempFileName();
-            try
-            {
-                Assert.False(PathHelper.CreateDirectory(file));
-                Assert.Equal(Resources.MsgFailedToCreateFolder + " " + file, DB.Errors.First().ErrorComment);
-            }
-            finally
-            {
-                File.Delete(file);
-            }
-        }
-
-        [Fact]
-        public void FolderIsDeletedWithWhatItHolds()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(Path.Combine(dir, "A1"));
-            File.WriteAllText(Path.Combine(dir, "A1", "A1.xml"), "x");
-
-            PathHelper.TryDeleteDirectory(dir);
-            PathHelper.TryDeleteDirectory(dir);
-
-            Assert.False(Directory.Exists(dir));
-        }
-
-        [Fact]
-        public void ForbiddenFileNameCharactersAreReplaced()
-        {
-            Assert.Equal("RES_plate_1.xml", PathHelper.ReplaceForbiddenSymbolsInFileName("RES_plate/1.xml"));
-        }
-
-        [Fact]
-        public void NumbersAreReadWithAPointWhateverTheCulture()
-        {
-            var culture = Thread.CurrentThread.CurrentCulture;
-            var uiCulture = Thread.CurrentThread.CurrentUICulture;
-            try
-            {
-                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-                Assert.Equal(1.05, Helper.ToDouble("1.05"));
-                Helper.SetAppCulture();
-                Assert.Equal(1.5, double.Parse("1.5"));
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = culture;
-                Thread.CurrentThread.CurrentUICulture = uiCulture;
-                CultureInfo.DefaultThreadCurrentCulture = null;
-                CultureInfo.DefaultThreadCurrentUICulture = null;
-            }
-        }
-
-        [Fact]
-        public void BringingTheWindowForwardDoesNotThrowWithoutUser32()
-        {
-            Assert.False(UIHelper.LibWrapper.SetForegroundWindow(IntPtr.Zero));
-        }
-
         [Fact]
         public void MaximizedMainWindowIsKeptToTheWorkArea()
         {

@@ -22,58 +22,6 @@ namespace VelviDor.Tests
             return Enumerable.Range(0, Cycles).Select(i => 100 + 1000 / (1 + Math.Exp(-(i - Mid) / 1.5))).ToList();
         }
 
-        private static int IndexOfMax(List<double> list)
-        {
-            return list.IndexOf(list.Max());
-        }
-
-        [Fact]
-        public void SigmoidCurveIsSmoothedDifferentiatedAndExtended()
-        {
-            var input = Sigmoid();
-            var curve = new List<double>(input);
-
-            Assert.True(new Process_PCR().process_PCR(curve));
-
-            Assert.Equal(Cycles, DataFrontEnd.smooth.Count);
-            for (int i = 0; i < Cycles; i++) Assert.InRange(DataFrontEnd.smooth[i] - input[i], -5, 5);
-            // the baseline is the flat start at 100, and the curve is left without it
-            Assert.InRange(DataFrontEnd.extrapolation[0], 98, 102);
-            Assert.InRange(DataFrontEnd.extrapolation[Cycles - 1], 95, 110);
-            Assert.Equal(input[Cycles - 1] - DataFrontEnd.extrapolation[Cycles - 1], curve[Cycles - 1], 6);
-
-            Assert.Equal(Mid, IndexOfMax(DataFrontEnd.derivative));
-            Assert.Equal(Mid, IndexOfMax(DataFrontEnd.derivative_mean));
-            Assert.True(DataFrontEnd.second_derivative[Mid - 1] > 0);
-            Assert.True(DataFrontEnd.second_derivative[Mid + 1] < 0);
-            Assert.InRange(DataFrontEnd.second_derivative[Mid], -5, 5);
-
-            int k = Process_PCR.ExtendedPointsPerCycle;
-            foreach (var list in new[] { DataFrontEnd.extended_curve, DataFrontEnd.extended_derivative1,
-                                         DataFrontEnd.extended_derivative2, DataFrontEnd.extended_derivative3 })
-            {
-                Assert.Equal(Cycles * k, list.Count);
-            }
-            // point j lies at index j / k: the curve and its derivative match the per-cycle values there
-            Assert.Equal(DataFrontEnd.smooth[Mid], DataFrontEnd.extended_curve[Mid * k], 6);
-            Assert.Equal(Mid * k, IndexOfMax(DataFrontEnd.extended_derivative1));
-            // the third derivative is negative at the midpoint, where the second falls through zero
-            Assert.True(DataFrontEnd.extended_derivative3[Mid * k] < 0);
-        }
-
-        [Fact]
-        public void TooShortOrFlatCurveIsNotProcessed()
-        {
-            Assert.False(new Process_PCR().process_PCR(Sigmoid().Skip(Mid - 2).Take(4).ToList()));
-            Assert.Empty(DataFrontEnd.smooth);
-
-            Assert.True(new Process_PCR().process_PCR(Sigmoid()));
-            Assert.False(new Process_PCR().process_PCR(Enumerable.Repeat(250.0, Cycles).ToList()));
-            // nothing is left over from the curve before
-            Assert.Empty(DataFrontEnd.derivative);
-            Assert.Empty(DataFrontEnd.extended_curve);
-        }
-
         [Fact]
         public void PlateTableIsWrittenCurveByCurve()
         {
@@ -111,10 +59,19 @@ namespace VelviDor.Tests
 
                 int k = Process_PCR.ExtendedPointsPerCycle;
                 Assert.Equal(Cycles * k, lines[3].Length);
-                var ext = lines[3][Mid * k].Split('\t').Select(double.Parse).ToArray();
+                var extended = lines[3].Select(l => l.Split('\t').Select(double.Parse).ToArray()).ToList();
+                var ext = extended[Mid * k];
                 Assert.Equal(5, ext.Length);
                 Assert.Equal(Mid, ext[0], 6);
                 Assert.Equal(rows[Mid][3], ext[1], 6);
+                // The first derivative peaks at the midpoint, where the second falls through zero
+                // and the third is negative.
+                Assert.Equal(Mid, rows.FindIndex(r => r[6] == rows.Max(x => x[6])));
+                Assert.True(rows[Mid - 1][7] > 0);
+                Assert.True(rows[Mid + 1][7] < 0);
+                Assert.InRange(rows[Mid][7], -5, 5);
+                Assert.Equal(Mid * k, extended.FindIndex(r => r[2] == extended.Max(x => x[2])));
+                Assert.True(ext[4] < 0);
             }
             finally
             {

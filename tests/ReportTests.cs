@@ -139,8 +139,8 @@ namespace VelviDor.Tests
 
             var pair = root.Left.IsLeaf ? root.Right : root.Left;
             var single = root.Left.IsLeaf ? root.Left : root.Right;
-            Assert.Equal(new[] { Cell(2), Cell(3) }, pair.Leaves.Select(l => l.Cell).OrderBy(c => c.PlateColumn));
-            Assert.Same(Cell(5), single.Cell);
+            Assert.Equal(new[] { "A02", "A03" }, pair.Leaves.Select(l => l.Name.Split(' ')[0]).OrderBy(n => n));
+            Assert.StartsWith("A05 ", single.Name);
             Assert.True(root.Distance > pair.Distance);
         }
 

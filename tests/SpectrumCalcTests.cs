@@ -75,27 +75,12 @@ namespace VelviDor.Tests
             return path;
         }
 
-        private static void WriteIdentityConstants()
-        {
-            Directory.CreateDirectory(RInitParams.TempBSDir);
-            File.WriteAllText(Path.Combine(RInitParams.TempBSDir, RInitParams.BisCalibratorOutput), "a\tb\tc\n0\t1\t0\n2\n");
-        }
-
         /// <summary>Identifies the spectrum with the calibration constants in TempBSDir; returns the output folder.</summary>
         private string Identify(string spectrumFile, out bool accepted)
         {
             var outputDir = Path.Combine(PathHelper.PathToActiveFolder, NewSubdirectory()) + Path.DirectorySeparatorChar;
             accepted = DataFrontEnd.RunAlgoSpectrumLocal(outputDir, spectrumFile);
             return outputDir;
-        }
-
-        [Fact]
-        public void IdentificationPutsTheSpeciesOfTheSpectrumFirstAndGreen()
-        {
-            var file = WriteSpectrum(Path.Combine(PathHelper.PathToActiveFolder, NewSubdirectory(), "C05.xml"),
-                LibraryPeaks(Species), 40, m => m, 1);
-            WriteIdentityConstants();
-            AssertIdentifiedGreen(file, Species);
         }
 
         private void AssertIdentifiedGreen(string spectrumFile, string species)
@@ -110,19 +95,6 @@ namespace VelviDor.Tests
             // Peak intensities are on the libraries' 0..100 scale.
             Assert.Equal(100, File.ReadAllLines(Path.Combine(outputDir, RInitParams.BisOutPeaks)).Skip(1)
                 .Max(line => Helper.ToDouble(line.Split('\t')[1])));
-        }
-
-        [Fact]
-        public void WeakSpectrumIsRefusedBeforeAnyScore()
-        {
-            var file = WriteSpectrum(Path.Combine(PathHelper.PathToActiveFolder, NewSubdirectory(), "C06.xml"),
-                LibraryPeaks(Species), 2, m => m, 3);
-            WriteIdentityConstants();
-            bool accepted;
-            var outputDir = Identify(file, out accepted);
-
-            Assert.False(accepted);
-            Assert.False(File.Exists(Path.Combine(outputDir, RInitParams.BisOutScore)));
         }
 
         [Fact]

@@ -58,7 +58,7 @@ namespace iTextSharp.tool.xml
             return Instance;
         }
 
-        public virtual ICSSResolver GetDefaultCssResolver(bool addDefaultCss)
+        public ICSSResolver GetDefaultCssResolver(bool addDefaultCss)
         {
             return new CssResolver();
         }
@@ -105,7 +105,7 @@ namespace iTextSharp.tool.xml.parser
         }
 
         /// <summary>Reads the whole text and hands it to the listener; the reader is closed.</summary>
-        public virtual void Parse(TextReader reader)
+        public void Parse(TextReader reader)
         {
             string text;
             using (reader)
@@ -142,11 +142,9 @@ namespace iTextSharp.tool.xml.pipeline.html
         {
         }
 
-        public ITagProcessorFactory TagFactory { get; private set; }
-
-        public virtual HtmlPipelineContext SetTagFactory(ITagProcessorFactory factory)
+        /// <summary>HtmlWorker knows the HTML tags itself, so the factory is not kept.</summary>
+        public HtmlPipelineContext SetTagFactory(ITagProcessorFactory factory)
         {
-            TagFactory = factory;
             return this;
         }
     }

@@ -62,7 +62,7 @@ namespace VelviDor.Common.Controls
             var cell = ViewModel;
             CellBorder.Background = _editable && cell.IsCellSelected
                 ? CellBrushes.Active
-                : GetBrush(cell, _plateView.FindCellModel(cell));
+                : GetBrush(cell, cell.Model);
             CellBorder.BorderBrush = cell.IsCellSelected ? CellBrushes.SelectedCell : Brushes.Gray;
             CellBorder.BorderThickness = new Thickness(cell.IsCellSelected ? 2 : 1);
             SampleBox.IsEnabled = !cell.IsCalibrator;

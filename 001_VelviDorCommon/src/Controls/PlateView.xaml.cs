@@ -195,17 +195,6 @@ namespace VelviDor.Common.Controls
             cellView.Refresh();
         }
 
-        /// <summary>The model of a well (kept by the plate once it is saved) holds its reported state.</summary>
-        internal PlateCellModel FindCellModel(PlateCellViewModel cell)
-        {
-            var plate = _viewModel == null ? null : _viewModel.Plate;
-            if (plate == null || plate.PlateCells == null)
-            {
-                return null;
-            }
-            return plate.PlateCells.FirstOrDefault(m => m.PlateRow == cell.PlateRow && m.PlateColumn == cell.PlateColumn);
-        }
-
         private void RefreshCells()
         {
             foreach (var cellView in _cellViews)

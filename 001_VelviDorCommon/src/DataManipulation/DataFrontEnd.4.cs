@@ -17,6 +17,7 @@ using System.Xml;
 using System.Globalization;
 using System.Xml.Linq;
 using iTextSharp.tool.xml;
+using iTextSharp.tool.xml.pipeline;
 using iTextSharp.tool.xml.html;
 using iTextSharp.tool.xml.pipeline.end;
 using iTextSharp.tool.xml.parser;

@@ -397,7 +397,7 @@ namespace VelviDor.Common.DataManipulation
             }
 
             var clusters = cells.Select((c, i) => Tuple.Create(
-                new ClusterNode { Name = new CellEventArgs(c.PlateRow, c.PlateColumn).WellName + " " + c.Caption, Cell = c },
+                new ClusterNode { Name = new CellEventArgs(c.PlateRow, c.PlateColumn).WellName + " " + c.Caption },
                 new List<int> { i })).ToList();
             while (clusters.Count > 1)
             {

@@ -56,13 +56,12 @@ namespace VelviDor.Common.Models
     }
 
     /// <summary>
-    /// A node of the cluster dendrogram: a leaf is one well (Cell set), an inner node joins Left
-    /// and Right at Distance.
+    /// A node of the cluster dendrogram: a leaf is one well (named by well and caption), an inner
+    /// node joins Left and Right at Distance.
     /// </summary>
     public class ClusterNode
     {
         public string Name { get; set; }
-        public ViewModels.PlateCellViewModel Cell { get; set; }
         public ClusterNode Left { get; set; }
         public ClusterNode Right { get; set; }
         public double Distance { get; set; }

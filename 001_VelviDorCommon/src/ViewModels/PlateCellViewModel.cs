@@ -18,10 +18,6 @@ namespace VelviDor.Common.ViewModels
         private CellState _cellState;
         private bool _isCellSelected;
 
-        public PlateCellViewModel() : this(new PlateCellModel { CellState = CellState.EmptyPosition })
-        {
-        }
-
         public PlateCellViewModel(PlateCellModel model)
         {
             Model = model;
