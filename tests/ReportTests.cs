@@ -99,6 +99,21 @@ namespace VelviDor.Tests
         }
 
         [Fact]
+        public void ResultsOfAWellGiveItsSpectrumAndTheLibraryPeaksOfItsIdentification()
+        {
+            Assert.NotEmpty(DataFrontEnd.GetSpectrumPointsData(1, 2));
+            Assert.NotEmpty(DataFrontEnd.GetPeaksData(1, 2));
+            // The Results page lists GetBacteriaDataID's names and looks up a chosen row's library
+            // peaks by GetBacteriaData's id of the same row.
+            Assert.StartsWith(Klebsiella, DataFrontEnd.GetBacteriaDataID(1, 2).First().PatternId);
+            using (var closer = new DialogCloser())
+            {
+                Assert.NotEmpty(DataFrontEnd.GetPatternPeaks(DataFrontEnd.GetBacteriaData(1, 2).First().PatternId));
+                Assert.Empty(closer.Captions);
+            }
+        }
+
+        [Fact]
         public void OpenReportDialogShowsTheIdReportInTheReportWindow()
         {
             using (var closer = new DialogCloser())
