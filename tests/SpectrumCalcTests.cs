@@ -108,6 +108,8 @@ namespace VelviDor.Tests
             {
                 var file = WriteSpectrum(Path.Combine(PathHelper.PathToActiveFolder, DataFrontEnd.ActiveSubdirectory, "A01.xml"),
                     LibraryPeaks(standard), 40, shift, 2);
+                // The folder of the constants, made as a run makes it.
+                Directory.CreateDirectory(RInitParams.TempBSDir);
                 DataFrontEnd.RunAlgoCalibrateLocal(file);
 
                 var lines = File.ReadAllLines(Path.Combine(RInitParams.TempBSDir, RInitParams.BisCalibratorOutput));
