@@ -299,6 +299,8 @@ namespace VelviDor.Tests
             }
             var scoreFile = Path.Combine(PathHelper.PathToActiveFolder, DataFrontEnd.ActiveSubdirectory, "A02", RInitParams.BisOutScore);
             var before = File.GetLastWriteTimeUtc(scoreFile);
+            // A folder named with a well's prefix but no run number is passed over.
+            Directory.CreateDirectory(Path.Combine(RInitParams.TempBSDir, "A02_old"));
             var run = RunToEnd(() => plate.Process(true));
 
             Assert.False(run.Aborted);

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using iTextSharp.text.pdf;
 using VelviDor.Common.DataManipulation;
+using VelviDor.Common.Helpers;
 using VelviDor.Common.Properties;
 using VelviDor.Common.ViewModels;
 using Xunit;
@@ -95,7 +96,14 @@ namespace VelviDor.Tests
             Assert.Contains("Staphylococcus", text);
             // The title is set larger than the 12 pt text.
             Assert.Matches(@"/F\d+ 18 Tf\s*\(" + Regex.Escape(Resources.ID_title) + @"\)Tj", text);
-            File.Delete(pdf);
+
+            // A report that cannot be read is said so and leaves no PDF behind.
+            using (var closer = new DialogCloser())
+            {
+                DataFrontEnd.CreatePDF(Path.Combine(Path.GetTempPath(), "VelviDorReportTests-missing.html"), pdf);
+                Assert.Equal(new[] { Resources.CaptionError }, closer.Captions);
+            }
+            Assert.False(File.Exists(pdf));
         }
 
         [Fact]
@@ -110,6 +118,22 @@ namespace VelviDor.Tests
             {
                 Assert.NotEmpty(DataFrontEnd.GetPatternPeaks(DataFrontEnd.GetBacteriaData(1, 2).First().PatternId));
                 Assert.Empty(closer.Captions);
+            }
+
+            // A row of genus and species alone, of a species with a synonym, is read with the rows after it.
+            var folder = Path.Combine(PathHelper.PathToActiveFolder, DataFrontEnd.ActiveSubdirectory, "A07");
+            Directory.CreateDirectory(folder);
+            try
+            {
+                File.WriteAllLines(Path.Combine(folder, RInitParams.BisOutScore),
+                    new[] { "name\tscore", "Enterococcus faecalis\t2.10\t0.00", Klebsiella + " LT4018\t1.90\t0.00" });
+                Assert.Equal(new[] { "Enterococcus faecalis(Streptococcus faecalis)", Klebsiella + " LT4018" },
+                    DataFrontEnd.GetBacteriaData(1, 7).Select(p => p.PatternIdComplete));
+                Assert.Equal(2, DataFrontEnd.GetBacteriaDataID(1, 7).Count());
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
             }
         }
 

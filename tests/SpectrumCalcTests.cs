@@ -127,6 +127,15 @@ namespace VelviDor.Tests
                 // A sample measured with the same shift is identified through these constants.
                 AssertIdentifiedGreen(WriteSpectrum(Path.Combine(PathHelper.PathToActiveFolder, DataFrontEnd.ActiveSubdirectory,
                     "A02.xml"), LibraryPeaks(Species), 40, shift, 4), Species);
+
+                // A path with non-Latin letters reaches the identification through its option file,
+                // also when that file is written again into the same folder.
+                var sample = WriteSpectrum(Path.Combine(PathHelper.PathToActiveFolder, DataFrontEnd.ActiveSubdirectory,
+                    "Проба.xml"), LibraryPeaks(Species), 40, shift, 4);
+                bool accepted;
+                var outputDir = Identify(sample, out accepted);
+                Assert.True(accepted);
+                Assert.True(DataFrontEnd.RunAlgoSpectrumLocal(outputDir, sample));
             }
             finally
             {
@@ -154,6 +163,10 @@ namespace VelviDor.Tests
                 Assert.Equal(new[] { 2999.5, 3000.25, 3001 }, points.Select(p => p.X));
                 Assert.Equal(new[] { 7, 12.5, 9 }, points.Select(p => p.Y));
                 Assert.Equal(2, Spectrum.LoadXml(Path.Combine(dir, "B02.xml"), 3000).GetCount());
+                // Once read, the file is closed again.
+                using (File.Open(Path.Combine(dir, "B02.xml"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                {
+                }
             }
             finally
             {

@@ -857,7 +857,7 @@ select plate_id,
                 name = reader.GetString(0);
                 // The relative path puts the file in the current working directory, one file per
                 // row, named after calser.
-                var stream = new FileStream($"logo{name}.bmp", FileMode.OpenOrCreate, FileAccess.Write);
+                var stream = new FileStream($"logo{name}.bmp", FileMode.Create, FileAccess.Write);
                 var writer = new BinaryWriter(stream);
                 startIndex = 0;
                 retval = reader.GetBytes(1, startIndex, outByte, 0, buffersize);

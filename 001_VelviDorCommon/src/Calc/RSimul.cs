@@ -370,8 +370,8 @@ namespace Velvidor.Common.Calc
                 // Each non-blank line is split at the first '=' only, so values may themselves
                 // contain '='. A line without '=' fails on parts[1]. A repeated key fails in
                 // ToDictionary. Both failures are rethrown as the parse error; IOException passes
-                // through unchanged.
-                @params = File.ReadLines(paramsPath)
+                // through unchanged. The file is read in AppEncoding, as WriteOptionFile writes it.
+                @params = File.ReadLines(paramsPath, System.Text.Encoding.GetEncoding(RInitParams.AppEncoding))
                     .Where(line => !string.IsNullOrWhiteSpace(line))
                     .Select(line => line.Split(new[] { '=' }, 2))
                     .ToDictionary(parts => parts[0], parts => parts[1]);
@@ -816,13 +816,13 @@ namespace Velvidor.Common.Calc
                                     break;
                                 }
 
-                                if ((j > 5) && (j < 10))
+                                if ((j > 4) && (j < 10))
                                 {
                                     protein_in_sl = 0.02;
                                     break;
                                 }
 
-                                if ((j > 10) && (j < 30))
+                                if ((j > 9) && (j < 30))
                                 {
                                     protein_in_sl = 0.01;
                                     break;

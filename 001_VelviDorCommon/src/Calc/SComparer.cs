@@ -282,10 +282,11 @@ namespace Velvidor.Common.Calc
                     while ((line = sr.ReadLine()) != null)
                     {
                         var split = line.Split(Helper.TabCharArray);
-                        string rm = split[0].Substring(0, 2);
-                        // Rows whose first column starts with "**" are excluded. The mass is the
-                        // second column, parsed with a '.' decimal separator.
-                        if (!rm.Equals("**"))
+                        string rm = split[0].Length < 2 ? split[0] : split[0].Substring(0, 2);
+                        // Rows whose first column starts with "**", and rows without a mass such as
+                        // a blank line, are excluded. The mass is the second column, parsed with a
+                        // '.' decimal separator.
+                        if (!rm.Equals("**") && split.Length > 1)
                         {
                             refmass.Add(Convert.ToDouble(split[1], new CultureInfo("en-US")));
                         }

@@ -363,8 +363,10 @@ namespace VelviDor.Common.DataManipulation
 			while ((line = sr.ReadLine()) != null)
 			{
 
-					// Blank lines are not filtered here. A blank or one-word line makes
-					// CompareNames throw later.
+					// Blank lines and lines of one character are skipped, as FindAbsendInDataBase
+					// skips them. A one-word line makes CompareNames throw later.
+					if (line.Length <= 1)
+						continue;
 					line = line.ToLower();
 					bool flag = true;
 					foreach (var sp in neededscp)
@@ -476,6 +478,7 @@ namespace VelviDor.Common.DataManipulation
 								var spec_name = second_spec.Key;
 								angle_array.Add(spec_name, angle);
 						}
+						}
 						var mres_list_temp = angle_array.ToList();
                         
 						// Angles are sorted descending, so position 1 is the best match.
@@ -534,11 +537,10 @@ namespace VelviDor.Common.DataManipulation
 						if (old_species_found)
 						{
 							sw.Write("{0}", basic_species.Key);
-							for (var i = 0; i < 10; i++)
+							for (var i = 0; i < Math.Min(10, mres_list.Count); i++)
 								sw.Write("\t{0}", mres_list[i].Key);
 							sw.Write("\n");
 						}
-					}
 					}
 				}
 			}
@@ -841,13 +843,13 @@ public static IEnumerable<Models.Pattern> GetBacteriaData(int plateRow, int plat
 							if ((_synonims != null) && (_synonims.Count > 0) )
 							{
 								var combine = pattern_id_include.Split(Helper.SpaceCharArray);
-								// The synonym lookup needs three space-separated words, and only
-								// the third word is kept after the synonym. Fewer words throws,
-								// which ends reading through the catch.
+								// The synonym lookup needs genus and species; only the third word,
+								// the strain where there is one, is kept after the synonym. One word
+								// throws, which ends reading through the catch.
 								var spec_strain = combine[0] + " " + combine[1];
 								string strain_synonim;
 								if(_synonims.TryGetValue(spec_strain,out strain_synonim))
-								pattern_id_include = spec_strain + "(" + strain_synonim + ") " + combine[2];
+								pattern_id_include = spec_strain + "(" + strain_synonim + ")" + (combine.Length > 2 ? " " + combine[2] : "");
 								
 							}
 						var pattern = new Models.Pattern

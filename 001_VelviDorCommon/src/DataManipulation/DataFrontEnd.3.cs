@@ -44,7 +44,7 @@ namespace VelviDor.Common.DataManipulation
                     // spectral score and the optional column 2 the protein score.
                     var parts = line.Split(Helper.TabCharArray);
                     // Any malformed line, such as a missing column, an unparsable number or an id
-                    // with fewer than three words, stops reading. Rows already added are kept and
+                    // of one word, stops reading. Rows already added are kept and
                     // the rest of the file is ignored.
                     try
                     {
@@ -77,7 +77,8 @@ namespace VelviDor.Common.DataManipulation
                         if (_synonims.TryGetValue(patternIdWithoutStrain, out synonim))
                             newname = newname + " (" + synonim + ") ";
 
-                        newname = newname + " " + tmpparts[2];
+                        if (tmpparts.Length > 2)
+                            newname = newname + " " + tmpparts[2];
                         string fcmz_val;
                         // The fcmz tag is shown only when the display setting is the string "1". A
                         // species that is not in the table gets a dashed placeholder, so the

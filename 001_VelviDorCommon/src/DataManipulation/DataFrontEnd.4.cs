@@ -120,14 +120,14 @@ namespace VelviDor.Common.DataManipulation {
 
 
     /// <summary>
-    /// Removes a trailing Helper.ProtLibMark character. An empty string would fail on the index, so
-    /// callers guard the length.
+    /// Removes a leading and a trailing Helper.ProtLibMark character. An empty string would fail on
+    /// the index, so callers guard the length.
     /// </summary>
     public static string RemovePlus(string patternId)
     {
       string s = patternId;
       int length = s.Length;
-      if (s.Equals(Helper.ProtLibMark[0]))
+      if (s[0].Equals(Helper.ProtLibMark[0]))
       {
         s = s.Substring(1, length - 1);  
       }
@@ -243,9 +243,10 @@ namespace VelviDor.Common.DataManipulation {
           IncreasePositionProgressBar();
           System.Windows.Forms.Application.DoEvents();
 
-          // The returned record can be null or only partly filled when a file could not be parsed.
+          // A file that could not be parsed gives null and is left out.
           t = GetBrukerSpectrumData(fi.FullName); 
-          DB_Records.Add(t);
+          if (t != null)
+            DB_Records.Add(t);
         } 
       }
 
@@ -423,7 +424,7 @@ namespace VelviDor.Common.DataManipulation {
 
     /// <summary>
     /// Parses one vendor XML spectrum. It fills and returns the shared static converted_MSP, so
-    /// each call replaces the previous result.
+    /// each call replaces the previous result; a file that cannot be parsed gives null.
     /// </summary>
     public static ProteinInfo GetBrukerSpectrumData(string fileName) {
       converted_MSP = new ProteinInfo();
@@ -515,6 +516,7 @@ namespace VelviDor.Common.DataManipulation {
       } // try 
       catch
       {
+        return null;
       }
 
       return converted_MSP; 
@@ -530,7 +532,8 @@ namespace VelviDor.Common.DataManipulation {
       bool _continuumDataMassIntensityPair = false;
      
       var settings = new XmlReaderSettings {
-        ConformanceLevel = ConformanceLevel.Fragment
+        ConformanceLevel = ConformanceLevel.Fragment,
+        CloseInput = true
       };
       var cellEvt = new CellEventArgs(plateRow, plateColumn);
       var folderName = cellEvt.WellName;
@@ -612,7 +615,8 @@ namespace VelviDor.Common.DataManipulation {
         FontFactory.Register(arial);
 
       //Связываем поток с файловым потоком 
-      PdfWriter Writer = PdfWriter.GetInstance(doc, new FileStream(fileName, FileMode.Create)); 
+      var output = new FileStream(fileName, FileMode.Create);
+      PdfWriter Writer = PdfWriter.GetInstance(doc, output); 
 
       //Открываем документ 
       doc.Open();
@@ -635,14 +639,18 @@ namespace VelviDor.Common.DataManipulation {
       XMLParser p = new XMLParser(true, worker, System.Text.Encoding.Unicode);
       try
       {
-        p.Parse(File.OpenText(pathToInReadmeTxt));
-        // The document is closed only after a successful parse. On error the exception is only
-        // logged.
+        using (var input = File.OpenText(pathToInReadmeTxt))
+          p.Parse(input);
+        // The document is closed only after a successful parse. On error the file is closed and
+        // removed, and the error is logged and shown.
         doc.Close();
       }
       catch (Exception ex)
       {
         Log.LogError(ex);
+        output.Close();
+        File.Delete(fileName);
+        UIHelper.ShowErrorMessage(ex.Message);
       }
     } // CreatePDF
 

@@ -35,14 +35,12 @@ namespace VelviDor.Common.DataManipulation
                 {
                     _timer = new Timer(2000);
                 }
+                _timer.Elapsed += DoCycle;
             }
             else
             { 
            _timer.Start();
             } 
-            // This subscribes DoCycle again on every call, so a reused timer ends up with several
-            // handlers and each tick runs DoCycle once per subscription.
-            _timer.Elapsed += DoCycle;
             _timer.Enabled = true;
         }
 
@@ -135,9 +133,12 @@ namespace VelviDor.Common.DataManipulation
                     catch
                     {
                        
-                        // Removes a half-moved copy left in the exe folder when the second Move
-                        // fails.
-                        File.Delete(pathXmlWithECodeTmp); 
+                        // A copy left in the exe folder beside a file still in place is removed;
+                        // when the second Move failed, the only copy is moved back.
+                        if (File.Exists(pathXmlWithECode))
+                            File.Delete(pathXmlWithECodeTmp);
+                        else
+                            File.Move(pathXmlWithECodeTmp, pathXmlWithECode);
                        
                     }
                   

@@ -262,11 +262,14 @@ namespace VelviDor.Common.DataManipulation
                 }
                 else
                 {
-                    // The suffix after the last occurrence of prefix must be an integer. A folder
-                    // such as "run_old" matching prefix* makes int.Parse throw a FormatException
-                    // that is not caught here.
-                    maxFolderNumber = directories.Max(dir => int.Parse(dir.Substring(dir.LastIndexOf(prefix, StringComparison.Ordinal) + prefix.Length),
-                        CultureInfo.InvariantCulture)) + 1;
+                    // The number is the suffix after the last occurrence of prefix. A folder such
+                    // as "run_old" matching prefix* has no number and counts as 0.
+                    maxFolderNumber = directories.Max(dir =>
+                    {
+                        int number;
+                        return int.TryParse(dir.Substring(dir.LastIndexOf(prefix, StringComparison.Ordinal) + prefix.Length),
+                            NumberStyles.Integer, CultureInfo.InvariantCulture, out number) ? number : 0;
+                    }) + 1;
                 }
             }
             catch (DirectoryNotFoundException e)
@@ -294,11 +297,10 @@ namespace VelviDor.Common.DataManipulation
         {
             //Option file
             FileInfo optionFileInfo = new FileInfo(pathToFile + optFile);
-            // An existing file is overwritten using StreamWriter's default encoding, UTF-8. Only a
-            // new file is written in AppEncoding.
+            // An existing file is overwritten, a new file written, both in AppEncoding.
             if (optionFileInfo.Exists)
             {
-                using (StreamWriter sw = new StreamWriter(pathToFile + optFile, false))
+                using (StreamWriter sw = new StreamWriter(pathToFile + optFile, false, Encoding.GetEncoding(AppEncoding)))
                     sw.Write(optionString);
             }
             else
