@@ -35,8 +35,8 @@ namespace VelviDor.Id
             string ExecutedPath = PathHelper.GetPathToExe().ToUpper();
             Boolean RegKeyExist = false;
             foreach (string Name in Key.GetSubKeyNames()) {
-              // This match is case-sensitive, while registry key names are not.
-              if (Name.Equals("Velvidor"))
+              // Registry key names ignore letter case, and so does this match.
+              if (Name.Equals("Velvidor", StringComparison.OrdinalIgnoreCase))
                 {
                     using (RegistryKey zzzKey = Key.OpenSubKey(Name))
                     { RegestryPath = (zzzKey.GetValue("Dir") ?? "").ToString().ToUpper();
@@ -63,6 +63,7 @@ namespace VelviDor.Id
                 AppKey.SetValue("Dir", ExecutedPath);
                 AppKey.Close();
             }
+            Key.Close();
         }
     }
 }

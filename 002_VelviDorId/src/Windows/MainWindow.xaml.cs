@@ -831,8 +831,8 @@ namespace VelviDor.Id.Windows
             {
                 ShowArchivedPlate(e.PlateId);
             };
-            // This subscribes to a static event each time the archive opens, so after several
-            // openings OnArchiveEvent runs more than once per event.
+            // The static event keeps one subscription however often the archive opens.
+            ArchiveWindow.ArchiveEvent -= OnArchiveEvent;
             ArchiveWindow.ArchiveEvent += OnArchiveEvent;
 
             SetRibbonState(RibbonState.Archive);
@@ -1148,12 +1148,13 @@ namespace VelviDor.Id.Windows
 
             try
             {
-                // AcquisitionInProgress is set before RunPlate; if RunPlate returns false it stays
-                // true, and Exit then refuses to close.
+                // AcquisitionInProgress is set before RunPlate; if RunPlate returns false it is
+                // cleared again, as nothing runs.
                 DataFrontEnd.AcquisitionInProgress = true;
 
                 if (!PlatePage.ViewModel.RunPlate())
                 {
+                    DataFrontEnd.AcquisitionInProgress = false;
                     Mouse.OverrideCursor = null;
                     return;
                 }
@@ -1468,8 +1469,9 @@ namespace VelviDor.Id.Windows
                             model = PlatePage.ViewModel.LoadPlateFromFile(Path.Combine(DataFrontEnd.path_to_converted ,"converted.xml"));
                             CreatePlate(model);
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            Log.LogError(ex);
                             DataFrontEnd.path_to_converted = "";
                         }
 
