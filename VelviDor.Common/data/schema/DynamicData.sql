@@ -1,5 +1,5 @@
 -- DynamicData.db: plates, their cells and the application settings.
--- Built from this file (run in 001_VelviDorCommon/data):
+-- Built from this file (run in VelviDor.Common/data):
 --   python3 -c "import sqlite3; c = sqlite3.connect('DynamicData.db'); c.executescript(open('schema/DynamicData.sql').read()); c.close()"
 -- Column types give the .NET types DB.cs casts to: INTEGER PRIMARY KEY -> long, INT -> int,
 -- BOOLEAN -> bool, DATETIME -> DateTime, VARCHAR -> string.

@@ -1,5 +1,5 @@
 -- StaticData.db: calibration types and the technical details of the installation.
--- Built from this file (run in 001_VelviDorCommon/data):
+-- Built from this file (run in VelviDor.Common/data):
 --   python3 -c "import sqlite3; c = sqlite3.connect('StaticData.db'); c.executescript(open('schema/StaticData.sql').read()); c.close()"
 -- Column types give the .NET types DB.cs casts to: INT -> int, VARCHAR -> string.
 PRAGMA page_size = 512;
