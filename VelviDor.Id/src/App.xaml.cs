@@ -28,27 +28,27 @@ namespace VelviDor.Id
 
             //Увязка установочного каталога приложения с путём в реестре для того,
             //что бы разным ОС было проще находить приложение По-дефаулту
-            RegistryKey Key = Registry.CurrentUser.CreateSubKey("Software");
-            string RegestryPath = "";
+            RegistryKey SoftwareKey = Registry.CurrentUser.CreateSubKey("Software");
+            string RegistryPath = "";
             // Both paths are upper-cased so the comparison ignores letter case, e.g. "c:\Tools\Bs"
             // matches "C:\TOOLS\BS".
             string ExecutedPath = PathHelper.GetPathToExe().ToUpper();
             Boolean RegKeyExist = false;
-            foreach (string Name in Key.GetSubKeyNames()) {
+            foreach (string Name in SoftwareKey.GetSubKeyNames()) {
               // Registry key names ignore letter case, and so does this match.
               if (Name.Equals("Velvidor", StringComparison.OrdinalIgnoreCase))
                 {
-                    using (RegistryKey zzzKey = Key.OpenSubKey(Name))
-                    { RegestryPath = (zzzKey.GetValue("Dir") ?? "").ToString().ToUpper();
+                    using (RegistryKey VelvidorKey = SoftwareKey.OpenSubKey(Name))
+                    { RegistryPath = (VelvidorKey.GetValue("Dir") ?? "").ToString().ToUpper();
                         // A Dir value of three characters or fewer, such as "C:\", counts as
                         // absent and is overwritten below.
-                        if (RegestryPath != null)
-                            if (RegestryPath.Length > 3)
+                        if (RegistryPath != null)
+                            if (RegistryPath.Length > 3)
                             { RegKeyExist = true; }
                     }   
                     if (RegKeyExist == true)              
                         { 
-                        if (!RegestryPath.Equals(ExecutedPath))
+                        if (!RegistryPath.Equals(ExecutedPath))
                         {
                             MessageBox.Show("Reinstall Velvidor", "Wrong installation", MessageBoxButton.OK, MessageBoxImage.Hand);
                             // Exits before writing, so the recorded folder is left unchanged.
@@ -59,11 +59,11 @@ namespace VelviDor.Id
             }
            if (!RegKeyExist)
             {// Создаем собственную ветку реестра и записываем в неё путь к приложению
-                RegistryKey AppKey = Key.CreateSubKey("Velvidor");
+                RegistryKey AppKey = SoftwareKey.CreateSubKey("Velvidor");
                 AppKey.SetValue("Dir", ExecutedPath);
                 AppKey.Close();
             }
-            Key.Close();
+            SoftwareKey.Close();
         }
     }
 }
