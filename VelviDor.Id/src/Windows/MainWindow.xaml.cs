@@ -46,7 +46,7 @@ namespace VelviDor.Id.Windows
         private PlateView _platePage;
 
         private bool first_run = true;
-        private bool system_status = true;
+        private bool _settingsLoaded = true;
 
         public MainWindow()
         {
@@ -84,9 +84,9 @@ namespace VelviDor.Id.Windows
             DataFrontEnd.SetLimitsProgressBar(0, 15);
             // If local settings fail to load, the window closes before InitializeComponent runs,
             // so no named control exists. OnClosing then skips the confirmation because
-            // system_status is false.
-            system_status = DataFrontEnd.LoadLocalSettings(false);
-            if (!system_status)
+            // _settingsLoaded is false.
+            _settingsLoaded = DataFrontEnd.LoadLocalSettings(false);
+            if (!_settingsLoaded)
             {
                 Close();
                 return;
@@ -123,9 +123,9 @@ namespace VelviDor.Id.Windows
 
                 // These three events are raised off the UI thread. Each handler marshals to the
                 // dispatcher because it touches ribbon controls and Mouse.OverrideCursor.
-                Action action = () => AnalyseCompleted();
+                Action action_AnalyseCompleted = () => AnalyseCompleted();
                 DataFrontEnd.PlateAnalysisComplete += (sender, args) =>
-                        Application.Current.Dispatcher.Invoke(action);
+                        Application.Current.Dispatcher.Invoke(action_AnalyseCompleted);
 
                 Action action_AutoRestart = () => AutoRestart();
                 DataFrontEnd.AutoRestartPlate += (sender, args) =>
@@ -182,16 +182,16 @@ namespace VelviDor.Id.Windows
             if (DataFrontEnd.run_LIS || RInitParams.LIS_report_dir.Length > 4)
             {
                 DataFrontEnd.CreateID_report();
-                string new_fname = plate.Description;
-                new_fname = new_fname.Trim();
+                string reportFileName = plate.Description;
+                reportFileName = reportFileName.Trim();
                 // Example: a description " 2024-01-05 10-30 " becomes "RES_2024-01-05 10-30.xml"
                 // before forbidden characters are replaced.
-                new_fname = "RES_" + new_fname + ".xml";
-                new_fname = PathHelper.ReplaceForbiddenSymbolsInFileName(new_fname);
+                reportFileName = "RES_" + reportFileName + ".xml";
+                reportFileName = PathHelper.ReplaceForbiddenSymbolsInFileName(reportFileName);
 
                 if (RInitParams.LIS_report_dir.Length > 4)
                 {
-                    DataFrontEnd.CreateXML(Path.Combine(RInitParams.LIS_report_dir, new_fname));
+                    DataFrontEnd.CreateXML(Path.Combine(RInitParams.LIS_report_dir, reportFileName));
                 }
                 // Clearing run_LIS here means the next manual run does not export unless the
                 // report directory is set.
@@ -277,7 +277,7 @@ namespace VelviDor.Id.Windows
             DataFrontEnd.RemoveLockFile();
             DataFrontEnd.RestartSAI = restart_val;
 
-            PrformStopActions();
+            PerformStopActions();
             DataFrontEnd.StopAcquAction = 0;
 
             Thread.Sleep(2000);
@@ -291,9 +291,9 @@ namespace VelviDor.Id.Windows
 
             // A restart reloads the plate layout from the last-plate template file, the same file
             // a LIS import writes to.
-            string old_file = Path.Combine(Path.Combine(RInitParams.MainDir, "Templates"), RInitParams.lastplate_file);
+            string lastPlateFile = Path.Combine(Path.Combine(RInitParams.MainDir, "Templates"), RInitParams.lastplate_file);
 
-            model = PlatePage.ViewModel.LoadPlateFromFile(old_file);
+            model = PlatePage.ViewModel.LoadPlateFromFile(lastPlateFile);
             CreatePlate(model);
 
             Thread.Sleep(2000);
@@ -362,7 +362,7 @@ namespace VelviDor.Id.Windows
         {
             // In debug mode, or after a failed settings load, the window closes without asking for
             // confirmation.
-            if (DebugInfoConsole.IsDebugEnabled || !system_status)
+            if (DebugInfoConsole.IsDebugEnabled || !_settingsLoaded)
             {
                 base.OnClosing(e);
                 DataFrontEnd.CloseRWindow();
@@ -453,9 +453,9 @@ namespace VelviDor.Id.Windows
 
             _ribbonState = state;
 
-            // The name is inverted: this is true when no plate is active. Basic therefore enables
+            // This is true when no plate is active. Basic therefore enables
             // Results and Cell states only when a plate id is set.
-            var isPlateActive = AppSettings.ActivePlateId == null;
+            var noPlateActive = AppSettings.ActivePlateId == null;
 
             switch (state)
             {
@@ -484,8 +484,8 @@ namespace VelviDor.Id.Windows
                     RunLisButton.IsEnabled = true;
                     ArchiveButton.IsEnabled = true;
 
-                    ResultButton.IsEnabled = !isPlateActive;
-                    CellStatesButton.IsEnabled = !isPlateActive;
+                    ResultButton.IsEnabled = !noPlateActive;
+                    CellStatesButton.IsEnabled = !noPlateActive;
                     ShowSettingsButton.IsEnabled = true;
                     break;
                 case RibbonState.Analysis:
@@ -748,11 +748,9 @@ namespace VelviDor.Id.Windows
             {
                 DisplayPlate(PlateViewModel.New);
 
-                DateTime time = DateTime.Now; 
-
                 // The default description is the local time to the minute; it has no slashes or
                 // colons, so it can also serve as a file name.
-                PlatePage.ViewModel.Description = time.ToString("yyyy-MM-dd HH-mm");
+                PlatePage.ViewModel.Description = DateTime.Now.ToString("yyyy-MM-dd HH-mm");
                 SetRibbonState(RibbonState.NewPlate);
                 DataFrontEnd.AcquisitionInProgress = false;
                 DataFrontEnd.RecalculatioInProgress = false;
@@ -1022,9 +1020,9 @@ namespace VelviDor.Id.Windows
 
             DataFrontEnd.abort_acquisition = false;
 
-            int num = DataFrontEnd.GetSampleCellsCount();
+            int sampleCellsCount = DataFrontEnd.GetSampleCellsCount();
             // The ID report needs at least one sample cell, the resistance report at least two.
-            if (num < 1)
+            if (sampleCellsCount < 1)
             {
                 return;
             }
@@ -1050,8 +1048,8 @@ namespace VelviDor.Id.Windows
             }
             DataFrontEnd.abort_acquisition = false;
 
-            int num = DataFrontEnd.GetSampleCellsCount();
-            if (num < 2)
+            int sampleCellsCount = DataFrontEnd.GetSampleCellsCount();
+            if (sampleCellsCount < 2)
             {
                return;
             }
@@ -1186,8 +1184,8 @@ namespace VelviDor.Id.Windows
             DataFrontEnd.abort_acquisition = false;
 
             string[] files = null;
-            string fn = null;
-            string old_file = Path.Combine(Path.Combine(RInitParams.MainDir, "Templates"), RInitParams.lastplate_file);
+            string lisFile = null;
+            string lastPlateFile = Path.Combine(Path.Combine(RInitParams.MainDir, "Templates"), RInitParams.lastplate_file);
 
             // The LIS file is moved: it is copied over the last-plate template and the source is
             // deleted, so each import consumes its file. With one file it is taken without asking.
@@ -1202,29 +1200,29 @@ namespace VelviDor.Id.Windows
 
                 if (files.Length == 1)
                 {
-                    fn = files[0];
-                    File.Delete(old_file);
-                    File.Copy(fn, old_file, true);
+                    lisFile = files[0];
+                    File.Delete(lastPlateFile);
+                    File.Copy(lisFile, lastPlateFile, true);
 
-                    File.Delete(fn);
+                    File.Delete(lisFile);
                 }
                 else
                 {
-                    fn = DataFrontEnd.SelectXmlFileInDir(RInitParams.LIS_plate_dir);
-                    if (fn == null)
+                    lisFile = DataFrontEnd.SelectXmlFileInDir(RInitParams.LIS_plate_dir);
+                    if (lisFile == null)
                     {
                         return;
                     }
 
-                    File.Delete(old_file);
-                    File.Copy(fn, old_file, true);
+                    File.Delete(lastPlateFile);
+                    File.Copy(lisFile, lastPlateFile, true);
 
-                    File.Delete(fn);
+                    File.Delete(lisFile);
                 }
             }
 
             // This also returns when no LIS directory is configured.
-            if (fn == null)
+            if (lisFile == null)
             {
                 return;
             }
@@ -1238,7 +1236,7 @@ namespace VelviDor.Id.Windows
 
             PlateModel1 model = new PlateModel1();
 
-            model = PlatePage.ViewModel.LoadPlateFromXml(old_file);
+            model = PlatePage.ViewModel.LoadPlateFromXml(lastPlateFile);
 
             if (model != null)
             {
@@ -1279,7 +1277,7 @@ namespace VelviDor.Id.Windows
                     return;
                 }
 
-                bool cali = true;
+                bool onlyCalibrators = true;
 
                 // Cells that are neither empty nor already calibrated are reset: calibrators to
                 // CalibratorOk, all others to AnalysisError so they are processed again.
@@ -1295,13 +1293,13 @@ namespace VelviDor.Id.Windows
                     else
                     {
                         cell.CellState = CellState.AnalysisError;
-                        cali = false;
+                        onlyCalibrators = false;
                     }
                 }
 
                 // A plate with only calibrators has nothing to recalculate, so it is treated as
                 // stopped without processing.
-                if (cali)
+                if (onlyCalibrators)
                 {
                     Mouse.OverrideCursor = null;
                     DataFrontEnd.StopButtonPressed = true;
@@ -1353,7 +1351,7 @@ namespace VelviDor.Id.Windows
                             DataFrontEnd.StopAcquAction = 1;        // nothing to process
                         }
                     }
-                    PrformStopActions();
+                    PerformStopActions();
                 }
             }
 
@@ -1368,7 +1366,7 @@ namespace VelviDor.Id.Windows
         }
 
         // stop_actions
-        private void PrformStopActions()    
+        private void PerformStopActions()    
         {
             // Queued acquisition jobs are deleted first so the acquisition process does not pick
             // up more samples after the stop.
@@ -1483,8 +1481,7 @@ namespace VelviDor.Id.Windows
         private void ShowDebugInfoConsole(object sender, RoutedEventArgs e)
         {
 
-            DebugInfoConsole debugInfoConsole = DebugInfoConsole.Instance;
-            debugInfoConsole.Visibility = ((RibbonToggleButton)sender).IsChecked == true
+            DebugInfoConsole.Instance.Visibility = ((RibbonToggleButton)sender).IsChecked == true
                     ? Visibility.Visible
                     : Visibility.Hidden;
         }
@@ -1517,7 +1514,7 @@ namespace VelviDor.Id.Windows
         private void OnWindowActivated(object sender, EventArgs e)
         {
             DebugInfoConsole debugInfoConsole = DebugInfoConsole.Instance;
-            debugInfoConsole.Owner = (Window)this;
+            debugInfoConsole.Owner = this;
             // The console reports its visibility back so the toggle button stays in sync when the
             // console is closed by itself.
             debugInfoConsole.PopulateConsoleButtonState += (s, args) =>
@@ -1586,9 +1583,9 @@ namespace VelviDor.Id.Windows
         {
             base.OnSourceInitialized(e);
 
-            var windowHandle = new WindowInteropHelper(this);
+            var interopHelper = new WindowInteropHelper(this);
 
-            DataFrontEnd.mainwindowHandle = windowHandle.Handle;
+            DataFrontEnd.mainwindowHandle = interopHelper.Handle;
 
             var source = HwndSource.FromHwnd(DataFrontEnd.mainwindowHandle);
             // The native message hook is only added once a real window handle exists; the handle
