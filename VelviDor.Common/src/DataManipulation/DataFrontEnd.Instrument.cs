@@ -34,9 +34,9 @@ namespace VelviDor.Common.DataManipulation
         private static bool SavedCalibratorUsed;
         private static string SavedCalibrantWellName = "00";
 
-        private static EventHandler cu;
-        private static EventHandler ct;
-        private static EventHandler<CellEventArgs> cv;
+        private static EventHandler _abortPlateAnalysis;
+        private static EventHandler _autoRestartPlate;
+        private static EventHandler<CellEventArgs> _cellStateChanged;
 
         public static DateTime lastsampletime = DateTime.Now;
         public static string ID_instrument;
@@ -46,21 +46,21 @@ namespace VelviDor.Common.DataManipulation
 
         public static event EventHandler AbortPlateAnalysis
         {
-            add { cu += value; }
-            remove { cu -= value; }
+            add { _abortPlateAnalysis += value; }
+            remove { _abortPlateAnalysis -= value; }
         }
 
         public static event EventHandler AutoRestartPlate
         {
-            add { ct += value; }
-            remove { ct -= value; }
+            add { _autoRestartPlate += value; }
+            remove { _autoRestartPlate -= value; }
         }
 
         /// <summary>A well's state changed: the active plate's view model follows it.</summary>
         public static event EventHandler<CellEventArgs> CellStateChanged
         {
-            add { cv += value; }
-            remove { cv -= value; }
+            add { _cellStateChanged += value; }
+            remove { _cellStateChanged -= value; }
         }
 
         /// <summary>
@@ -114,14 +114,14 @@ namespace VelviDor.Common.DataManipulation
 
         private static void OnCellEvent(CellEventArgs args)
         {
-            var handler = cv;
+            var handler = _cellStateChanged;
             if (handler != null)
             {
                 handler(typeof(DataFrontEnd), args);
             }
         }
 
-        private static void OnPlateAnalisisComplete()
+        private static void OnPlateAnalysisComplete()
         {
             var handler = PlateAnalysisComplete;
             if (handler != null)

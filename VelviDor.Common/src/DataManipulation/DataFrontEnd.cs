@@ -46,9 +46,9 @@ namespace VelviDor.Common.DataManipulation
 
         public static void DoAbort()
         {
-            if (cu != null)
+            if (_abortPlateAnalysis != null)
             {
-                cu(typeof (DataFrontEnd), EventArgs.Empty);
+                _abortPlateAnalysis(typeof (DataFrontEnd), EventArgs.Empty);
             }
         }
 
@@ -90,7 +90,7 @@ namespace VelviDor.Common.DataManipulation
                      Auto_Restarted = true;
                     if (auto_restart_enabled)
                         {
-                          if (ct != null)     ct(typeof(DataFrontEnd), EventArgs.Empty);
+                          if (_autoRestartPlate != null)     _autoRestartPlate(typeof(DataFrontEnd), EventArgs.Empty);
                         }
                         else
                             {
@@ -523,7 +523,7 @@ namespace VelviDor.Common.DataManipulation
            
  
             
-           if (cv != null)
+           if (_cellStateChanged != null)
             {
                 lastsampletime = DateTime.Now;
                 
@@ -685,7 +685,7 @@ namespace VelviDor.Common.DataManipulation
                     if (!AcquisitionInProgress)
                     { // finish calibrator spectrum check
 
-                        OnPlateAnalisisComplete();
+                        OnPlateAnalysisComplete();
                         AcquisitionInProgress = false;
                         RecalculatioInProgress = false;
                         if (doabort)
@@ -906,7 +906,7 @@ namespace VelviDor.Common.DataManipulation
                     RInitParams.CurrentCalibratorFilePath, true);
              }
  
-        OnPlateAnalisisComplete();
+        OnPlateAnalysisComplete();
            
         
 			// The non-short-circuit & evaluates both operands. The result is the same as &&.
