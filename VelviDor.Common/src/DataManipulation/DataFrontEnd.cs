@@ -76,8 +76,7 @@ namespace VelviDor.Common.DataManipulation
             // This part of the cycle is skipped.
             if (!_recalc)
             {
-                 DateTime dt2 = DateTime.Now;
-                 TimeSpan dif = dt2 - lastsampletime;
+                 TimeSpan dif = DateTime.Now - lastsampletime;
                  // Seconds since the last algorithm result, because RunFinished sets
                  // lastsampletime. When this goes over 800 seconds, either the auto-restart
                  // handler runs or a message box asks the user to act. Auto_Restarted makes this
@@ -118,8 +117,7 @@ namespace VelviDor.Common.DataManipulation
                 // anything. The double Move is a probe: if the file is still locked, the first
                 // Move throws. If the probe succeeds, the file is back in place and the tick still
                 // ends, so a file that stays there stops all processing.
-                var result = File.Exists(pathXmlWithECode);
-                if (result)
+                if (File.Exists(pathXmlWithECode))
                 {
                     // Sometimes the file is still opened by another process but maybe not used anymore 
                     // check the file before the new cycle starts
@@ -172,15 +170,14 @@ namespace VelviDor.Common.DataManipulation
             string srchDirName = wellname;
        
             // The well name must have at least two characters, or Substring throws.
-            string s1 = wellname.Substring(1, 1);
-            if (s1.Equals("0"))
+            if (wellname.Substring(1, 1).Equals("0"))
             {
                 srchDirName = wellname.Replace("0", "");
             }
             
-            string srchdir = "*" + srchDirName + "*";
+            string searchPattern = "*" + srchDirName + "*";
 
-            var dirs= System.IO.Directory.EnumerateDirectories(path, srchdir);
+            var dirs= System.IO.Directory.EnumerateDirectories(path, searchPattern);
                 // Only the first matching folder is used. Its subfolder "1" is expected to hold
                 // the raw data.
                 if (dirs.Count() < 1)
@@ -229,8 +226,8 @@ namespace VelviDor.Common.DataManipulation
         /// </summary>
         private static void ProcessNextFileWithR()
         {
-           var greenCells = _cellList.Where(c => c.PlateCellState == CellState.R);
-            var cellWithRs = greenCells as CellEventArgs[] ?? greenCells.ToArray();
+           var runningCells = _cellList.Where(c => c.PlateCellState == CellState.R);
+            var cellWithRs = runningCells as CellEventArgs[] ?? runningCells.ToArray();
             if (cellWithRs.Length != 0)
             {
             return;
@@ -377,13 +374,13 @@ namespace VelviDor.Common.DataManipulation
 
                     // There is no overwrite flag, so Copy throws if the well's XML is already
                     // present in the active folder.
-                    File.Copy(resultFileName.ToString(), pathToResultFileOut);
+                    File.Copy(resultFileName, pathToResultFileOut);
                 }
 
                 cell.PlateCellState = CellState.DeviceProcessed;
 
-                var cendArgs = new CellEventArgs(cell.PlateRow, cell.PlateColumn, cell.PlateCellState);
-                OnCellEvent(cendArgs);
+                var args = new CellEventArgs(cell.PlateRow, cell.PlateColumn, cell.PlateCellState);
+                OnCellEvent(args);
             }
         }
 
@@ -482,10 +479,9 @@ namespace VelviDor.Common.DataManipulation
                  
 			
 			   var peakFilename = System.IO.Path.Combine(RInitParams.WorkingDir, RInitParams.CalibPeaksFile);
-                var dynSpecFile = inputFile;
                 var outFilename = System.IO.Path.Combine(RInitParams.WorkingDir, RInitParams.BisCalibratorOutput);
 
-                RSimul.RCalibrate(peakFilename, dynSpecFile, outFilename, true);
+                RSimul.RCalibrate(peakFilename, inputFile, outFilename, true);
 
                 Helper.SetAppCulture();
        
@@ -510,7 +506,7 @@ namespace VelviDor.Common.DataManipulation
         /// </summary>
         private static void RunFinished(object sender, AlgoFinishedEventArgs e)
         {
-            bool flag = true;
+            bool continuePlate = true;
 
             if (button_run_pressed)
             {
@@ -534,52 +530,52 @@ namespace VelviDor.Common.DataManipulation
                 result = AlgorithmResult.Ok;
                 
                 
-                // doabort means the normal completion message and the database copy still have to
+                // notAborted means the normal completion message and the database copy still have to
                 // happen. It is cleared once the failure path has already shown its message and
                 // aborted.
-                bool doabort = true;
+                bool notAborted = true;
                 if (RunCalibratorOnly && AcquisitionInProgress)
                 {  // check the calibrator spectrum (00) from previous saved acquisition procedure, acquired specially to calibrate your machine
 
-                    var calibrate = CheckCalibrateFile();
+                    var calibrationQuality = CheckCalibrateFile();
                     _cellDeviceIdent.PlateCellState = CellState.CompleteGreen;
-                    if (calibrate < 2 && CreateXmlForSAI.Equals("1"))
+                    if (calibrationQuality < 2 && CreateXmlForSAI.Equals("1"))
                     {
                         _cellDeviceIdent.PlateCellState = CellState.CompleteRed;
                     }
           
                     if (!SavedCalibratorUsed)
                     {
-                        var args1 = new CellEventArgs(_cellDeviceIdent.PlateRow, _cellDeviceIdent.PlateColumn,
+                        var args = new CellEventArgs(_cellDeviceIdent.PlateRow, _cellDeviceIdent.PlateColumn,
                             _cellDeviceIdent.PlateCellState);
-                        OnCellEvent(args1);
+                        OnCellEvent(args);
                     }
                 }
                 else 
                 if (_cellDeviceIdent.IsCalibrator)
                 {// check the calibrator spectrum (00) from an acqiusition procedure, acquired in a plate with the analysis
-                    var calibrate = CheckCalibrateFile();
+                    var calibrationQuality = CheckCalibrateFile();
                     _cellDeviceIdent.PlateCellState = CellState.CompleteGreen;
-                    if (calibrate < 2 && CreateXmlForSAI.Equals("1"))
+                    if (calibrationQuality < 2 && CreateXmlForSAI.Equals("1"))
                     {
                         _cellDeviceIdent.PlateCellState = CellState.CompleteRed;
                     }
           
                     if (!SavedCalibratorUsed)
                     {
-                        var args1 = new CellEventArgs(_cellDeviceIdent.PlateRow, _cellDeviceIdent.PlateColumn,
+                        var args = new CellEventArgs(_cellDeviceIdent.PlateRow, _cellDeviceIdent.PlateColumn,
                             _cellDeviceIdent.PlateCellState);
-                        OnCellEvent(args1);
+                        OnCellEvent(args);
                     }
 
                     // A red or zero-line calibrator stops the plate. Otherwise the list is rebuilt
                     // with only the sample wells, and the device or raw-data parameters are
                     // prepared. If that preparation fails, the calibrator is marked zero-line and
-                    // flag becomes false.
-                    flag = _cellDeviceIdent.PlateCellState != CellState.CompleteRed 
+                    // continuePlate becomes false.
+                    continuePlate = _cellDeviceIdent.PlateCellState != CellState.CompleteRed 
                         && _cellDeviceIdent.PlateCellState != CellState.ZerolineSpectrum;
                     _cellList.Clear();
-                    if (flag)
+                    if (continuePlate)
                     {
                       
                         _cellList.AddRange(_cellFullList.Where(c => !c.IsCalibrator));
@@ -590,7 +586,7 @@ namespace VelviDor.Common.DataManipulation
                             {
                                  if (!PrepareDeviceParameters())
                                 {
-                                  flag = false;
+                                  continuePlate = false;
                                 _cellDeviceIdent.PlateCellState = CellState.ZerolineSpectrum;
                                 }
                             }
@@ -598,7 +594,7 @@ namespace VelviDor.Common.DataManipulation
                             {
                                 if (!PrepareFlexParameters())
                                 {
-                                 flag = false;
+                                 continuePlate = false;
                                  _cellDeviceIdent.PlateCellState = CellState.ZerolineSpectrum;
                                 }
                             }
@@ -606,7 +602,7 @@ namespace VelviDor.Common.DataManipulation
                     } 
                     else
                     {
-                        doabort = false;
+                        notAborted = false;
                         UIHelper.LibWrapper.SetForegroundWindow(mainwindowHandle);
                         ResoreCalibratorBeforeExit();
                     }
@@ -688,10 +684,10 @@ namespace VelviDor.Common.DataManipulation
                         OnPlateAnalysisComplete();
                         AcquisitionInProgress = false;
                         RecalculatioInProgress = false;
-                        if (doabort)
+                        if (notAborted)
                         {
                             UIHelper.LibWrapper.SetForegroundWindow(mainwindowHandle);
-                            if (flag)
+                            if (continuePlate)
                             {
                                 UIHelper.ShowInfoMessage(Resources.MsgAnalysisCompleted);
                                 // On success this copy runs here and again just below, so the
@@ -714,14 +710,14 @@ namespace VelviDor.Common.DataManipulation
                         if (_cellDeviceIdent.PlateCellState == CellState.ZerolineSpectrum
                             || _cellDeviceIdent.PlateCellState == CellState.CompleteRed)
                         {
-                            if (doabort)
+                            if (notAborted)
                             {
                                 // A failing calibrator sets StopAcquAction, so RunProceed starts
                                 // no further runs.
                                 StopAcquAction = 1;
                                 UIHelper.LibWrapper.SetForegroundWindow(mainwindowHandle);
                                 ResoreCalibratorBeforeExit();
-                                doabort = false;
+                                notAborted = false;
                             }
                         }
                     }
@@ -736,12 +732,12 @@ namespace VelviDor.Common.DataManipulation
                                 || _cellDeviceIdent.PlateCellState == CellState.CompleteRed)
                             {
                               
-                                if (doabort)
+                                if (notAborted)
                                 {
                                     StopAcquAction = 1;
                                     UIHelper.LibWrapper.SetForegroundWindow(mainwindowHandle);
                                     ResoreCalibratorBeforeExit();
-                                    doabort = false;
+                                    notAborted = false;
                                 }
                             }
                         }
@@ -751,18 +747,18 @@ namespace VelviDor.Common.DataManipulation
                        }
                     else
                     {
-                        flag = true;
+                        continuePlate = true;
                         var args = new CellEventArgs(_cellDeviceIdent.PlateRow, _cellDeviceIdent.PlateColumn,
                          _cellDeviceIdent.PlateCellState);
                         OnCellEvent(args);
                     }
                 
-                    if (flag)
+                    if (continuePlate)
                     {
                         // If another copied sample is still waiting, the timer is restarted and
                         // the plate does not finish yet.
-                        var greenCells = _cellList.Where(c => !c.IsCalibrator && c.PlateCellState == CellState.DeviceProcessed);
-                        var cellDeviceProcessed = greenCells as CellEventArgs[] ?? greenCells.ToArray();
+                        var processedCells = _cellList.Where(c => !c.IsCalibrator && c.PlateCellState == CellState.DeviceProcessed);
+                        var cellDeviceProcessed = processedCells as CellEventArgs[] ?? processedCells.ToArray();
                         if (cellDeviceProcessed.Length != 0)
                         {
                             _cellDeviceIdent = cellDeviceProcessed.OrderBy(c => c.PlateRow).ThenBy(c => c.PlateColumn).First();
@@ -808,12 +804,12 @@ namespace VelviDor.Common.DataManipulation
 
                 //-----preparing Plate.xml for Bruker procedure
                 var model = PlateViewModel.ActivePlate.Plate;
-                var cells1 = model.PlateCells;
+                var plateCells = model.PlateCells;
                 var newmodel = new PlateModel();
 
                 newmodel.PlateCells = new System.Collections.ObjectModel.Collection<PlateCellModel>();
 
-                foreach (var cell in cells1)
+                foreach (var cell in plateCells)
                 {
                     var cellM = new PlateCellModel();
                     cellM.CellId = 0;
@@ -837,23 +833,23 @@ namespace VelviDor.Common.DataManipulation
                     newmodel.PlateCells.Add(cellM);
                 }
 
-                var modelx = new PlateModel1();
-                modelx.PlateCellsforXml = new List<PlateCellModel>();
-                modelx.PlateCellsforXml = newmodel.PlateCells.ToList();
-                modelx.PlateTitle = model.Description+" red";
+                var templateModel = new PlateModel1();
+                templateModel.PlateCellsforXml = new List<PlateCellModel>();
+                templateModel.PlateCellsforXml = newmodel.PlateCells.ToList();
+                templateModel.PlateTitle = model.Description+" red";
 
-		        var serSaiSk = new System.Xml.Serialization.XmlSerializer(typeof(PlateModel1));
+		        var serializer = new System.Xml.Serialization.XmlSerializer(typeof(PlateModel1));
                 //serializing the red cells template
                 
                 string fname = ("Templates/"+RInitParams.redcells_file);
 			    // FileMode.Create overwrites the previous template on each run.
 			    using (var fs = new System.IO.FileStream(System.IO.Path.Combine(RInitParams.MainDir, fname), System.IO.FileMode.Create))
                 {
-                    serSaiSk.Serialize(fs, modelx);
+                    serializer.Serialize(fs, templateModel);
                 }
 				
 				UIHelper.LibWrapper.SetForegroundWindow(mainwindowHandle);
-                if (doabort)
+                if (notAborted)
                 {
                     
                     UIHelper.ShowInfoMessage(Resources.MsgAnalysisCompleted);
@@ -900,9 +896,9 @@ namespace VelviDor.Common.DataManipulation
             {
                 var cellCalibrator = _cellFullList.Where(c => c.IsCalibrator);
                 var wellName = cellCalibrator.First().WellName;
-                var pathToResultFileOut =
+                var calibratorDir =
                     Path.Combine(PathHelper.PathToActiveFolder, ActiveSubdirectory, wellName);
-                File.Copy(Path.Combine(pathToResultFileOut, wellName + ".xml"),
+                File.Copy(Path.Combine(calibratorDir, wellName + ".xml"),
                     RInitParams.CurrentCalibratorFilePath, true);
              }
  
