@@ -53,10 +53,10 @@ namespace VelviDor.Common.DataManipulation
 			var path = Path.Combine(PathHelper.PathToActiveFolder, ActiveSubdirectory, wellName, wellName + ".xml");
 			// The spectrum is processed after loading; the cut variant below cuts first and then
 			// processes, with a different second parameter.
-			var ssp = Spectrum.LoadXml(path, 3000.0);
-			ssp.processSpectrum(3, 2.0);
+			var spectrum = Spectrum.LoadXml(path, 3000.0);
+			spectrum.processSpectrum(3, 2.0);
 
-			return ssp;
+			return spectrum;
 		}
 		public static Spectrum GetProcessedSpectrumDataAndCut(int plateRow, int plateColumn, double min_sp, double max_sp)
 		{
@@ -64,12 +64,12 @@ namespace VelviDor.Common.DataManipulation
 			var wellName = wellArgs.WellName;
 
 			var path = Path.Combine(PathHelper.PathToActiveFolder, ActiveSubdirectory, wellName, wellName + ".xml");
-			var ssp = Spectrum.LoadXml(path, 3000.0);
+			var spectrum = Spectrum.LoadXml(path, 3000.0);
 			// Cutting happens before processing, so processing only sees the chosen mass range.
-			ssp = ssp.CutSpectrum(min_sp, max_sp);
-			ssp.processSpectrum(3, 2.3);
+			spectrum = spectrum.CutSpectrum(min_sp, max_sp);
+			spectrum.processSpectrum(3, 2.3);
 
-			return ssp;
+			return spectrum;
 		}
 
 		/// <summary>
@@ -83,10 +83,8 @@ namespace VelviDor.Common.DataManipulation
 			var wellArgs = new CellEventArgs(plateRow, plateColumn);
 			var wellName = wellArgs.WellName;
 			
-			var txt_name = Path.Combine(PathHelper.PathToActiveFolder, ActiveSubdirectory, wellName, RInitParams.BisOutSpectrum);
-			var spec = GetPointsFromFile(txt_name);
-
-			return spec;
+			var path = Path.Combine(PathHelper.PathToActiveFolder, ActiveSubdirectory, wellName, RInitParams.BisOutSpectrum);
+			return GetPointsFromFile(path);
 		}
 		/// <summary>
 		/// Gets the points from file.
@@ -96,7 +94,7 @@ namespace VelviDor.Common.DataManipulation
 		private static IEnumerable<Point> GetPointsFromFile(string pointsFileName)
 		{
 			// A missing file yields an empty list, not an exception.
-			var spec = new List<Point>();
+			var points = new List<Point>();
 
 			if (File.Exists(pointsFileName))
 			{
@@ -116,7 +114,7 @@ namespace VelviDor.Common.DataManipulation
 						{
 							var pointX = Helper.ToDouble(lineSplit[0]);
 							var pointY = Helper.ToDouble(lineSplit[1]);
-							spec.Add(new Point(pointX, pointY));
+							points.Add(new Point(pointX, pointY));
 							line = reader.ReadLine();
 						}
 						catch
@@ -126,34 +124,34 @@ namespace VelviDor.Common.DataManipulation
 					}
 				}
 			}
-			return spec;
+			return points;
 		}
 
 		/// <summary>
 		/// Compare two samples
 		/// </summary>
 		/// <param name="row1">Row of sample I</param>
-		/// <param name="coulmn1">Column of sample I</param>
+		/// <param name="column1">Column of sample I</param>
 		/// <param name="row2">Row of sample II</param>
-		/// <param name="coulmn2">Column of sample II</param>
+		/// <param name="column2">Column of sample II</param>
 		/// <returns>double compare result</returns>
-		public static double CompareCells(int row1, int coulmn1, int row2, int coulmn2)
+		public static double CompareCells(int row1, int column1, int row2, int column2)
 		{
 			var spec1 = new Spectrum();
 			var spec2 = new Spectrum();
-		var peaks1 = GetPeaksData(row1, coulmn1).ToArray();
+		var peaks1 = GetPeaksData(row1, column1).ToArray();
 				
                     // Peaks are added in ascending mass order, whatever order the peaks file used;
                     // the same sort is applied to both wells so their spectra line up.
-                    foreach (var Point in peaks1.OrderBy(Point => Point.X))
+                    foreach (var point in peaks1.OrderBy(point => point.X))
 						   {
-                                spec1.add_one_point(Point.X, Point.Y, true, true);
+                                spec1.add_one_point(point.X, point.Y, true, true);
                             }
-                  var peaks2 = GetPeaksData(row2, coulmn2).ToArray();
+                  var peaks2 = GetPeaksData(row2, column2).ToArray();
 
-				 foreach (var Point in peaks2.OrderBy(Point => Point.X))
+				 foreach (var point in peaks2.OrderBy(point => point.X))
 						   {
-                                spec2.add_one_point(Point.X, Point.Y, true, true);
+                                spec2.add_one_point(point.X, point.Y, true, true);
                             }
 
 					var angle = SComparer.CompAngle(spec1, spec2, true);
@@ -172,22 +170,22 @@ namespace VelviDor.Common.DataManipulation
 
             var peaks1 = GetPeaksData(row1, column1).ToArray();
 
-            foreach (var Point in peaks1.OrderBy(Point => Point.X))
+            foreach (var point in peaks1.OrderBy(point => point.X))
             {
                 // Only peaks strictly inside the resistance mass window are kept; a peak lying
                 // exactly on either bound is dropped.
-                if (Point.X > Anti_Resist_Mass_Minimum && Point.X < Anti_Resist_Mass_Maximum)
+                if (point.X > Anti_Resist_Mass_Minimum && point.X < Anti_Resist_Mass_Maximum)
                 {
-                    spec1.add_one_point(Point.X, Point.Y, true, true);
+                    spec1.add_one_point(point.X, point.Y, true, true);
                 }
             }
             var peaks2 = GetPeaksData(row2, column2).ToArray();
 
-            foreach (var Point in peaks2.OrderBy(Point => Point.X))
+            foreach (var point in peaks2.OrderBy(point => point.X))
             {
-                if (Point.X > Anti_Resist_Mass_Minimum && Point.X < Anti_Resist_Mass_Maximum)
+                if (point.X > Anti_Resist_Mass_Minimum && point.X < Anti_Resist_Mass_Maximum)
                 {
-                    spec2.add_one_point(Point.X, Point.Y, true, true);
+                    spec2.add_one_point(point.X, point.Y, true, true);
                 }
             }
 			
@@ -253,13 +251,13 @@ namespace VelviDor.Common.DataManipulation
 			// Each name needs at least two space-separated words; a one-word name throws
 			// IndexOutOfRangeException. Only the first two words are compared, case-insensitively,
 			// so strain suffixes are ignored.
-			var spname = name1.ToLower().Split(Helper.SpaceCharArray)[0];
-			var stname =  name1.ToLower().Split(Helper.SpaceCharArray)[1];
+			var genus = name1.ToLower().Split(Helper.SpaceCharArray)[0];
+			var species =  name1.ToLower().Split(Helper.SpaceCharArray)[1];
 
-			var spname2 = name2.ToLower().Split(Helper.SpaceCharArray)[0];
-			var stname2 = name2.ToLower().Split(Helper.SpaceCharArray)[1];
+			var genus2 = name2.ToLower().Split(Helper.SpaceCharArray)[0];
+			var species2 = name2.ToLower().Split(Helper.SpaceCharArray)[1];
 
-			if (spname.Equals(spname2) && stname.Equals(stname2))
+			if (genus.Equals(genus2) && species.Equals(species2))
 				res = true;
 			return res;
 		}
@@ -278,7 +276,7 @@ namespace VelviDor.Common.DataManipulation
 				file = browser.FileName;
 			}
 
-			var neededscp = new List<string>();
+			var neededSpecies = new List<string>();
 			using (var sr = new StreamReader(file)) {
             string line;
             while ((line = sr.ReadLine()) != null) 
@@ -289,20 +287,20 @@ namespace VelviDor.Common.DataManipulation
                     // Hyphens become spaces so a hyphenated name splits into the two words
                     // CompareNames needs. Lines of one character or less are skipped.
                     line = line.Replace("-", " ");
-                    bool flag = true;
+                    bool isNew = true;
                     // This is a linear duplicate check, so reading is quadratic in the number of
                     // distinct lines.
-                    foreach (var sp in neededscp)
+                    foreach (var sp in neededSpecies)
                     {
 
                         if (sp.Equals(line))
                         {
-                            flag = false;
+                            isNew = false;
                         }
                     }
-                    if (flag)
+                    if (isNew)
                     {
-                        neededscp.Add(line);
+                        neededSpecies.Add(line);
                     }
 
 
@@ -312,20 +310,20 @@ namespace VelviDor.Common.DataManipulation
             }
 			}
 				var removed = new List<string>();
-		foreach (var sp in neededscp)
+		foreach (var sp in neededSpecies)
 		{
-			bool flag = false;
+			bool found = false;
 			foreach (var bact in _bacteriaList)
 			{
 				var name = bact.Key;
 				if (CompareNames(sp, name))
 				{
-					flag = true;
+					found = true;
 					break;
 
 				}
 			}
-			if (!flag)
+			if (!found)
 			{
 				removed.Add(sp);
 			}
@@ -356,7 +354,7 @@ namespace VelviDor.Common.DataManipulation
 				file = browser.FileName;
 			}
 
-			var neededscp = new List<string>();
+			var neededSpecies = new List<string>();
 			using (var sr = new StreamReader(file))
 			{
 			string line;
@@ -368,18 +366,18 @@ namespace VelviDor.Common.DataManipulation
 					if (line.Length <= 1)
 						continue;
 					line = line.ToLower();
-					bool flag = true;
-					foreach (var sp in neededscp)
+					bool isNew = true;
+					foreach (var sp in neededSpecies)
 					{
 						
 						if (sp.Equals(line))
 						{
-							flag = false;
+							isNew = false;
 						}
 					}
-					if (flag)
+					if (isNew)
 					{
-						neededscp.Add(line);
+						neededSpecies.Add(line);
 
                    }
 			}
@@ -388,7 +386,7 @@ namespace VelviDor.Common.DataManipulation
 			var list = new List<BacteriaDataPoint>();
 			foreach (var bacteria in _bacteriaList)
 			{
-				foreach (var sp in neededscp)
+				foreach (var sp in neededSpecies)
 				{
 					// Hyphens are replaced only for matching. The database key, not the list
 					// entry, is what gets written.
@@ -421,21 +419,21 @@ namespace VelviDor.Common.DataManipulation
 		/// <summary>
 		/// Compares the specs.
 		/// </summary>
-		/// <param name="_list">The list.</param>
-		public static void CompareSpecs(Dictionary<string, Point[]> _list)
+		/// <param name="comparedList">The list.</param>
+		public static void CompareSpecs(Dictionary<string, Point[]> comparedList)
 		{
 			var number = 0;
             // Index n counts a species whose own entry ranked n-th by angle. Index 0 is never
-            // used, and 3999 counts species not found in _list.
-            var myarray_frequency = new int[4000];
+            // used, and 3999 counts species not found in comparedList.
+            var positionFrequency = new int[4000];
         var spec1 = new List<string>();
         var spec23 = new List<string>();
         var protein = new List<string>();
         var mres_list = new List<KeyValuePair<string,double>>();
 		var result_array = new Dictionary<string, System.Windows.Point[]>();
 
-        for (int i = 0; i < myarray_frequency.Count();i++ )
-            myarray_frequency[i] = 0;
+        for (int i = 0; i < positionFrequency.Count();i++ )
+            positionFrequency[i] = 0;
 
         progress_bar.set_progress_limits(0, _bacteriaList.Count);
 			using (StreamWriter sw = new StreamWriter("overlap_compare.xls"))
@@ -453,13 +451,13 @@ namespace VelviDor.Common.DataManipulation
 							old_spec.add_one_point(point.X, point.Y, true, true);
 						}
                         bool old_species_found = false;
-                        foreach (var second_spec in _list)
+                        foreach (var second_spec in comparedList)
                         {
                             
                             // Once a match is found the loop breaks, so the OR only ever combines
                             // with false.
-                            var uQ = CompareNames(basic_species.Key, second_spec.Key);
-                            old_species_found = old_species_found | uQ;
+                            var sameName = CompareNames(basic_species.Key, second_spec.Key);
+                            old_species_found = old_species_found | sameName;
                             if (old_species_found)
                                 break;
                         }
@@ -467,7 +465,7 @@ namespace VelviDor.Common.DataManipulation
 						if (old_species_found)
 						{
 
-							foreach (var second_spec in _list)
+							foreach (var second_spec in comparedList)
 							{
                                 var new_spec = new Spectrum();
                                 foreach (var point in second_spec.Value)
@@ -475,8 +473,7 @@ namespace VelviDor.Common.DataManipulation
                                     new_spec.add_one_point(point.X, point.Y, true, true);
                                 }
                                 var angle = SComparer.CompAngle(old_spec, new_spec, false);
-								var spec_name = second_spec.Key;
-								angle_array.Add(spec_name, angle);
+								angle_array.Add(second_spec.Key, angle);
 						}
 						}
 						var mres_list_temp = angle_array.ToList();
@@ -502,7 +499,7 @@ namespace VelviDor.Common.DataManipulation
                             // If no name in the sorted list matches, occur_position equals the
                             // list length, and cur_spec stays default with a null Key. A list of
                             // 4000 or more entries would overflow the array.
-                            myarray_frequency[occur_position]++;
+                            positionFrequency[occur_position]++;
                             if (occur_position == 1)
                                 spec1.Add(cur_spec.Key);
                             if (occur_position > 1 && occur_position < 3)
@@ -512,26 +509,26 @@ namespace VelviDor.Common.DataManipulation
                             if (occur_position > 0 && occur_position<3)
                             {
                                 var prot = cur_spec.Key;
-                                var uQ = false;
+                                var alreadyListed = false;
                                 foreach (var pr in protein)
                                 {
                                     if (CompareNames(prot, pr))
                                     {
-                                        uQ = true;
+                                        alreadyListed = true;
                                         break;
                                     }
                                 }
-                                if (!uQ)
+                                if (!alreadyListed)
                                 {
-                                    var prot1 = prot.ToLower().Split(Helper.SpaceCharArray)[0];
-                                    var prot2 = prot.ToLower().Split(Helper.SpaceCharArray)[1];
-                                    protein.Add(prot1 + " " + prot2);
+                                    var genus = prot.ToLower().Split(Helper.SpaceCharArray)[0];
+                                    var species = prot.ToLower().Split(Helper.SpaceCharArray)[1];
+                                    protein.Add(genus + " " + species);
                                 }
                                 }
 
                         }
 						else
-							myarray_frequency[3999]++;
+							positionFrequency[3999]++;
 						//now write samples:
 						
 						if (old_species_found)
@@ -551,7 +548,7 @@ namespace VelviDor.Common.DataManipulation
 				
 					foreach (var species in protein)
 					{
-						foreach (var sample in _list)
+						foreach (var sample in comparedList)
 						{
 							if (CompareNames(species, sample.Key))
 							{
@@ -570,38 +567,38 @@ namespace VelviDor.Common.DataManipulation
 			ConvertfromTexttoEncrypt("prot.txt", "prdb");
 			using (StreamWriter sw = new StreamWriter("stat_compare.xls"))
 				{
-                    int ev = myarray_frequency[1];
-                    sw.WriteLine("{0}\t{1}","1 to 1",ev);
-                    ev = 0;
+                    int bucketCount = positionFrequency[1];
+                    sw.WriteLine("{0}\t{1}","1 to 1",bucketCount);
+                    bucketCount = 0;
                     for (var j = 2; j < 4; j++)
-                        ev+=myarray_frequency[j];
-                    sw.WriteLine("{0}\t{1}", "2 to 3", ev);
-                    ev = 0;
+                        bucketCount+=positionFrequency[j];
+                    sw.WriteLine("{0}\t{1}", "2 to 3", bucketCount);
+                    bucketCount = 0;
                     for (var j = 4; j < 6; j++)
-                        ev += myarray_frequency[j];
-                    sw.WriteLine("{0}\t{1}", "4 to 5", ev);
-                    ev = 0;
+                        bucketCount += positionFrequency[j];
+                    sw.WriteLine("{0}\t{1}", "4 to 5", bucketCount);
+                    bucketCount = 0;
                     for (var j = 6; j < 11; j++)
-                        ev += myarray_frequency[j];
-                    sw.WriteLine("{0}\t{1}", "6 to 10", ev);
-                    ev = 0;
+                        bucketCount += positionFrequency[j];
+                    sw.WriteLine("{0}\t{1}", "6 to 10", bucketCount);
+                    bucketCount = 0;
                     for (var j = 11; j < 21; j++)
-                        ev += myarray_frequency[j];
-                    sw.WriteLine("{0}\t{1}", "11 to 20", ev);
-                    ev = 0;
+                        bucketCount += positionFrequency[j];
+                    sw.WriteLine("{0}\t{1}", "11 to 20", bucketCount);
+                    bucketCount = 0;
                     for (var j = 21; j < 101; j++)
-                        ev += myarray_frequency[j];
-                    sw.WriteLine("{0}\t{1}", "21 to 100", ev);
-                    ev = 0;
+                        bucketCount += positionFrequency[j];
+                    sw.WriteLine("{0}\t{1}", "21 to 100", bucketCount);
+                    bucketCount = 0;
                     for (var j = 101; j < 301; j++)
-                        ev += myarray_frequency[j];
-                    sw.WriteLine("{0}\t{1}", "101 to 300", ev);
-                    ev = 0;
+                        bucketCount += positionFrequency[j];
+                    sw.WriteLine("{0}\t{1}", "101 to 300", bucketCount);
+                    bucketCount = 0;
                     // Positions 1999 to 3998 are not included in any bucket.
                     for (var j = 301; j < 1999; j++)
-                        ev += myarray_frequency[j];
-                    sw.WriteLine("{0}\t{1}", ">300", ev);
-                    sw.WriteLine("{0}\t{1}", "not found", myarray_frequency[3999]);
+                        bucketCount += positionFrequency[j];
+                    sw.WriteLine("{0}\t{1}", ">300", bucketCount);
+                    sw.WriteLine("{0}\t{1}", "not found", positionFrequency[3999]);
                 }
 
 			using (StreamWriter sw = new StreamWriter("position_1.txt"))
@@ -625,10 +622,10 @@ namespace VelviDor.Common.DataManipulation
         /// </summary>
         public static void CompareAllCells()
         {
-            var k = 0;
-            var n = 0;
-            var m = 0;
-            var t = 0;
+            var row1 = 0;
+            var column1 = 0;
+            var row2 = 0;
+            var column2 = 0;
        
             // The 1-based indices leave row 0 and column 0 unused. The fixed 9x13 size fits at
             // most 8 rows and 12 columns.
@@ -640,44 +637,44 @@ namespace VelviDor.Common.DataManipulation
             // relies on that, since a single instance is reused.
             comp = new compared_cells();
             var results = new List<compared_cells>();
-            k = 1;
-            for (; k <= RowsCount; k++)
+            row1 = 1;
+            for (; row1 <= RowsCount; row1++)
             {
-                n = 1;
-                for (; n <= ColumnsCount; n++)
+                column1 = 1;
+                for (; column1 <= ColumnsCount; column1++)
                 {
-                    spec_list[k, n] = new Spectrum();
-                   var peaks1 = GetPeaksData(k,n).ToArray();
+                    spec_list[row1, column1] = new Spectrum();
+                   var peaks1 = GetPeaksData(row1,column1).ToArray();
  
-                    foreach (var Point in peaks1.OrderBy(Point => Point.X))
+                    foreach (var point in peaks1.OrderBy(point => point.X))
                            {
-                                spec_list[k,n].add_one_point(Point.X, Point.Y, true, true);
+                                spec_list[row1,column1].add_one_point(point.X, point.Y, true, true);
                             }
                 }
             }
-            k = 1;
-            for (; k <= RowsCount; k++)
+            row1 = 1;
+            for (; row1 <= RowsCount; row1++)
             {
-                n = 1;
-                for (; n <= ColumnsCount; n++)
+                column1 = 1;
+                for (; column1 <= ColumnsCount; column1++)
                 {
-                    m = 1;
-                    for (; m <= RowsCount; m++)
+                    row2 = 1;
+                    for (; row2 <= RowsCount; row2++)
                     {
-                        t = 1;
-                        for (; t <= ColumnsCount; t++)
+                        column2 = 1;
+                        for (; column2 <= ColumnsCount; column2++)
                         {
-                            angle = SComparer.CompAngle(spec_list[k,n], spec_list[m,t], true);
+                            angle = SComparer.CompAngle(spec_list[row1,column1], spec_list[row2,column2], true);
                             if ((double.IsNaN(angle)) || (double.IsInfinity(angle)))
                                 angle = -10.0;
-                            comp.r1 = k;
-                            comp.c1 = n;
-                            comp.r2 = m;
-                            comp.c2 = t;
+                            comp.r1 = row1;
+                            comp.c1 = column1;
+                            comp.r2 = row2;
+                            comp.c2 = column2;
                             // The well number assumes 12 columns per row; for example, row 2,
                             // column 3 gives 15.
-                            comp.cell1_number = (k-1)*12+n;
-                            comp.cell2_number = (m-1)*12+t;
+                            comp.cell1_number = (row1-1)*12+column1;
+                            comp.cell2_number = (row2-1)*12+column2;
                             comp.angle = angle;
                             results.Add(comp);
                         }
@@ -686,9 +683,9 @@ namespace VelviDor.Common.DataManipulation
             }
             using (StreamWriter sw = new StreamWriter("cells_compare.txt"))
             {
-                foreach (var points in results)
+                foreach (var comparison in results)
                 {
-                    sw.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6:F2}",points.r1,points.c1,points.r2,points.c2,points.cell1_number,points.cell2_number,points.angle);
+                    sw.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6:F2}",comparison.r1,comparison.c1,comparison.r2,comparison.c2,comparison.cell1_number,comparison.cell2_number,comparison.angle);
                 }
                     
             }
@@ -732,7 +729,7 @@ namespace VelviDor.Common.DataManipulation
 				warning = Resources.Mixture_Warning;
 			}
 
-		string mess = "";
+		string agarMessage = "";
 		
 		if (File.Exists(mixtures_agar))
 		{
@@ -740,24 +737,24 @@ namespace VelviDor.Common.DataManipulation
            {
 				 // Only the first line of the agar file is appended. An empty file gives null,
 				 // which concatenates as nothing.
-				 mess = reader.ReadLine();
+				 agarMessage = reader.ReadLine();
 			}
 		}
 
-			return warning + mess;
+			return warning + agarMessage;
 		}
 
 		public static IEnumerable<Models.Pattern> LoadPeakTable(int plateRow, int plateColumn)
 		{
-			var plate_withdata = GetPeaksData(plateRow, plateColumn).ToArray();
+			var peaks = GetPeaksData(plateRow, plateColumn).ToArray();
 			var result = new List<Models.Pattern>();
 			
-			if (plate_withdata.Length < 1)
+			if (peaks.Length < 1)
 			{
 				return result;
 			}
 
-			foreach (var point in plate_withdata)
+			foreach (var point in peaks)
 			{
 					var pattern = new Models.Pattern
 					{
@@ -798,7 +795,7 @@ public static IEnumerable<Models.Pattern> GetBacteriaData(int plateRow, int plat
 		using (var reader = new StreamReader(path))
 		{
 			// The header line is read and discarded.
-			var stuff = reader.ReadLine(); //omit first line
+			reader.ReadLine(); //omit first line
 			var line = reader.ReadLine();
 
 					while (line != null)
@@ -842,14 +839,14 @@ public static IEnumerable<Models.Pattern> GetBacteriaData(int plateRow, int plat
 
 							if ((_synonims != null) && (_synonims.Count > 0) )
 							{
-								var combine = pattern_id_include.Split(Helper.SpaceCharArray);
+								var words = pattern_id_include.Split(Helper.SpaceCharArray);
 								// The synonym lookup needs genus and species; only the third word,
 								// the strain where there is one, is kept after the synonym. One word
 								// throws, which ends reading through the catch.
-								var spec_strain = combine[0] + " " + combine[1];
-								string strain_synonim;
-								if(_synonims.TryGetValue(spec_strain,out strain_synonim))
-								pattern_id_include = spec_strain + "(" + strain_synonim + ")" + (combine.Length > 2 ? " " + combine[2] : "");
+								var genus_species = words[0] + " " + words[1];
+								string synonym;
+								if(_synonims.TryGetValue(genus_species,out synonym))
+								pattern_id_include = genus_species + "(" + synonym + ")" + (words.Length > 2 ? " " + words[2] : "");
 								
 							}
 						var pattern = new Models.Pattern
@@ -871,22 +868,22 @@ public static IEnumerable<Models.Pattern> GetBacteriaData(int plateRow, int plat
 						else
 						{
 							//remove duplicates
-							var px = pattern.PatternId.Split(Helper.SpaceCharArray);
-							var px1 = px[0] + px[1];
-							var px2 = px1.ToLower();
-							var flag = false;
+							var id_words = pattern.PatternId.Split(Helper.SpaceCharArray);
+							var id_pair = id_words[0] + id_words[1];
+							var id_pair_lower = id_pair.ToLower();
+							var duplicate = false;
 							foreach (var pat in patterns)
 							{
 								var pat_id = pat.PatternId.ToLower();
-								var pat_comp = pat_id.Split(Helper.SpaceCharArray);
-								var pat_comp2 = pat_comp[0] + pat_comp[1];
-								if (px2.Equals(pat_comp2))
+								var pat_words = pat_id.Split(Helper.SpaceCharArray);
+								var pat_pair = pat_words[0] + pat_words[1];
+								if (id_pair_lower.Equals(pat_pair))
 								{
-									flag = true;
+									duplicate = true;
 									break;
 								}
 							}
-							if (!flag)
+							if (!duplicate)
 							{
 								patterns.Add(pattern);
 							}
