@@ -49,7 +49,7 @@ namespace VelviDor.Common.DataManipulation
                     try
                     {
                         double scoreSpec = Helper.ToDouble(parts[1]);
-                        double score = GetProbability(scoreSpec);
+                        double probability = GetProbability(scoreSpec);
                         double scoreProt = 0;
                         if (parts.Length > 2)
                             scoreProt = Helper.ToDouble(parts[2]);
@@ -67,18 +67,18 @@ namespace VelviDor.Common.DataManipulation
                         // Synonym and fcmz lookups are keyed on "genus species" without the
                         // strain, so quotes are removed and only the first two words are kept.
                         var patternIdWithoutStrain = parts[0].Replace("\"", "");
-                        var tmpparts = patternIdWithoutStrain.Split(Helper.SpaceCharArray);
-                        patternIdWithoutStrain = tmpparts[0] + " " + tmpparts[1];
+                        var idParts = patternIdWithoutStrain.Split(Helper.SpaceCharArray);
+                        patternIdWithoutStrain = idParts[0] + " " + idParts[1];
                         string newname = patternIdWithoutStrain;
-                        string synonim;
+                        string synonym;
                         // The synonym, when present, goes between the species and the strain, for
                         // example "genus species (synonym)  strain".
                         if (_synonims!=null && _synonims.Count>0)
-                        if (_synonims.TryGetValue(patternIdWithoutStrain, out synonim))
-                            newname = newname + " (" + synonim + ") ";
+                        if (_synonims.TryGetValue(patternIdWithoutStrain, out synonym))
+                            newname = newname + " (" + synonym + ") ";
 
-                        if (tmpparts.Length > 2)
-                            newname = newname + " " + tmpparts[2];
+                        if (idParts.Length > 2)
+                            newname = newname + " " + idParts[2];
                         string fcmz_val;
                         // The fcmz tag is shown only when the display setting is the string "1". A
                         // species that is not in the table gets a dashed placeholder, so the
@@ -96,9 +96,9 @@ namespace VelviDor.Common.DataManipulation
                             PatternId = newname,
                             PatternIdComplete = newname,
                             Score = scoreSpec,
-                            Spec_Score= score,
+                            Spec_Score= probability,
                             Protein_Score=scoreProt,
-                            Total_Score=score+scoreProt,
+                            Total_Score=probability+scoreProt,
                             State = state
                         };
 
@@ -108,16 +108,16 @@ namespace VelviDor.Common.DataManipulation
                         // it does not affect this comparison.
                         if (skip_strains==true)
                         {
-                            tmpparts = pattern.PatternId.Split(Helper.SpaceCharArray);
-                            var tmp = tmpparts[0] + tmpparts[1];
-                            var tmp1 = tmp.ToLower();
+                            idParts = pattern.PatternId.Split(Helper.SpaceCharArray);
+                            var genusSpecies = idParts[0] + idParts[1];
+                            var genusSpeciesLower = genusSpecies.ToLower();
                             bool exists = false;
                             foreach (Pattern res_pat in result)
                             {
-                                string tmpparts1 = res_pat.PatternId.ToLower();
-                                string[] pttmpparts = tmpparts1.Split(Helper.SpaceCharArray);
-                                var str1 = pttmpparts[0] + pttmpparts[1];
-                                if (tmp1.Equals(str1))
+                                string existingId = res_pat.PatternId.ToLower();
+                                string[] existingParts = existingId.Split(Helper.SpaceCharArray);
+                                var existingGenusSpecies = existingParts[0] + existingParts[1];
+                                if (genusSpeciesLower.Equals(existingGenusSpecies))
                                 {
                                     exists = true;
                                     break;
@@ -234,7 +234,7 @@ namespace VelviDor.Common.DataManipulation
             // stops with an error.
             if (_bacteriaList == null || force_reload)
             {
-                _bacteriaList = GetLocalSettings();
+                _bacteriaList = LoadSpectralLibrary();
                 if (_bacteriaList == null)
                 {
                     CloseProgressBar();
@@ -256,7 +256,7 @@ namespace VelviDor.Common.DataManipulation
             // The protein list is loaded only once and is not refreshed by force_reload.
             if (_proteinlist == null)
             {
-                _proteinlist = GetLocalSettings1();
+                _proteinlist = LoadProteinLibrary();
             }
             IncreasePositionProgressBar();
             System.Windows.Forms.Application.DoEvents();
@@ -348,7 +348,7 @@ namespace VelviDor.Common.DataManipulation
         /// by name and registers each spectrum in the spectral library. Returns null when the key
         /// cannot be loaded or the file is absent.
         /// </summary>
-        private static Dictionary<string, Point[]> GetLocalSettings()
+        private static Dictionary<string, Point[]> LoadSpectralLibrary()
         {
             string archFileName = RInitParams.BisPatternArchive;
             var spectrumData = new List<BacteriaDataPoint>();
@@ -447,9 +447,9 @@ namespace VelviDor.Common.DataManipulation
             foreach (var spectrum in peakList)
             {
                 Spectrum spec = new Spectrum();
-                foreach (Point pp in spectrum.Value)
+                foreach (Point point in spectrum.Value)
                 {
-                    spec.add_one_point(pp.X, pp.Y, true, true);
+                    spec.add_one_point(point.X, point.Y, true, true);
                 }
                 SpecCalc.spectralLib.add_spectrum(spectrum.Key, spec);
             }
@@ -464,25 +464,25 @@ namespace VelviDor.Common.DataManipulation
         /// </summary>
         private static Dictionary<string, string> GetBacIDs(Dictionary<string, Point[]> result)
         {
-            Dictionary<string, string> BacIDs = new Dictionary<string, string>();
+            Dictionary<string, string> bacIds = new Dictionary<string, string>();
 
-            string fr_id = "";
+            string lastGenusSpecies = "";
             foreach (KeyValuePair<string, Point[]> bact in result)
             {
                 try
                 {
                     var parts = bact.Key.Split(Helper.SpaceCharArray);
-                    string genus = parts[0] + " " + parts[1];
-                    string ig_id = parts[2];
-                    if (!genus.Equals(fr_id))
+                    string genusSpecies = parts[0] + " " + parts[1];
+                    string strain = parts[2];
+                    if (!genusSpecies.Equals(lastGenusSpecies))
                         {
-                            BacIDs.Add(genus, ig_id);
-                            fr_id = genus;
+                            bacIds.Add(genusSpecies, strain);
+                            lastGenusSpecies = genusSpecies;
                         }
                 }
                 catch { break; }
             }
-            return BacIDs;
+            return bacIds;
         }
 
         /// <summary>
@@ -586,8 +586,8 @@ namespace VelviDor.Common.DataManipulation
                                 try
                                 {
                                     var parts = line.Split(Helper.TabCharArray);
-                                    string cant_catch = parts[2].Trim();
-                                    _fcmz.Add(parts[0].Trim() + " " + parts[1].Trim(), cant_catch);
+                                    string tag = parts[2].Trim();
+                                    _fcmz.Add(parts[0].Trim() + " " + parts[1].Trim(), tag);
                                     line = sr.ReadLine();
                                 }
                                 catch
@@ -621,29 +621,28 @@ namespace VelviDor.Common.DataManipulation
         /// </summary>
         private static Dictionary<string, int> PrintStatDB1(Dictionary<string, Point[]> result, bool b_print)
         {
-            string Bacteria = null;
+            string runGenus = null;
             Dictionary<string, int> stat_list = new Dictionary<string, int>();
             int count = 0;
-            var first = result.First();
-            var bacteria = first.Key.Split(Helper.SpaceCharArray)[0];
-            Bacteria = bacteria;
+            var genus = result.First().Key.Split(Helper.SpaceCharArray)[0];
+            runGenus = genus;
             foreach (KeyValuePair<string, Point[]> bact in result)
             {
-                bacteria = bact.Key.Split(Helper.SpaceCharArray)[0];
-                if (Bacteria != bacteria)
+                genus = bact.Key.Split(Helper.SpaceCharArray)[0];
+                if (runGenus != genus)
                 {
-                    stat_list.Add(Bacteria, count);
+                    stat_list.Add(runGenus, count);
                     count = 1;
-                    Bacteria = bacteria;
+                    runGenus = genus;
                 }
                 else
                 {
                     count++;
                 }
             }
-            bacteria = result.Last().Key.Split(Helper.SpaceCharArray)[0];
-            Bacteria = bacteria;
-            stat_list.Add(Bacteria, count);
+            genus = result.Last().Key.Split(Helper.SpaceCharArray)[0];
+            runGenus = genus;
+            stat_list.Add(runGenus, count);
             if (b_print)
             {
                 using (StreamWriter sw = new StreamWriter("bacto1.txt"))
@@ -663,34 +662,34 @@ namespace VelviDor.Common.DataManipulation
         /// </summary>
         private static Dictionary<string, int> PrintStatDB2(Dictionary<string, Point[]> result, bool b_print)
         {
-            string Bacteria = null;
+            string runGenusSpecies = null;
             Dictionary<string, int> stat_list = new Dictionary<string, int>();
             int count = 0;
-            var bacteria = result.First().Key.Split(Helper.SpaceCharArray)[0];
+            var genus = result.First().Key.Split(Helper.SpaceCharArray)[0];
             var species = result.First().Key.Split(Helper.SpaceCharArray)[1];
-            var bacter_spec = bacteria + "-" + species;
-            Bacteria = bacter_spec;
+            var genusSpecies = genus + "-" + species;
+            runGenusSpecies = genusSpecies;
             foreach (KeyValuePair<string, Point[]> bact in result)
             {
-                bacteria = bact.Key.Split(Helper.SpaceCharArray)[0];
+                genus = bact.Key.Split(Helper.SpaceCharArray)[0];
                 species = bact.Key.Split(Helper.SpaceCharArray)[1];
-                bacter_spec = bacteria + "-" + species;
-                if (Bacteria != bacter_spec)
+                genusSpecies = genus + "-" + species;
+                if (runGenusSpecies != genusSpecies)
                 {
-                    stat_list.Add(Bacteria, count);
+                    stat_list.Add(runGenusSpecies, count);
                     count = 1;
-                    Bacteria = bacter_spec;
+                    runGenusSpecies = genusSpecies;
                 }
                 else
                 {
                     count++;
                 }
             }
-            bacteria = result.Last().Key.Split(Helper.SpaceCharArray)[0];
+            genus = result.Last().Key.Split(Helper.SpaceCharArray)[0];
             species = result.Last().Key.Split(Helper.SpaceCharArray)[1];
-            bacter_spec = bacteria + "-" + species;
-            Bacteria = bacter_spec;
-            stat_list.Add(Bacteria, count);
+            genusSpecies = genus + "-" + species;
+            runGenusSpecies = genusSpecies;
+            stat_list.Add(runGenusSpecies, count);
             if (b_print)
             {
                 using (StreamWriter sw = new StreamWriter("bacto2.txt"))
@@ -706,10 +705,10 @@ namespace VelviDor.Common.DataManipulation
         }
 
         /// <summary>
-        /// Same loading steps as GetLocalSettings, but for the protein library. A failure of
+        /// Same loading steps as LoadSpectralLibrary, but for the protein library. A failure of
         /// LoadDes propagates here, and a missing file returns an empty dictionary instead of null.
         /// </summary>
-        private static Dictionary<string, Point[]> GetLocalSettings1()
+        private static Dictionary<string, Point[]> LoadProteinLibrary()
         {
             string archFileName = RInitParams.BisProtArchive;
             var spectrumData = new List<BacteriaDataPoint>();
@@ -792,9 +791,9 @@ namespace VelviDor.Common.DataManipulation
             foreach (var spectrum in peakList)
             {
                 Spectrum spec = new Spectrum();
-                foreach (Point pp in spectrum.Value)
+                foreach (Point point in spectrum.Value)
                 {
-                    spec.add_one_point(pp.X, pp.Y, true, true);
+                    spec.add_one_point(point.X, point.Y, true, true);
                 }
                 SpecCalc.proteinLib.add_spectrum(spectrum.Key, spec);
             }
@@ -813,17 +812,17 @@ namespace VelviDor.Common.DataManipulation
             int count2 = 0;
             int count3 = 0;
             int count4 = 0;
-            Dictionary<string, int> s_list = new Dictionary<string, int>();
-            s_list = PrintStatDB1(_bacteriaList, false);
-            Dictionary<string, int> s_list1 = new Dictionary<string, int>();
-            s_list1 = PrintStatDB1(_proteinlist, false);
-            Dictionary<string, int> s_list_1 = new Dictionary<string, int>();
-            s_list_1 = PrintStatDB2(_bacteriaList, false);
-            Dictionary<string, int> s_list1_1 = new Dictionary<string, int>();
-            s_list1_1 = PrintStatDB2(_proteinlist, false);
-            foreach (var item in s_list)
+            Dictionary<string, int> bacteriaGenera = new Dictionary<string, int>();
+            bacteriaGenera = PrintStatDB1(_bacteriaList, false);
+            Dictionary<string, int> proteinGenera = new Dictionary<string, int>();
+            proteinGenera = PrintStatDB1(_proteinlist, false);
+            Dictionary<string, int> bacteriaSpecies = new Dictionary<string, int>();
+            bacteriaSpecies = PrintStatDB2(_bacteriaList, false);
+            Dictionary<string, int> proteinSpecies = new Dictionary<string, int>();
+            proteinSpecies = PrintStatDB2(_proteinlist, false);
+            foreach (var item in bacteriaGenera)
             {
-                foreach (var item1 in s_list1)
+                foreach (var item1 in proteinGenera)
                 {
                     if (item.Key.ToLower().Equals(item1.Key.ToLower()))
                     {
@@ -832,9 +831,9 @@ namespace VelviDor.Common.DataManipulation
                     }
                 }
             }
-            foreach (var item1 in s_list1)
+            foreach (var item1 in proteinGenera)
             {
-                foreach (var item in s_list)
+                foreach (var item in bacteriaGenera)
                 {
                     if (item.Key.ToLower().Equals(item1.Key.ToLower()))
                     {
@@ -848,37 +847,37 @@ namespace VelviDor.Common.DataManipulation
             {
                 using (StreamWriter sw1 = new StreamWriter("nonoverlap-bact.xls"))
                 {
-                    foreach (var it in s_list_1)
+                    foreach (var it in bacteriaSpecies)
                     {
-                        bool next = false;
-                        foreach (var it1 in s_list1_1)
+                        bool found = false;
+                        foreach (var it1 in proteinSpecies)
                         {
                             if (it.Key.ToLower().Equals(it1.Key.ToLower()))
                             {
                                 sw.WriteLine("{0}", it1.Key.ToLower());
                                 count3++;
-                                next = true;
+                                found = true;
                                 break;
                             }
                         }
-                        if (next == false) sw1.WriteLine("{0}", it.Key.ToLower());
+                        if (found == false) sw1.WriteLine("{0}", it.Key.ToLower());
                     }
                 }
                 using (StreamWriter sw1 = new StreamWriter("nonoverlap-prot.xls"))
                 {
-                    foreach (var it1 in s_list1_1)
+                    foreach (var it1 in proteinSpecies)
                     {
-                        bool next = false;
-                        foreach (var it in s_list_1)
+                        bool found = false;
+                        foreach (var it in bacteriaSpecies)
                         {
                             if (it.Key.ToLower().Equals(it1.Key.ToLower()))
                             {
                                 count4++;
-                                next = true;
+                                found = true;
                                 break;
                             }
                         }
-                        if (next == false) sw1.WriteLine("{0}", it1.Key.ToLower());
+                        if (found == false) sw1.WriteLine("{0}", it1.Key.ToLower());
                     }
                 }
             }
