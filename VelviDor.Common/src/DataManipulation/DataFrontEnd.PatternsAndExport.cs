@@ -75,8 +75,8 @@ namespace VelviDor.Common.DataManipulation {
       } else {
         return null;
       }
-      Velvidor.Common.Calc.Spectrum MySpectrum;
-      var _bacteriaList = new Dictionary<string, Point[]>();
+      Velvidor.Common.Calc.Spectrum spectrum;
+      var userBacteriaList = new Dictionary<string, Point[]>();
       var _points = new List<Point>();
       string _current = null;
 
@@ -91,7 +91,7 @@ namespace VelviDor.Common.DataManipulation {
 
         // A name change closes the previous run. The last run is flushed after the loop.
         if (_current != bacteriaData.Bacteria) {
-          _bacteriaList.Add(_current, _points.ToArray());
+          userBacteriaList.Add(_current, _points.ToArray());
           _points.Clear();
           _current = bacteriaData.Bacteria;
         }
@@ -103,19 +103,19 @@ namespace VelviDor.Common.DataManipulation {
       } // foreach bacteriaData 
       // With no rows, _current is still null, so Add throws and the method returns null.
       try {
-        _bacteriaList.Add(_current, _points.ToArray());
+        userBacteriaList.Add(_current, _points.ToArray());
       } catch {
         return null;
       }
 
-      foreach (var keyValuePair in _bacteriaList) {
-        MySpectrum = new Velvidor.Common.Calc.Spectrum();
+      foreach (var keyValuePair in userBacteriaList) {
+        spectrum = new Velvidor.Common.Calc.Spectrum();
         foreach (var peak in keyValuePair.Value) {
-          MySpectrum.add_one_point(peak.X, peak.Y, true, true);
+          spectrum.add_one_point(peak.X, peak.Y, true, true);
         }
-        SpecCalc.userLib.add_spectrum(keyValuePair.Key, MySpectrum);
+        SpecCalc.userLib.add_spectrum(keyValuePair.Key, spectrum);
       }
-      return _bacteriaList;
+      return userBacteriaList;
     } // GetUserDatabase() 
 
 
@@ -159,7 +159,7 @@ namespace VelviDor.Common.DataManipulation {
         UIHelper.ShowErrorMessage(Properties.Resources.MsgRecalculate);
         return null;
       } //try catch 
-    } // GetPatterpPeaks
+    } // GetPatternPeaks
 
 
     /// <summary>
@@ -168,30 +168,30 @@ namespace VelviDor.Common.DataManipulation {
     /// species being adjacent in enumeration order.
     /// </summary>
     public static void CreateBacteriaIDforLIS() {
-      string ss, id, prev;
+      string speciesName, id, prev;
       string[] items;
       prev = ""; 
       
-      var _bacteria_ID = new Dictionary<string, string>();
+      var speciesIds = new Dictionary<string, string>();
       
       foreach (var _bacteriaData in _bacteriaList)
       {
         items = _bacteriaData.Key.Split(Helper.SpaceCharArray);
-        ss = items[0] + " " + items[1];
+        speciesName = items[0] + " " + items[1];
         id = items[2];
-        if (!ss.Equals(prev))
+        if (!speciesName.Equals(prev))
         {
-          _bacteria_ID.Add(ss, id);
-          prev = ss; 
+          speciesIds.Add(speciesName, id);
+          prev = speciesName; 
         }
       }
       // The header row written here is skipped when LoadBrukerSpectraBase reads ID.txt.
-      using (var tr = new StreamWriter("ID.txt"))
+      using (var writer = new StreamWriter("ID.txt"))
       {
-        tr.WriteLine("Вид" + "\t" + "ID");
-        foreach (var _data in _bacteria_ID)
+        writer.WriteLine("Вид" + "\t" + "ID");
+        foreach (var _data in speciesIds)
         {
-          tr.WriteLine("{0}\t{1}", _data.Key, _data.Value);
+          writer.WriteLine("{0}\t{1}", _data.Key, _data.Value);
         }
       }
     }
@@ -219,9 +219,9 @@ namespace VelviDor.Common.DataManipulation {
                         orderby bacteriaData.X, bacteriaData.Y, bacteriaData.Bacteria
                         select bacteriaData;
 
-      using (var tr = new StreamWriter("user_arranged.txt")) {
+      using (var writer = new StreamWriter("user_arranged.txt")) {
         foreach (var _data in _sortedData) {
-          tr.WriteLine("{0}\t{1}\t{2}", _data.X, _data.Y, _data.Bacteria);
+          writer.WriteLine("{0}\t{1}\t{2}", _data.X, _data.Y, _data.Bacteria);
         }
       }
 
@@ -234,23 +234,23 @@ namespace VelviDor.Common.DataManipulation {
     /// writes several text files into the working directory.
     /// </summary>
     public static void LoadBrukerSpectraBase() {
-      var dr = new DirectoryInfo("C:\\Tmp");
-      var DB_Records = new List<ProteinInfo>();
-      ProteinInfo t;
+      var sourceDir = new DirectoryInfo("C:\\Tmp");
+      var records = new List<ProteinInfo>();
+      ProteinInfo parsed;
 
-      if (dr.Exists)  {
-        foreach (var fi in dr.GetFiles()) {
+      if (sourceDir.Exists)  {
+        foreach (var fi in sourceDir.GetFiles()) {
           IncreasePositionProgressBar();
           System.Windows.Forms.Application.DoEvents();
 
           // A file that could not be parsed gives null and is left out.
-          t = GetBrukerSpectrumData(fi.FullName); 
-          if (t != null)
-            DB_Records.Add(t);
+          parsed = GetBrukerSpectrumData(fi.FullName); 
+          if (parsed != null)
+            records.Add(parsed);
         } 
       }
 
-      var DB_Sorted = from rec in DB_Records
+      var DB_Sorted = from rec in records
                     select rec;
 
       DB_Sorted = from rec in DB_Sorted
@@ -262,14 +262,14 @@ namespace VelviDor.Common.DataManipulation {
       SetLimitsProgressBar(0, 6000); 
       int count = DB_Sorted.Count(); 
      
-      var s = new List<string>();
-      string ss;
+      var strainKeys = new List<string>();
+      string strainKey;
       for (int i = 0; i < count; i++)
       {
         // The key is Genus+Species+Strain without separators. It is used only to find repeated
         // records.
-        ss = DB_Sorted.ElementAt(i).Genus + DB_Sorted.ElementAt(i).Species + DB_Sorted.ElementAt(i).Strain;
-        s.Add(ss); 
+        strainKey = DB_Sorted.ElementAt(i).Genus + DB_Sorted.ElementAt(i).Species + DB_Sorted.ElementAt(i).Strain;
+        strainKeys.Add(strainKey); 
         IncreasePositionProgressBar();
         System.Windows.Forms.Application.DoEvents();
       }
@@ -278,55 +278,55 @@ namespace VelviDor.Common.DataManipulation {
       ShowProgressBar();
       SetLimitsProgressBar(0, 6000);
 
-      int k = 0;
+      int duplicateCount = 0;
       for (int i = 0; i < count-1; i++) {
         IncreasePositionProgressBar();
         System.Windows.Forms.Application.DoEvents(); 
 
         for (int j = i + 1; j < count; j++) {
-          if (s.ElementAt(i).Equals( s.ElementAt(j)) == true) {
+          if (strainKeys.ElementAt(i).Equals( strainKeys.ElementAt(j)) == true) {
             // Later duplicates get "-index" appended. Example: a repeat at index 7 of strain "_x"
             // becomes "_x-7".
             DB_Sorted.ElementAt(j).Strain = DB_Sorted.ElementAt(j).Strain + "-" + j.ToString();
-            k = k + 1; 
+            duplicateCount = duplicateCount + 1; 
           }
         }
       }
 
-      int i_h;
+      int nextId;
       // Sequential IDs start at 16405, formatted as four uppercase hex digits: the first is
       // "LT4015", the next "LT4016".
-      i_h = 16405; 
+      nextId = 16405; 
 
       /* Assign sequential unique ID numbers to all spectra */
-      foreach (var _DBsorted in DB_Sorted) {
-        _DBsorted.Strain = String.Format(CultureInfo.InvariantCulture, "LT{0:X4}", i_h);
-        i_h = i_h + 1; 
+      foreach (var entry in DB_Sorted) {
+        entry.Strain = String.Format(CultureInfo.InvariantCulture, "LT{0:X4}", nextId);
+        nextId = nextId + 1; 
       }
 
       var bacteria_ID = new Dictionary<string, string>();
 
       string current = "";
-      string ss1; 
+      string speciesName; 
       // Each "Genus species" takes the ID of its first record in sorted order.
       foreach (var pr in DB_Sorted)
       {
-        ss1 = pr.Genus + " " + pr.Species;
-        if (ss1.Equals(current) == false)
+        speciesName = pr.Genus + " " + pr.Species;
+        if (speciesName.Equals(current) == false)
         {
-          bacteria_ID.Add(ss1, pr.Strain);
-          current = ss1;
+          bacteria_ID.Add(speciesName, pr.Strain);
+          current = speciesName;
         }
       }
 
       var br_species = bacteria_ID.Keys;
 
       // 1) save only species and strain in new File
-      using (var tr = new StreamWriter("new_base_species.txt"))
+      using (var writer = new StreamWriter("new_base_species.txt"))
       {
         foreach (var bac in br_species)
         {
-          tr.WriteLine("{0}", bac);
+          writer.WriteLine("{0}", bac);
         }
       }
 
@@ -364,29 +364,29 @@ namespace VelviDor.Common.DataManipulation {
 
       // LIS species with no match in the converted base are written to not_found.txt with their
       // IDs.
-      var ss_not_mached = LIS_bac_id.Except(br_species);
-      var ss_mached = LIS_bac_id.Intersect(br_species);
+      var notMatched = LIS_bac_id.Except(br_species);
+      var matched = LIS_bac_id.Intersect(br_species);
 
-      using (var tr = new StreamWriter("not_found.txt"))
+      using (var writer = new StreamWriter("not_found.txt"))
       {
-        foreach (var bac in ss_not_mached)
+        foreach (var bac in notMatched)
         {
-          tr.WriteLine("{0}\t{1}", bac, bacteria_ID_from_file[bac]);
+          writer.WriteLine("{0}\t{1}", bac, bacteria_ID_from_file[bac]);
         }
       }
 
 
-      string pu, pv;
+      string species, lisId;
 
-      foreach (var _DB_sorted in DB_Sorted)
+      foreach (var entry in DB_Sorted)
       {
-        pu = _DB_sorted.Genus + " " + _DB_sorted.Species;
-        if (bacteria_ID_from_file.TryGetValue(pu, out pv))
+        species = entry.Genus + " " + entry.Species;
+        if (bacteria_ID_from_file.TryGetValue(species, out lisId))
         {
-          _DB_sorted.Strain = pv;
+          entry.Strain = lisId;
           // Removing the matched entry means only the first record of each species receives the
           // LIS ID. Later records keep their LT numbers.
-          bacteria_ID_from_file.Remove(pu);
+          bacteria_ID_from_file.Remove(species);
           //на данном отрезке цикла каждый раз удаляем вытащенные из общего состава значения
         }
       }
@@ -398,26 +398,26 @@ namespace VelviDor.Common.DataManipulation {
                 orderby rec.Genus, rec.Species, rec.Strain
                 select rec;
 
-      using (var tr = new StreamWriter("br_db_strains.txt"))
+      using (var writer = new StreamWriter("br_db_strains.txt"))
       {
-        foreach (var _DBs in DBS)
-          tr.WriteLine("{0} {1}\t{2}", _DBs.Genus, _DBs.Species, _DBs.Strain);
+        foreach (var entry in DBS)
+          writer.WriteLine("{0} {1}\t{2}", entry.Genus, entry.Species, entry.Strain);
       }
 
       // save txt file
-      using (var tr = new StreamWriter("br_db.txt")) {
-        foreach (var _DBs in DBS) {
-          string s_genus = _DBs.Genus;
-          string s_species = _DBs.Species;
-          string s_strainID = _DBs.Strain;
-          string s_massive = s_genus + " " + s_species + " " + s_strainID;
+      using (var writer = new StreamWriter("br_db.txt")) {
+        foreach (var entry in DBS) {
+          string s_genus = entry.Genus;
+          string s_species = entry.Species;
+          string s_strainID = entry.Strain;
+          string name = s_genus + " " + s_species + " " + s_strainID;
 
-          foreach (var x in _DBs.mass) {
+          foreach (var x in entry.mass) {
             // Same mass<TAB>intensity<TAB>name layout that GetUserDatabase parses.
-            tr.WriteLine("{0}\t{1}\t{2}", x.X, x.Y, s_massive);
+            writer.WriteLine("{0}\t{1}\t{2}", x.X, x.Y, name);
           }
         }
-        tr.Close(); 
+        writer.Close(); 
       }
     } // LoadBrukerSpectraBase()
 
@@ -434,9 +434,9 @@ namespace VelviDor.Common.DataManipulation {
           return null;
 
         var gpSpectrumCollection = xDoc.Elements().FirstOrDefault();
-        var gpSpectra = gpSpectrumCollection.Attribute("name").Value; 
+        var spectrumName = gpSpectrumCollection.Attribute("name").Value; 
 
-        var parts = gpSpectra.Split(Helper.SpaceCharArray);
+        var parts = spectrumName.Split(Helper.SpaceCharArray);
         converted_MSP.Strain = "";
         // Words after genus and species become the strain, each prefixed with "_". Example: "A b c
         // d" gives "_c_d".
@@ -492,24 +492,24 @@ namespace VelviDor.Common.DataManipulation {
         foreach (var peak in peaks.Elements())
         {
           var mass   = Helper.ToDouble(peak.Attribute("mass").Value); // m/z (i.e. mass)
-          var kv     = Helper.ToDouble(peak.Attribute("relativeIntensity").Value);
+          var relativeIntensity     = Helper.ToDouble(peak.Attribute("relativeIntensity").Value);
 
           // Relative intensity is scaled to percent. Below 10 it keeps one decimal, otherwise
           // none: 0.0534 gives 5.3 and 0.456 gives 46. The result is then clamped to 0.1..100.
-          kv = kv * 100;
+          relativeIntensity = relativeIntensity * 100;
           // Mass is rounded to a whole m/z.
-          var dot    = Math.Round(mass, 0);             // dots m/z (i.e. mass)
+          var roundedMass    = Math.Round(mass, 0);             // rounded m/z (i.e. mass)
           double intens;
-          if (kv < 10)
-            intens = Math.Round(kv, 1);
+          if (relativeIntensity < 10)
+            intens = Math.Round(relativeIntensity, 1);
           else
-            intens = Math.Round(kv, 0);
+            intens = Math.Round(relativeIntensity, 0);
           if (intens < 0.1)
             intens = 0.1;
           if (intens > 100)
             intens = 100;
 
-          var p      = new System.Windows.Point(dot, intens);
+          var p      = new System.Windows.Point(roundedMass, intens);
 
           converted_MSP.mass.Add(p);
         }
@@ -556,13 +556,13 @@ namespace VelviDor.Common.DataManipulation {
 
             if (reader.NodeType == XmlNodeType.Text) {
               if (_continuumDataMassIntensityPair) {
-                  var _s_masses = reader.Value.Split(Helper.NewLineCharArray);
+                  var lines = reader.Value.Split(Helper.NewLineCharArray);
                 // Skips the first split piece and the last two, which are taken as the empty or
                 // partial lines around the data block.
-                for (var i = 1; i < _s_masses.Length - 2; i++) {
-                  var _spectra = _s_masses[i].Split(Helper.TabCharArray);
-                  peaks.Add(new System.Windows.Point(Helper.ToDouble(_spectra[0]),
-                                          Helper.ToDouble(_spectra[1])));
+                for (var i = 1; i < lines.Length - 2; i++) {
+                  var columns = lines[i].Split(Helper.TabCharArray);
+                  peaks.Add(new System.Windows.Point(Helper.ToDouble(columns[0]),
+                                          Helper.ToDouble(columns[1])));
                 }
                 // Only the first text node after the element is read.
                 break;
@@ -616,7 +616,7 @@ namespace VelviDor.Common.DataManipulation {
 
       //Связываем поток с файловым потоком 
       var output = new FileStream(fileName, FileMode.Create);
-      PdfWriter Writer = PdfWriter.GetInstance(doc, output); 
+      PdfWriter writer = PdfWriter.GetInstance(doc, output); 
 
       //Открываем документ 
       doc.Open();
@@ -632,15 +632,15 @@ namespace VelviDor.Common.DataManipulation {
       IPipeline pipeline =
         new CssResolverPipeline(cssResolver,
         new HtmlPipeline(htmlPipelineContext,
-        new PdfWriterPipeline(doc, Writer)));
+        new PdfWriterPipeline(doc, writer)));
       // XML Worker
       XMLWorker worker = new XMLWorker(pipeline, true);
       // The input text is parsed as HTML through the CSS, HTML and PDF pipelines into doc.
-      XMLParser p = new XMLParser(true, worker, System.Text.Encoding.Unicode);
+      XMLParser parser = new XMLParser(true, worker, System.Text.Encoding.Unicode);
       try
       {
         using (var input = File.OpenText(pathToInReadmeTxt))
-          p.Parse(input);
+          parser.Parse(input);
         // The document is closed only after a successful parse. On error the file is closed and
         // removed, and the error is logged and shown.
         doc.Close();
@@ -695,23 +695,23 @@ namespace VelviDor.Common.DataManipulation {
               break; 
 
             xml.WriteStartElement("Species");
-            string s;
-            s = _bacteriaModel.PatternId;
+            string patternId;
+            patternId = _bacteriaModel.PatternId;
 
-            s = RemovePlus(s);
+            patternId = RemovePlus(patternId);
 
             // PatternId needs at least two space-separated words. Genus and species form the key
             // into _bacteria_ID, which throws if the species has no ID.
-            var items = s.Split(Helper.SpaceCharArray);
-            string ss = items[0] + " " + items[1];
+            var items = patternId.Split(Helper.SpaceCharArray);
+            string speciesName = items[0] + " " + items[1];
             // Any state other than the two complete states is reported as "Red".
             var stateStr = _bacteriaModel.State == CellState.CompleteGreen ? "Green"
                 : _bacteriaModel.State == CellState.CompleteYellow ? "Yellow"
                 : "Red";
             xml.WriteAttributeString("State", stateStr);
             xml.WriteAttributeString("Score", _bacteriaModel.Total_Score.ToString(CultureInfo.InvariantCulture));
-            xml.WriteAttributeString("ID", _bacteria_ID[ss]);
-            xml.WriteAttributeString("Name", ss);
+            xml.WriteAttributeString("ID", _bacteria_ID[speciesName]);
+            xml.WriteAttributeString("Name", speciesName);
             xml.WriteEndElement();
 
 
