@@ -407,10 +407,7 @@ namespace VelviDor.Common.DataManipulation {
       // save txt file
       using (var writer = new StreamWriter("br_db.txt")) {
         foreach (var entry in DBS) {
-          string s_genus = entry.Genus;
-          string s_species = entry.Species;
-          string s_strainID = entry.Strain;
-          string name = s_genus + " " + s_species + " " + s_strainID;
+          string name = entry.Genus + " " + entry.Species + " " + entry.Strain;
 
           foreach (var x in entry.mass) {
             // Same mass<TAB>intensity<TAB>name layout that GetUserDatabase parses.
@@ -452,11 +449,9 @@ namespace VelviDor.Common.DataManipulation {
         if (parts[1] != null && parts[1].Length > 0)
           converted_MSP.Species = parts[1];  
 
-        string prefix;
         // Species written as "sp[...]" collapse to plain "sp".
         if (converted_MSP.Species.Length > 2) {
-          prefix = converted_MSP.Species.Substring(0, 3);
-          if (prefix.Equals("sp["))
+          if (converted_MSP.Species.Substring(0, 3).Equals("sp["))
             converted_MSP.Species = "sp";
         }
 
@@ -509,9 +504,7 @@ namespace VelviDor.Common.DataManipulation {
           if (intens > 100)
             intens = 100;
 
-          var p      = new System.Windows.Point(roundedMass, intens);
-
-          converted_MSP.mass.Add(p);
+          converted_MSP.mass.Add(new System.Windows.Point(roundedMass, intens));
         }
       } // try 
       catch
@@ -535,8 +528,7 @@ namespace VelviDor.Common.DataManipulation {
         ConformanceLevel = ConformanceLevel.Fragment,
         CloseInput = true
       };
-      var cellEvt = new CellEventArgs(plateRow, plateColumn);
-      var folderName = cellEvt.WellName;
+      var folderName = new CellEventArgs(plateRow, plateColumn).WellName;
       var fileName = Path.Combine(PathHelper.PathToActiveFolder,
                                   ActiveSubdirectory,
                                   folderName,
