@@ -591,7 +591,7 @@ namespace VelviDor.Common.DataManipulation {
     /// <param name="output_file">Path to output file</param>
     public static void CreatePDF(string input_file, string output_file) {
 
-      var pathToInReadmeTxt = Path.Combine(RInitParams.MainDir, input_file);
+      var inputPath = Path.Combine(RInitParams.MainDir, input_file);
       var fileName          = Path.Combine(RInitParams.MainDir, output_file);
       // Removes any previous report before writing a new one.
       File.Delete(fileName);
@@ -631,7 +631,7 @@ namespace VelviDor.Common.DataManipulation {
       XMLParser parser = new XMLParser(true, worker, System.Text.Encoding.Unicode);
       try
       {
-        using (var input = File.OpenText(pathToInReadmeTxt))
+        using (var input = File.OpenText(inputPath))
           parser.Parse(input);
         // The document is closed only after a successful parse. On error the file is closed and
         // removed, and the error is logged and shown.
