@@ -69,9 +69,9 @@ namespace Velvidor.Common.Calc
             double b = 0.0;
             double c = 0.0;
 
-            List<double> calib_masses = new List<double>( new double[] { 0, 1, 0 } );
+            List<double> neutral_constants = new List<double>( new double[] { 0, 1, 0 } );
 
-            List<double> const_list1 = SComparer.LoadCalibMasses(cmassesPath);
+            List<double> calibrant_masses = SComparer.LoadCalibMasses(cmassesPath);
 
             double noise_value = 4;
 
@@ -82,11 +82,11 @@ namespace Velvidor.Common.Calc
             Spectrum spectrum = Spectrum.LoadXml(cspectraPath, 3000);
             spectrum.processSpectrum2(3, noise_value);
 
-            bool not_Idiphyr = true;
+            bool skip_calibration = true;
 
             string file_name = System.IO.Path.GetFileName(cspectraPath);
 
-            // not_Idiphyr stays true only when every check below passes. The before and after
+            // skip_calibration stays true only when every check below passes. The before and after
             // coefficient lists must match pair by pair, in the same order and count.
             // AutoCalibrateSAI must be longer than two characters. The calibrator name must be
             // non-null and must not contain "oli". Info mode and the file "00.xml" always force a
@@ -101,42 +101,42 @@ namespace Velvidor.Common.Calc
                     {
                         if (DataFrontEnd.SAIcalibfile_calib_coeff_before[i].Item1 != DataFrontEnd.SAIcalibfile_calib_coeff_after[i].Item1)
                         {
-                            not_Idiphyr = false;
+                            skip_calibration = false;
                         }
                         if (DataFrontEnd.SAIcalibfile_calib_coeff_before[i].Item2 != DataFrontEnd.SAIcalibfile_calib_coeff_after[i].Item2)
                         {
-                            not_Idiphyr = false;
+                            skip_calibration = false;
                         }
                     }
                 }
                 else
                 {
-                    not_Idiphyr = false;
+                    skip_calibration = false;
                 }
             }
             else
             {
-               not_Idiphyr = false;
+               skip_calibration = false;
             }
 
 
             if ((DataFrontEnd.AutoCalibrateSAI == null) || (DataFrontEnd.AutoCalibrateSAI.Length <= 2))
             {
-                not_Idiphyr = false;
+                skip_calibration = false;
             }
 
             if (DataFrontEnd.calibrator_name == null)
             {
-                not_Idiphyr = false;
+                skip_calibration = false;
             }
             else
             {
-                if (DataFrontEnd.calibrator_name.Contains("oli")) not_Idiphyr = false;
+                if (DataFrontEnd.calibrator_name.Contains("oli")) skip_calibration = false;
             }
 
             // The coefficients are unchanged since the last read, so zeroed constants are written
             // with the status "no SAI calib".
-            if (not_Idiphyr)
+            if (skip_calibration)
             {
                 DataFrontEnd.Status_Calib += "no SAI calib";
                 ClearCalibConst(outconsPath);
@@ -180,17 +180,17 @@ namespace Velvidor.Common.Calc
             // The position of the highest point is taken before peak picking and passed to
             // CalcCalibConstants as the starting peak.
             double Initial_peak_Position = spectrum.GetMaximumMass();
-            spectrum.peakPicking(peak_width, 3000, calib_masses);
+            spectrum.peakPicking(peak_width, 3000, neutral_constants);
 
             List<Tuple<double, double>> matches = spectrum.get_mass_intens();
 
-            string file_name2 = "";
-            // In info mode file_name2 stays "" and no peak file is written. The empty path is
+            string peaks_file_name = "";
+            // In info mode peaks_file_name stays "" and no peak file is written. The empty path is
             // still passed to CalcCalibConstants.
-            if (!info_mode) file_name2 = Path.Combine(PathHelper.PathToActiveFolder, DataFrontEnd.ActiveSubdirectory, RInitParams.BisCalibratorPeaks);
+            if (!info_mode) peaks_file_name = Path.Combine(PathHelper.PathToActiveFolder, DataFrontEnd.ActiveSubdirectory, RInitParams.BisCalibratorPeaks);
             if (!info_mode)
             {
-                using (StreamWriter st = new StreamWriter(file_name2))
+                using (StreamWriter st = new StreamWriter(peaks_file_name))
                 {
                     st.WriteLine("mass\tintensity");
                     foreach (Tuple<double, double> peak in matches)
@@ -201,8 +201,8 @@ namespace Velvidor.Common.Calc
             }
 
 
-            List<double> result = SComparer.CalcCalibConstants(spectrum, const_list1, 10,
-                DataFrontEnd.approximation_max_degree, Initial_peak_Position, file_name2);
+            List<double> result = SComparer.CalcCalibConstants(spectrum, calibrant_masses, 10,
+                DataFrontEnd.approximation_max_degree, Initial_peak_Position, peaks_file_name);
 
             // The coefficients come back lowest order first, so result[0] goes to c and result[2]
             // goes to a. Any entries past the third are ignored.
@@ -253,29 +253,29 @@ namespace Velvidor.Common.Calc
                             spectrum.processSpectrum(3, noise_value);
                             spectrum.peakPicking(70, 3000, result);
 
-                            Dictionary<string, double> d;
+                            Dictionary<string, double> scores;
                             try
                             {
-                                d = SComparer.CompSpSl(spectrum, SpecCalc.currentLib, false);
+                                scores = SComparer.CompSpSl(spectrum, SpecCalc.currentLib, false);
                             }
                             catch (Exception ex)
                             {
                                 throw new Exception("Error while comparsion spectrum with library.", ex);
                             }
 
-                            List<KeyValuePair<string, double>> d1 = d.ToList();
+                            List<KeyValuePair<string, double>> sorted_scores = scores.ToList();
                             // The list is sorted by descending score, so the first name containing
                             // BS_Strain, compared case-insensitively, is that strain's best score.
-                            d1.Sort((x, y) => y.Value.CompareTo(x.Value));
+                            sorted_scores.Sort((x, y) => y.Value.CompareTo(x.Value));
 
-                            string RInitParamsBSSpecLower = RInitParams.BS_Strain.ToLower();
-                            for (int i = 0; i < d1.Count; i++)
+                            string strain_lower = RInitParams.BS_Strain.ToLower();
+                            for (int i = 0; i < sorted_scores.Count; i++)
                             {
-                                KeyValuePair<string, double> valu = d1[i];
-                                string DataFrontEndname_i_Lower = valu.Key.ToLower();
-                                if (DataFrontEndname_i_Lower.Contains(RInitParamsBSSpecLower))
+                                KeyValuePair<string, double> name_score = sorted_scores[i];
+                                string name_lower = name_score.Key.ToLower();
+                                if (name_lower.Contains(strain_lower))
                                 {
-                                    DataFrontEnd.DELTA_score = DataFrontEnd.GetProbability(d1[i].Value);
+                                    DataFrontEnd.DELTA_score = DataFrontEnd.GetProbability(sorted_scores[i].Value);
                                     // A probability at or above Calibration_BisYellow passes.
                                     // Anything lower appends "bad ID". Either way only the first
                                     // match is checked.
@@ -874,27 +874,27 @@ namespace Velvidor.Common.Calc
                 return new KeyValuePair<string, double>("", 0);
             }
 
-            Dictionary<string, double> d;
+            Dictionary<string, double> scores;
             try
             {
-                d = SComparer.CompSpSl(spectrum, SpecCalc.currentLib, false);
+                scores = SComparer.CompSpSl(spectrum, SpecCalc.currentLib, false);
             }
             catch (Exception ex)
             {
                 throw new Exception("Error while comparsion spectrum with library.", ex);
             }
 
-            List<KeyValuePair<string, double>> d1 = d.ToList();
-            d1.Sort((x, y) => y.Value.CompareTo(x.Value));
+            List<KeyValuePair<string, double>> sorted_scores = scores.ToList();
+            sorted_scores.Sort((x, y) => y.Value.CompareTo(x.Value));
 
             // A null sample_name returns the top-scoring entry. Otherwise the best-scoring entry
             // whose name matches is returned.
             if (sample_name == null)
             {
-                return d1.First();
+                return sorted_scores.First();
             }
 
-            foreach (KeyValuePair<string, double> nameScore in d1)
+            foreach (KeyValuePair<string, double> nameScore in sorted_scores)
             {
                 if (DataFrontEnd.CompareNames(nameScore.Key, sample_name))
                 {
