@@ -407,20 +407,18 @@ namespace Velvidor.Common.Calc
             // of 3000.
             if (DataFrontEnd.Method_Olig) noiseWindow = noiseWindow * 4;
 
-            Spectrum spect1;
-            Spectrum spect2;
+            Spectrum processedSpectrum;
+            Spectrum goodRangeSpectrum;
             Spectrum prePickingSpectrum;
-
-            string path = @params["input"];
 
             float min_mass = 3000;
             if (DataFrontEnd.Method_Olig) min_mass = 2300;
 
-            spect1 = Spectrum.LoadXml(path, min_mass);
-            spect1.processSpectrum2(3, noiseWindow);
+            processedSpectrum = Spectrum.LoadXml(@params["input"], min_mass);
+            processedSpectrum.processSpectrum2(3, noiseWindow);
 
-            spect2 = Spectrum.LoadXml(@params["input"], min_mass);
-            spect2.processSpectrum2(3, noiseWindow);
+            goodRangeSpectrum = Spectrum.LoadXml(@params["input"], min_mass);
+            goodRangeSpectrum.processSpectrum2(3, noiseWindow);
 
             prePickingSpectrum = Spectrum.LoadXml(@params["input"], min_mass);
 
@@ -433,7 +431,7 @@ namespace Velvidor.Common.Calc
             double windowSize = 100;
             prePickingSpectrum.selectIsolatedPeaks(windowSize);
 
-            List<Tuple<double, double>> res = prePickingSpectrum.calcResolution(spect1, windowSize);
+            List<Tuple<double, double>> res = prePickingSpectrum.calcResolution(processedSpectrum, windowSize);
             // The resolution report is written next to the peak file, with ".res" appended to its
             // name.
             string fileResPath = @params["out_peaks"] + ".res";
@@ -448,9 +446,9 @@ namespace Velvidor.Common.Calc
 
             prePickingSpectrum = Spectrum.LoadXml(@params["input"], min_mass);
             prePickingSpectrum.processSpectrum(3, noiseWindow);
-            spect2 = spect2.CutSpectrum(DataFrontEnd.min_mass_for_good, DataFrontEnd.max_mass_for_good);
+            goodRangeSpectrum = goodRangeSpectrum.CutSpectrum(DataFrontEnd.min_mass_for_good, DataFrontEnd.max_mass_for_good);
 
-            Tuple<double, double> max_peak = spect2.GetMaximumIntensity();
+            Tuple<double, double> max_peak = goodRangeSpectrum.GetMaximumIntensity();
 
             // A weak spectrum stops identification before any report except the .res file is
             // written. Oligo mode ignores this limit.
@@ -464,15 +462,15 @@ namespace Velvidor.Common.Calc
 
             // Only a quarter of the point count is requested. For example, 20000 points gives
             // 5000.
-            int last = spect1.GetCount() / 4;
-            List<Tuple<double, double>> newPeaks = spect1.get_mass_intens(last);
+            int last = processedSpectrum.GetCount() / 4;
+            List<Tuple<double, double>> spectrumPoints = processedSpectrum.get_mass_intens(last);
 
             string fileSpecPath = @params["out_spectrum"];
 
             using (StreamWriter st = new StreamWriter(fileSpecPath))
             {
                 st.WriteLine("mass\tintensity");
-                foreach (Tuple<double, double> peak in newPeaks)
+                foreach (Tuple<double, double> peak in spectrumPoints)
                 {
                     st.WriteLine("{0}\t{1}", peak.Item1, peak.Item2);
                 }
@@ -482,38 +480,38 @@ namespace Velvidor.Common.Calc
 
             List<Tuple<double, double>> peaks = prePickingSpectrum.get_mass_intens();
 
-            string fileOutsPath = @params["out_peaks"];
+            string filePeaksPath = @params["out_peaks"];
 
-            using (StreamWriter st = new StreamWriter(fileOutsPath))
+            using (StreamWriter st = new StreamWriter(filePeaksPath))
             {
                 st.WriteLine("mass\tintensity");
                 foreach (Tuple<double, double> peak in peaks)
                 {
                     // Mass and intensity are rounded to whole numbers for the peak report.
-                    int tmp1 = (int)Math.Round(peak.Item1);
-                    int tmp2 = (int)Math.Round(peak.Item2);
+                    int mass = (int)Math.Round(peak.Item1);
+                    int intensity = (int)Math.Round(peak.Item2);
 
                     if (DataFrontEnd.Method_Olig)
                     {
                         // In oligo mode only peaks with rounded intensity above 22 are written.
                         // Otherwise every peak is written.
-                        if (tmp2 > 22)
+                        if (intensity > 22)
                         {
-                            st.WriteLine("{0:D}\t{1:D}", tmp1, tmp2);
+                            st.WriteLine("{0:D}\t{1:D}", mass, intensity);
                         }
                     }
                     else
                     {
 
-                        st.WriteLine("{0:D}\t{1:D}", tmp1, tmp2);
+                        st.WriteLine("{0:D}\t{1:D}", mass, intensity);
 
                     }
 
                 }
             }
 
-            Dictionary<string, double> comp_SpSL_product = null;
-            List<KeyValuePair<string, double>> d2_sl = null;
+            Dictionary<string, double> protein_scores = null;
+            List<KeyValuePair<string, double>> sorted_protein_scores = null;
 
             // The protein-library ranking is only built when protein_database is set. It feeds the
             // bonus column in the score report.
@@ -521,68 +519,68 @@ namespace Velvidor.Common.Calc
             {
                 try
                 {
-                    comp_SpSL_product = SComparer.CompSpSl(prePickingSpectrum, SpecCalc.proteinLib, false);
+                    protein_scores = SComparer.CompSpSl(prePickingSpectrum, SpecCalc.proteinLib, false);
                 }
                 catch (Exception ex)
                 {
                     throw new Exception("Error while comparsion spectrum with library.", ex);
                 }
-                d2_sl = comp_SpSL_product.ToList();
-                d2_sl.Sort((x, y) => y.Value.CompareTo(x.Value));
+                sorted_protein_scores = protein_scores.ToList();
+                sorted_protein_scores.Sort((x, y) => y.Value.CompareTo(x.Value));
             }
 
-            Dictionary<string, double> d;
+            Dictionary<string, double> scores;
             try
             {
-                d = SComparer.CompSpSl(prePickingSpectrum, SpecCalc.currentLib, false);
+                scores = SComparer.CompSpSl(prePickingSpectrum, SpecCalc.currentLib, false);
             }
             catch (Exception ex)
             {
                 throw new Exception("Error while comparsion spectrum with library.", ex);
             }
 
-            List<KeyValuePair<string, double>> d1 = d.ToList();
-            d1.Sort((x, y) => y.Value.CompareTo(x.Value));
+            List<KeyValuePair<string, double>> sorted_scores = scores.ToList();
+            sorted_scores.Sort((x, y) => y.Value.CompareTo(x.Value));
 
             string mixPath = @params["out_mix"];
 
-            var counter = 0; var counter_tmp = 0;
+            var green_count = 0; var yellow_count = 0;
             var used_strains = new List<BacteriaName>();
             var speciesNamesList = new List<string>();
             var genusList = new List<string>();
 
-            for (int i = 0; i < d1.Count; ++i)
+            for (int i = 0; i < sorted_scores.Count; ++i)
             {
 
                 // The scores are sorted descending. Green entries are counted and collected.
                 // Entries between red and yellow are counted separately. The first entry at or
                 // below New_BisRed ends the loop.
-                double GetProbCurrent = DataFrontEnd.GetProbability(d1[i].Value);
+                double probability = DataFrontEnd.GetProbability(sorted_scores[i].Value);
 
-                if (GetProbCurrent >= DataFrontEnd.New_BisYellow)
+                if (probability >= DataFrontEnd.New_BisYellow)
                 {
                     // Each library name must have at least two space-separated words, the genus
                     // and the species. Otherwise indexing [1] throws.
-                    var tmp = d1[i].Key.ToLower().Split(Helper.SpaceCharArray)[0];
-                    string tmp2 = d1[i].Key.ToLower().Split(Helper.SpaceCharArray)[1];
+                    var genus = sorted_scores[i].Key.ToLower().Split(Helper.SpaceCharArray)[0];
+                    string species = sorted_scores[i].Key.ToLower().Split(Helper.SpaceCharArray)[1];
 
-                    used_strains.Add(new BacteriaName {Genus = tmp, Species = tmp2});
+                    used_strains.Add(new BacteriaName {Genus = genus, Species = species});
                     // Genera from list positions at or beyond MaxLinesReport are not added, so the
                     // mixture report only reflects the top rows.
-                    if (!genusList.Contains(tmp) && (i < DataFrontEnd.MaxLinesReport))
+                    if (!genusList.Contains(genus) && (i < DataFrontEnd.MaxLinesReport))
                     {
-                        genusList.Add(tmp);
+                        genusList.Add(genus);
                     }
 
-                    counter++;
-                    speciesNamesList.Add(tmp + " " + tmp2);
+                    green_count++;
+                    speciesNamesList.Add(genus + " " + species);
 
                 }
 
                 else
                 {
-                    if (GetProbCurrent <= DataFrontEnd.New_BisRed) break;
-                    counter_tmp++;
+                    if (probability <= DataFrontEnd.New_BisRed) break;
+                    yellow_count++;
 
                 }
             }
@@ -590,21 +588,21 @@ namespace Velvidor.Common.Calc
 
             // The number of score rows depends on the settings. AddGreenToReport shows green rows
             // only. AddYellowToReport adds the yellow rows. Otherwise the report shows up to
-            // MaxLinesReport rows. In the first two cases the count never exceeds d1.Count.
+            // MaxLinesReport rows. In the first two cases the count never exceeds sorted_scores.Count.
             int display_counter = 0;
             if (DataFrontEnd.AddGreenToReport > 0)
             {
-                display_counter = counter;
+                display_counter = green_count;
             }
             else
             {
                 if (DataFrontEnd.AddYellowToReport > 0)
                 {
-                    display_counter = counter + counter_tmp;
+                    display_counter = green_count + yellow_count;
                 }
                 else
                 {
-                    display_counter = Math.Min((int)DataFrontEnd.MaxLinesReport, d1.Count);
+                    display_counter = Math.Min((int)DataFrontEnd.MaxLinesReport, sorted_scores.Count);
                 }
             }
 
@@ -613,7 +611,7 @@ namespace Velvidor.Common.Calc
             // any member of the set are removed. If none remain, every top species belongs to one
             // known group, and the mixture report is suppressed.
             if (speciesNamesList.Count > 2)
-                foreach (var repeat_mix in DataFrontEnd.new_exclude)
+                foreach (var exclusion_set in DataFrontEnd.new_exclude)
                 {
                     var mtop = new List<string>();
 
@@ -624,7 +622,7 @@ namespace Velvidor.Common.Calc
                             mtop.Add(speciesNamesList[row]);
                         }
                     }
-                    foreach (var s in repeat_mix)
+                    foreach (var s in exclusion_set)
                     {
                         string s1 = s.ToLower();
                         if (mtop.Contains(s1))
@@ -643,19 +641,19 @@ namespace Velvidor.Common.Calc
 
 
 
-            using (StreamWriter st4 = new StreamWriter(mixPath))
+            using (StreamWriter st = new StreamWriter(mixPath))
             {
                 // A mixture is reported only when at least two genera are present and no exclusion
                 // set covered the top species.
                 if (genusList.Count < 2 || exclude_for_strains)
                 {
-                    st4.WriteLine("empty");
+                    st.WriteLine("empty");
                 }
                 else
                 {
-                    foreach (string t in genusList)
+                    foreach (string genus in genusList)
                     {
-                        st4.WriteLine("{0}\t{1}", t, "");
+                        st.WriteLine("{0}\t{1}", genus, "");
                     }
                 }
 
@@ -666,7 +664,7 @@ namespace Velvidor.Common.Calc
             double distance = 55555;
             double distance_peak_height = 0;
             double distance_peak_height2 = 0;
-            double distance_peak_height_zero = 0;
+            double distance_peak_mass = 0;
 
             // A position above 10000 enables the check. The peak nearest to it is found first. A
             // hit within 40 with height above 80 gives a warning.
@@ -683,7 +681,7 @@ namespace Velvidor.Common.Calc
                     if (distance_current < distance)
                     {
                         distance_peak_height = peaks_i.Item2;
-                        distance_peak_height_zero = peaks_i.Item1;
+                        distance_peak_mass = peaks_i.Item1;
                         distance = distance_current;
                     }
                 }
@@ -699,7 +697,7 @@ namespace Velvidor.Common.Calc
                 if (Math.Abs(distance) < 50)
                 {
                     distance = 55555;
-                    h_pylory_double_peak_position = distance_peak_height_zero / 2;
+                    h_pylory_double_peak_position = distance_peak_mass / 2;
 
                     foreach (var peaks_i in peaks)
                     {
@@ -753,50 +751,50 @@ namespace Velvidor.Common.Calc
                 }
             }
 
-            var mixPath_1 = @params["out_mix"];
+            var warningsPath = @params["out_mix"];
             // The warnings go to a file with the same name as the mixture report but the extension
             // "agar". It is written even when both warnings are empty.
-            mixPath_1 = Path.ChangeExtension(mixPath_1, "agar");
+            warningsPath = Path.ChangeExtension(warningsPath, "agar");
 
             // ----------------------------------------
 
-            using (StreamWriter st5 = new StreamWriter(mixPath_1))
+            using (StreamWriter st = new StreamWriter(warningsPath))
             {
-                st5.WriteLine("{0}", " " + rotavirus_warning + " " + h_pylory_warning);
+                st.WriteLine("{0}", " " + rotavirus_warning + " " + h_pylory_warning);
             }
 
 
 
             string scorePath = @params["out_scores"];
 
-            using (StreamWriter st2 = new StreamWriter(scorePath))
+            using (StreamWriter st = new StreamWriter(scorePath))
             {
-                st2.WriteLine("name\tscore");
+                st.WriteLine("name\tscore");
                 for (var i = 0; i < display_counter; i++)
                 {
-                    var current_score = d1[i].Value;
+                    var current_score = sorted_scores[i].Value;
                     var protein_in_sl = 0.0;
 
                     if (DataFrontEnd.protein_database)
                     {
-                        var curr_elem = d1[i].Key.Split(Helper.SpaceCharArray)[0];
-                        var curr_elem2 = d1[i].Key.Split(Helper.SpaceCharArray)[1];
+                        var genus = sorted_scores[i].Key.Split(Helper.SpaceCharArray)[0];
+                        var species = sorted_scores[i].Key.Split(Helper.SpaceCharArray)[1];
 
-                        curr_elem = curr_elem.ToLower();
-                        curr_elem2 = curr_elem2.ToLower();
+                        genus = genus.ToLower();
+                        species = species.ToLower();
 
                         // A species gets a bonus column by its rank in the protein library. The
                         // bonus is 0.05 for first place and falls to 0.01 further down. Species
                         // not found get 0.
-                        for (var j = 0; j < d2_sl.Count; j++)
+                        for (var j = 0; j < sorted_protein_scores.Count; j++)
                         {
-                            var tmp2 = d2_sl[j].Key.Split(Helper.SpaceCharArray)[0];
-                            var tmp3 = d2_sl[j].Key.Split(Helper.SpaceCharArray)[1];
+                            var protein_genus = sorted_protein_scores[j].Key.Split(Helper.SpaceCharArray)[0];
+                            var protein_species = sorted_protein_scores[j].Key.Split(Helper.SpaceCharArray)[1];
 
-                            tmp2 = tmp2.ToLower();
-                            tmp3 = tmp3.ToLower();
+                            protein_genus = protein_genus.ToLower();
+                            protein_species = protein_species.ToLower();
 
-                            if (curr_elem.Equals(tmp2) && (curr_elem2.Equals(tmp3)))
+                            if (genus.Equals(protein_genus) && (species.Equals(protein_species)))
                             {
                                 if (j == 0)
                                 {
@@ -833,7 +831,7 @@ namespace Velvidor.Common.Calc
 
                     }
 
-                    st2.WriteLine("{0}\t{1:F2}\t{2:F2}", d1[i].Key, current_score, protein_in_sl);
+                    st.WriteLine("{0}\t{1:F2}\t{2:F2}", sorted_scores[i].Key, current_score, protein_in_sl);
 
                 }
             }
