@@ -917,7 +917,7 @@ namespace Velvidor.Common.Calc
 
 
             double[,] spectral_data = new double[96, 60];
-            double y;
+            double value;
 
             var I = new List<double>();
 
@@ -943,9 +943,9 @@ namespace Velvidor.Common.Calc
 
                     for (var c = 0; c < maxc; c++)
                     {
-                        y = Helper.ToDouble(currentLine[c]);
-                        spectral_data[c, maxb] = y;
-                        if (Math.Abs(y) > max_read) max_read = Math.Abs(y);
+                        value = Helper.ToDouble(currentLine[c]);
+                        spectral_data[c, maxb] = value;
+                        if (Math.Abs(value) > max_read) max_read = Math.Abs(value);
 
                     }
                     maxb++;
@@ -970,20 +970,20 @@ namespace Velvidor.Common.Calc
             for (int c = 0; c < maxc; c++)
             {
                 I.Clear();
-                double maxim_cur = spectral_data[c, 0];
+                double column_max = spectral_data[c, 0];
                 for (var b1 = 0; b1 < maxb; b1++)
                 {
-                    double tmp1 = spectral_data[c, b1];
-                    if (tmp1 > maxim_cur) maxim_cur = tmp1;
+                    double intensity = spectral_data[c, b1];
+                    if (intensity > column_max) column_max = intensity;
                 }
                 for (var b1 = 0; b1 < maxb; b1++)
                 {
-                    double tmp1 = spectral_data[c, b1];
+                    double intensity = spectral_data[c, b1];
 
                     // A column whose maximum is below 0.999 is treated as normalised and scaled by
                     // 32000. For example, 0.5 becomes 16000.
-                    if (Math.Abs(maxim_cur) < 0.999) tmp1 = tmp1 * 32000;
-                    I.Add(tmp1);
+                    if (Math.Abs(column_max) < 0.999) intensity = intensity * 32000;
+                    I.Add(intensity);
                 }
 
                 DataFrontEnd.initial = new List<double>(I);
@@ -1035,16 +1035,16 @@ namespace Velvidor.Common.Calc
                 {
                     if (processed_ok)
                     {
-                        int N_I = DataFrontEnd.extended_curve.Count;
+                        int extended_count = DataFrontEnd.extended_curve.Count;
                         // This maps extended-curve indices back to cycle numbers. For example, 600
-                        // extended points over 60 cycles gives k_tmp = 10, so index 25 is written
+                        // extended points over 60 cycles gives points_per_cycle = 10, so index 25 is written
                         // as 2.5.
-                        double k_tmp = (double)N_I / I.Count;
-                        for (var i = 0; i < N_I; i++)
+                        double points_per_cycle = (double)extended_count / I.Count;
+                        for (var i = 0; i < extended_count; i++)
                         {
-                            double tmp2 = i / k_tmp;
+                            double cycle = i / points_per_cycle;
                             writer.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}",
-                                      tmp2,
+                                      cycle,
                                      DataFrontEnd.extended_curve[i],
                                      DataFrontEnd.extended_derivative1[i],
                                      DataFrontEnd.extended_derivative2[i],
@@ -1133,12 +1133,12 @@ namespace Velvidor.Common.Calc
         /// </summary>
         public static void Sp_print(Spectrum spectrum, Spectrum spectrum_copy)
         {
-            var dl = spectrum_copy.get_mass_intens();
-            var I = spectrum.get_mass_intens();
+            var processed = spectrum_copy.get_mass_intens();
+            var raw = spectrum.get_mass_intens();
 
             using (var writer = new StreamWriter(@"C:\TMP\sp_intens.txt"))
             {
-                for (int i = I.Count, N = 0; N < i; N++) writer.WriteLine("{0}\t{1}\t{2}", I[N].Item1, dl[N].Item2, I[N].Item2);
+                for (int count = raw.Count, i = 0; i < count; i++) writer.WriteLine("{0}\t{1}\t{2}", raw[i].Item1, processed[i].Item2, raw[i].Item2);
             }
         }
 
