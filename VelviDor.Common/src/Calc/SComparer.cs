@@ -89,9 +89,8 @@ namespace Velvidor.Common.Calc
         private static List<Peak> getPeaks(Spectrum sp, bool _isQuery)
         {
             List<Peak> peaks = new List<Peak>(0);
-            List<Tuple<double, double>> Lp = sp.get_mass_intens();
 
-            peaks.AddRange(Lp.Select((point, i) => new Peak(point.Item1, point.Item2, i, _isQuery)));
+            peaks.AddRange(sp.get_mass_intens().Select((point, i) => new Peak(point.Item1, point.Item2, i, _isQuery)));
 
             return peaks;
         }
@@ -178,16 +177,15 @@ namespace Velvidor.Common.Calc
 
             List<Peak> Lp2 = getPeaks(sp2, false);
 
-            IEnumerable<Peak> listsConcat = Lp1.Concat(Lp2);
-            List<Peak> ListComp = listsConcat.ToList();
+            List<Peak> ListComp = Lp1.Concat(Lp2).ToList();
 
             // The forward-only window scan below depends on this ascending sort.
             ListComp = ListComp.OrderBy(o => o.get_mass()).ToList();
 
-            List<bool> isComparible = new List<bool>(new bool[ListComp.Count]);
+            List<bool> isMatched = new List<bool>(new bool[ListComp.Count]);
 
-            List<double> prods = new List<double>();
-            List<double> statevs = new List<double>();
+            List<double> queryVector = new List<double>();
+            List<double> stateVector = new List<double>();
             int num_comp = 0;
 
             for (int k = 0; k < ListComp.Count; k++)
@@ -207,8 +205,8 @@ namespace Velvidor.Common.Calc
                     // compare only peaks from different spectra
                     if (ListComp[i].isQuery() != ListComp[k].isQuery())
                     {
-                        isComparible[k] = true;
-                        isComparible[i] = true;
+                        isMatched[k] = true;
+                        isMatched[i] = true;
 
                         // idQuery points at whichever of k and i is the query peak.
                         int idQuery = k;
@@ -216,27 +214,27 @@ namespace Velvidor.Common.Calc
                         {
                             idQuery = i;
                         }
-                        prods.Add(ListComp[idQuery].get_intensity()); // for vector of query
+                        queryVector.Add(ListComp[idQuery].get_intensity()); // for vector of query
                         // k + i - idQuery is the other index of the pair: i when idQuery is k, and
                         // k when idQuery is i.
-                        statevs.Add(ListComp[k + i - idQuery].get_intensity()); // for vector of state
+                        stateVector.Add(ListComp[k + i - idQuery].get_intensity()); // for vector of state
                         num_comp++;
                     }
                     i++;
                 }
 
                 //case when unique peak
-                if (!isComparible[k])
+                if (!isMatched[k])
                 {
                     if (ListComp[k].isQuery())
                     {
-                        prods.Add(ListComp[k].get_intensity());
-                        statevs.Add(0.0);
+                        queryVector.Add(ListComp[k].get_intensity());
+                        stateVector.Add(0.0);
                     }
                     else
                     {
-                        prods.Add(0.0);
-                        statevs.Add(ListComp[k].get_intensity());
+                        queryVector.Add(0.0);
+                        stateVector.Add(ListComp[k].get_intensity());
                     }
                 }
             }
@@ -244,8 +242,7 @@ namespace Velvidor.Common.Calc
             // Cosine scaled by the matched fraction of each spectrum, then put on a log scale.
             // Example: cosine 0.9, 20 pairs, 25 query peaks and 40 library peaks give
             // 1000*0.9*0.8*0.5 = 360, and log10(360) ≈ 2.56.
-            double corr = Math.Log10(1000 * sangle(prods, statevs) * num_comp / Lp1.Count * num_comp / Lp2.Count);
-            return corr;
+            return Math.Log10(1000 * sangle(queryVector, stateVector) * num_comp / Lp1.Count * num_comp / Lp2.Count);
         }
         
         /// <summary>
@@ -253,18 +250,18 @@ namespace Velvidor.Common.Calc
         /// </summary>
         public static Dictionary<string, double> CompSpSl(Spectrum sp, SpectralLib sl, bool cluster_anal)
         {
-            Dictionary<string, double> SpSlRes = new Dictionary<string, double>();
+            Dictionary<string, double> scores = new Dictionary<string, double>();
 
-            Dictionary<string, Spectrum> DicSL = sl.get_slib();
+            Dictionary<string, Spectrum> library = sl.get_slib();
             
-            for (int i = 0; i < DicSL.Count;i++)
+            for (int i = 0; i < library.Count;i++)
             {
-                string db_id = DicSL.ElementAt(i).Key;
-                double compAngle = CompAngle(sp, DicSL.ElementAt(i).Value, cluster_anal);
-                SpSlRes.Add(db_id, compAngle);
+                string db_id = library.ElementAt(i).Key;
+                double compAngle = CompAngle(sp, library.ElementAt(i).Value, cluster_anal);
+                scores.Add(db_id, compAngle);
             }
 
-            return SpSlRes;
+            return scores;
         }
 
         public static List<double> LoadCalibMasses(string cmasses_path)
@@ -282,11 +279,11 @@ namespace Velvidor.Common.Calc
                     while ((line = sr.ReadLine()) != null)
                     {
                         var split = line.Split(Helper.TabCharArray);
-                        string rm = split[0].Length < 2 ? split[0] : split[0].Substring(0, 2);
+                        string prefix = split[0].Length < 2 ? split[0] : split[0].Substring(0, 2);
                         // Rows whose first column starts with "**", and rows without a mass such as
                         // a blank line, are excluded. The mass is the second column, parsed with a
                         // '.' decimal separator.
-                        if (!rm.Equals("**") && split.Length > 1)
+                        if (!prefix.Equals("**") && split.Length > 1)
                         {
                             refmass.Add(Convert.ToDouble(split[1], new CultureInfo("en-US")));
                         }
