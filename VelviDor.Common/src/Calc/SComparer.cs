@@ -315,8 +315,7 @@ namespace Velvidor.Common.Calc
                 {
                     // A missing file gives all-zero constants. An empty or header-only file, an
                     // all-zero row, or a parse failure gives an empty list.
-                    var zeroConsts = new List<double> { 0, 0, 0 };
-                    return zeroConsts;
+                    return new List<double> { 0, 0, 0 };
                 }
                 using (StreamReader sr = new StreamReader(cconst_path))
                 {
@@ -364,8 +363,7 @@ namespace Velvidor.Common.Calc
             }
             else
             {
-                var zeroConsts = new List<double> { 0, 1, 0 };
-                return zeroConsts;
+                return new List<double> { 0, 1, 0 };
             }
         }
         /// <summary>
@@ -375,21 +373,21 @@ namespace Velvidor.Common.Calc
         /// </summary>
         private static List<double> lmFit(double[] x, double[] y, int degree)
         {
-            var deg = new DenseMatrix(x.Length, degree + 1);
+            var vandermonde = new DenseMatrix(x.Length, degree + 1);
             int i, j;
-            for (i = 0; i < deg.RowCount; i++)
+            for (i = 0; i < vandermonde.RowCount; i++)
             {
                 for (j = 0; j <= degree; j++)
                 {
-                    deg[i, j] = Math.Pow(x[i], j);
+                    vandermonde[i, j] = Math.Pow(x[i], j);
                 }
             }
             var Y = new DenseVector(y).ToColumnMatrix();
-            var qr = deg.QR(MathNet.Numerics.LinearAlgebra.Factorization.QRMethod.Thin);
-            var a0 = qr.R.SubMatrix(0, degree + 1, 0, degree + 1);
-            var v = deg.Multiply(a0.Inverse());
-            var c1 = (a0.Inverse()).Multiply((v.TransposeThisAndMultiply(Y)));
-            return c1.Column(0).ToList(); 
+            var qr = vandermonde.QR(MathNet.Numerics.LinearAlgebra.Factorization.QRMethod.Thin);
+            var r = qr.R.SubMatrix(0, degree + 1, 0, degree + 1);
+            var q = vandermonde.Multiply(r.Inverse());
+            var coefficients = (r.Inverse()).Multiply((q.TransposeThisAndMultiply(Y)));
+            return coefficients.Column(0).ToList(); 
         }
 
         /// <summary>
@@ -400,8 +398,7 @@ namespace Velvidor.Common.Calc
             double result = 0;
             for (int i = 0; i < cconst.Count; i++)
             {
-                double val = Math.Pow(x, i) * cconst[i];
-                result += val;
+                result += Math.Pow(x, i) * cconst[i];
             }
             return result;
         }
@@ -417,22 +414,20 @@ namespace Velvidor.Common.Calc
             List<Peak> Lpcalib = getPeaks(sp, true);
             if (Lpcalib.Count < 10)
             {
-                var zeroConsts = new List<double> { 0, 0, 0 };
-                return zeroConsts;
+                return new List<double> { 0, 0, 0 };
             }
             
-            bool cond = true;
+            bool keyCalibrantsFound = true;
 
             List<Peak> Lptarget = getPeaks(refmass, false);
             
-            IEnumerable<Peak> listsConcat = Lpcalib.Concat(Lptarget);
-            List<Peak> ListComp = listsConcat.ToList();
+            List<Peak> ListComp = Lpcalib.Concat(Lptarget).ToList();
 
             ListComp = ListComp.OrderBy(o => o.get_mass()).ToList();
 
             // list for Xs and Ys of constants (regression)
             List<double> ms = new List<double>();
-            List<double> diffs = new List<double>();
+            List<double> observed = new List<double>();
             // for each reference mass find the closest spectrum peak within the error window
             for (int k = 0; k < ListComp.Count; k++)
             {
@@ -455,26 +450,26 @@ namespace Velvidor.Common.Calc
                     delta = delta + 30;
                 }
                 
-                bool left_error = false;
+                bool left_found = false;
                 // Scans left until it reaches the nearest spectrum peak in the window. Other
                 // reference masses in between are passed over.
                 while ((i1 >= 0) && ((m - ListComp[i1].get_mass()) <= delta))
                 {
                     if (ListComp[i1].isQuery())
                     {
-                        left_error = true;
+                        left_found = true;
                         break;
                     }
                     i1--;
                 }
 
                 int i2 = k + 1;
-                bool right_error = false;
+                bool right_found = false;
                 while (i2 < ListComp.Count && ((ListComp[i2].get_mass() - m) <= delta))
                 {
                     if (ListComp[i2].isQuery())
                     {
-                        right_error = true;
+                        right_found = true;
                         break;
                     }
                     i2++;
@@ -482,50 +477,50 @@ namespace Velvidor.Common.Calc
 
                 // A calibrant with no peak in the 5500–9800 range, or above 11000 when max_mass
                 // exceeds 13000, stops the fit.
-                if (!left_error && !right_error)
+                if (!left_found && !right_found)
                 {
                     if (m > 5500 && m < 9800)
                     {
-                        cond = false;
+                        keyCalibrantsFound = false;
                         Log.LogError(m.ToString());
                     }
                     if (m > 11000 && max_mass > 13000)
                     {
-                        cond = false;
+                        keyCalibrantsFound = false;
                         Log.LogError(m.ToString());
                     }
                 }
-                if (left_error || right_error)
+                if (left_found || right_found)
                 {
                     ms.Add(m);
-                    if (left_error && !right_error)
+                    if (left_found && !right_found)
                     {
-                        diffs.Add(ListComp[i1].get_mass());
+                        observed.Add(ListComp[i1].get_mass());
                     }
                     else
                     {
-                        if (!left_error)
+                        if (!left_found)
                         {
-                            diffs.Add(ListComp[i2].get_mass());
+                            observed.Add(ListComp[i2].get_mass());
                         }
                         else
                         {
                             // When both sides match, the closer peak wins. On a tie the left peak
                             // is taken.
-                            diffs.Add(ListComp[i2].get_mass() - m < m - ListComp[i1].get_mass() ? ListComp[i2].get_mass() : ListComp[i1].get_mass());
+                            observed.Add(ListComp[i2].get_mass() - m < m - ListComp[i1].get_mass() ? ListComp[i2].get_mass() : ListComp[i1].get_mass());
                         }
                     }
                 }
             }
 
             // At least 5 matched pairs are required.
-            if (diffs.Count > 4)
+            if (observed.Count > 4)
             {
-                if (cond)
+                if (keyCalibrantsFound)
                 {
-                    List<double> lm = lmFit(diffs.ToArray(), ms.ToArray(), degree);
+                    List<double> lm = lmFit(observed.ToArray(), ms.ToArray(), degree);
 
-                    if (diffs.Count != ms.Count)
+                    if (observed.Count != ms.Count)
                     {
                         Log.LogError("wrong number of calibration peaks");
                         return new List<double> { 0, 0, 0 };
@@ -538,20 +533,18 @@ namespace Velvidor.Common.Calc
                         DataManipulation.DataFrontEnd.DELTA_wrong = false;
                         int negative = 0, positive = 0;
 
-                        string path = peaks_calib + ".cal";
-                        using (StreamWriter sw = new StreamWriter(path))
+                        using (StreamWriter sw = new StreamWriter(peaks_calib + ".cal"))
                         {
                             sw.WriteLine("ref\t\t\torig\t\trecalc\t\tPPMorig\t\tPPMrecalc");
 
-                            for (int j = 0; j < diffs.Count; j++)
+                            for (int j = 0; j < observed.Count; j++)
                             {
-                                double re = calc_calibByConstatns(diffs[j], lm);
-                                double delta = ms[j] - diffs[j];
+                                double recalc = calc_calibByConstatns(observed[j], lm);
                                 // Example: reference 5000 and observed 4999 give 1/5000·10⁶ = 200
                                 // ppm.
-                                double ppm_orig = 1000000 / ms[j] * delta;
-                                double ppm_recalc = 1000000 / re * (ms[j] - re);
-                                sw.WriteLine("{0}\t\t{1:F1}\t\t{2:F1}\t\t{3:F1}\t\t{4:F1}", ms[j], diffs[j], re, ppm_orig, ppm_recalc);
+                                double ppm_orig = 1000000 / ms[j] * (ms[j] - observed[j]);
+                                double ppm_recalc = 1000000 / recalc * (ms[j] - recalc);
+                                sw.WriteLine("{0}\t\t{1:F1}\t\t{2:F1}\t\t{3:F1}\t\t{4:F1}", ms[j], observed[j], recalc, ppm_orig, ppm_recalc);
                                 if (ppm_recalc > DataManipulation.DataFrontEnd.DELTA_wrong_limit)
                                 {
                                     positive++;
