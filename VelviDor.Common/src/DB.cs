@@ -30,8 +30,7 @@ namespace VelviDor.Common
                 // directory separator.
                 var dbFile = PathHelper.PathToExe + RInitParams.StaticDBFile;
                 var builder = new SQLiteConnectionStringBuilder { DataSource = dbFile };
-                var conn = new SQLiteConnection(builder.ToString());
-                return conn;
+                return new SQLiteConnection(builder.ToString());
             }
         }
 
@@ -41,8 +40,7 @@ namespace VelviDor.Common
             {
                 var dbFile = PathHelper.PathToExe + RInitParams.ErrorsDbFile;
                 var builder = new SQLiteConnectionStringBuilder { DataSource = dbFile };
-                var conn = new SQLiteConnection(builder.ToString());
-                return conn;
+                return new SQLiteConnection(builder.ToString());
             }
         }
 
@@ -52,8 +50,7 @@ namespace VelviDor.Common
             {
                 // The dynamic database is read from the executable's folder, not from the archive
                 // path.
-                var conn = GetConnectiontoArchive();
-                return conn;
+                return GetConnectionToDynamicDB();
             }
         }
 
@@ -62,7 +59,7 @@ namespace VelviDor.Common
             var builder = new SQLiteConnectionStringBuilder { DataSource = PathHelper.PathToExe + dbFile };
             return new SQLiteConnection(builder.ToString());
         }
-        private static SQLiteConnection GetConnectiontoArchive()
+        private static SQLiteConnection GetConnectionToDynamicDB()
         {
             var dbFile = PathHelper.PathToExe + RInitParams.DynamicDBFile;
             var builder = new SQLiteConnectionStringBuilder { DataSource = dbFile };
@@ -70,7 +67,7 @@ namespace VelviDor.Common
             return new SQLiteConnection(builder.ToString());
         }
 
-        private static SQLiteConnection GetConnectiontoArchive1()
+        private static SQLiteConnection GetConnectionToArchive()
         {
             var builder = new SQLiteConnectionStringBuilder { DataSource = Path.Combine(AppSettings.PathToArchive, RInitParams.DynamicDBFile) };
 
@@ -254,8 +251,7 @@ namespace VelviDor.Common
                     using (var command = conn.CreateCommand())
                     {
                         command.CommandText = @"select version from Technical_Information";                        
-                        var version = GetFirstValue<int>(command);
-                        return version;
+                        return GetFirstValue<int>(command);
                     }
                 }
             }
@@ -478,15 +474,15 @@ order by changed desc";
                             plate,
                             plateId = (long)plate["plate_id"]
                         })
-                        .Select(b => (new PlateModel
+                        .Select(entry => (new PlateModel
                         {
-                            PlateId = b.plateId,
-                            Description = b.plate["description"] as string,
-                            Method = b.plate["method"] as string,
-                            Changed = (DateTime)b.plate["changed"],
-                            DeviceResultFolder = b.plate["device_result_folder"] as string,
-                            ArchiveFileName = b.plate["archive_file_name"] as string,
-                            PlateCells = GetPlateCells(b.plateId).ToList()
+                            PlateId = entry.plateId,
+                            Description = entry.plate["description"] as string,
+                            Method = entry.plate["method"] as string,
+                            Changed = (DateTime)entry.plate["changed"],
+                            DeviceResultFolder = entry.plate["device_result_folder"] as string,
+                            ArchiveFileName = entry.plate["archive_file_name"] as string,
+                            PlateCells = GetPlateCells(entry.plateId).ToList()
                         }))
                     .ToList();
 
@@ -565,8 +561,7 @@ select plate_id,
                         // resources instead of the stored name.
                         if (cal.Id == 1)
                         {
-                            var c = new CalibrationTypeModel { Id = 1, Name = Resources.BacStandard };
-                            calTypes.Add(c);
+                            calTypes.Add(new CalibrationTypeModel { Id = 1, Name = Resources.BacStandard });
                         }
                         else
                         {
@@ -712,11 +707,9 @@ select plate_id,
 
         public static string GetStringParamFromStaticDB(string field)
         {
-            var sql = "";
-            var outData = "";
             try
             {
-                sql = "select version, version_date, date_from, date_to, token, calib, lang from Technical_Information";
+                var sql = "select version, version_date, date_from, date_to, token, calib, lang from Technical_Information";
 
                 using (var conn = ConnectionToStaticDB)
                 using (var com = new SQLiteCommand(sql, conn))
@@ -724,36 +717,35 @@ select plate_id,
                     conn.Open();
                     using (var sqLiteDataReader = com.ExecuteReader())
                     {
-                        int num;
+                        int columnIndex;
                         // Maps the field name to its position in the select list. Any other name,
                         // including "version" and "version_date", reads position 0, the version.
                         switch (field)
                         {
                             case "date_from":
-                                num = 2;
+                                columnIndex = 2;
                                 break;
                             case "date_to":
-                                num = 3;
+                                columnIndex = 3;
                                 break;
                             case "token":
-                                num = 4;
+                                columnIndex = 4;
                                 break;
                             case "calib":
-                                num = 5;
+                                columnIndex = 5;
                                 break;
                             case "lang":
-                                num = 6;
+                                columnIndex = 6;
                                 break;
                             default:
-                                num = 0;
+                                columnIndex = 0;
                                 break;
                         }
 
                         // Only the first row is read. Any failure, including an empty table or a
                         // value that is not text, is caught and returns null.
                         sqLiteDataReader.Read();
-                        outData = sqLiteDataReader.GetString(num);
-                        return outData;
+                        return sqLiteDataReader.GetString(columnIndex);
                     }
                 }
                     
@@ -773,17 +765,17 @@ select plate_id,
 
         public static void try_to_execute(string query)
         {
-            using (var q = ConnectionToDynamicDB)
+            using (var conn = ConnectionToDynamicDB)
             {
                 // The open is outside the try, so a failure to open still throws. Only errors from
                 // the statement are swallowed.
-                q.Open();
+                conn.Open();
                 try
                 {
-                    using (var qse3 = q.CreateCommand())
+                    using (var command = conn.CreateCommand())
                     {
-                        qse3.CommandText = query;
-                        qse3.ExecuteNonQuery();
+                        command.CommandText = query;
+                        command.ExecuteNonQuery();
                     }
                 }
                 catch
@@ -795,11 +787,9 @@ select plate_id,
 
         public static string GetStringParamFromStaticDB2(string field)
         {
-            var sql = "";
-            var outData = "";
             try
             {
-                sql = "select calser, calexp from Technical_Information";
+                var sql = "select calser, calexp from Technical_Information";
 
                 using (var conn = ConnectionToStaticDB)
                 {
@@ -808,25 +798,24 @@ select plate_id,
                         conn.Open();
                         using (var sqLiteDataReader = com.ExecuteReader())
                         {
-                            int num;
+                            int columnIndex;
                             // "calser" and any unknown name read position 0, and "calexp" reads
                             // position 1.
                             switch (field)
                             {
                                 case "calser":
-                                    num = 0;
+                                    columnIndex = 0;
                                     break;
                                 case "calexp":
-                                    num = 1;
+                                    columnIndex = 1;
                                     break;
                                 default:
-                                    num = 0;
+                                    columnIndex = 0;
                                     break;
                             }
 
                             sqLiteDataReader.Read();
-                            outData = sqLiteDataReader.GetString(num);
-                            return outData;
+                            return sqLiteDataReader.GetString(columnIndex);
                         }
                     }
                 }
@@ -843,9 +832,9 @@ select plate_id,
             var conn = ConnectionToStaticDB;
             var command = new SQLiteCommand(sql, conn);
 
-            var buffersize = 100;
-            var outByte = new byte[buffersize];
-            long retval;
+            var bufferSize = 100;
+            var buffer = new byte[bufferSize];
+            long bytesRead;
             long startIndex = 0;
             var name = "";
             conn.Open();
@@ -860,22 +849,22 @@ select plate_id,
                 var stream = new FileStream($"logo{name}.bmp", FileMode.Create, FileAccess.Write);
                 var writer = new BinaryWriter(stream);
                 startIndex = 0;
-                retval = reader.GetBytes(1, startIndex, outByte, 0, buffersize);
+                bytesRead = reader.GetBytes(1, startIndex, buffer, 0, bufferSize);
 
 
                 // The blob is copied in 100-byte chunks until a read comes back short. For 250
                 // bytes, the reads at offsets 0 and 100 return 100 each and the read at 200
                 // returns 50, which the final write takes. For exactly 200 bytes, the last read
                 // returns 0 and nothing more is written.
-                while (retval == buffersize)
+                while (bytesRead == bufferSize)
                 {
-                    writer.Write(outByte);
+                    writer.Write(buffer);
                     writer.Flush();
-                    startIndex += buffersize;
-                    retval = reader.GetBytes(1, startIndex, outByte, 0, buffersize);
+                    startIndex += bufferSize;
+                    bytesRead = reader.GetBytes(1, startIndex, buffer, 0, bufferSize);
                 }
 
-                writer.Write(outByte, 0, (int)retval);
+                writer.Write(buffer, 0, (int)bytesRead);
                 writer.Flush();
                 writer.Close();
                 stream.Close();
