@@ -17,11 +17,11 @@ namespace VelviDor.Common.DataManipulation
     {
 
         #region Utilities
-        // Get App string defined in the file app.config. If not defined then create it with "default_value" value
-        public static string GetAppParamString(string item, string default_value)
+        // Get App string defined in the file app.config. If not defined then create it with "defaultValue" value
+        public static string GetAppParamString(string item, string defaultValue)
         {
             // Returned whenever the setting is missing, empty or unreadable.
-            string str_value = default_value;
+            string result = defaultValue;
             // The key list is captured before any save, so the check below uses the configuration
             // as it was loaded.
             string[] myKeys = ConfigurationManager.AppSettings.AllKeys;
@@ -34,7 +34,7 @@ namespace VelviDor.Common.DataManipulation
                 {
                     // Add new item to Config file
                     Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                    config.AppSettings.Settings.Add(item, default_value);
+                    config.AppSettings.Settings.Add(item, defaultValue);
                     // Save changes
                     config.Save(ConfigurationSaveMode.Full);
                     // Without the refresh, AppSettings would keep serving the cached section and
@@ -44,25 +44,25 @@ namespace VelviDor.Common.DataManipulation
 
                 // Getting values
 
-                var readAppPath = ConfigurationManager.AppSettings.Get(item);
+                var settingValue = ConfigurationManager.AppSettings.Get(item);
                 // A key that is present but empty falls back to the default. It is not rewritten
                 // in the file.
-                if (readAppPath != null && readAppPath.Length > 0)
+                if (settingValue != null && settingValue.Length > 0)
                 {
-                    str_value = readAppPath;
+                    result = settingValue;
                 }
             }
             catch
             {
                 // Any failure, including a configuration file that cannot be saved, silently
                 // yields the default.
-                return str_value;
+                return result;
             }
-            return str_value;
+            return result;
         }
 
-        // Change App string defined in file app.config. If not defined then create it with "new_value" value first
-        public static void SetAppParamString(string item, string new_value)
+        // Change App string defined in file app.config. If not defined then create it with "newValue" value first
+        public static void SetAppParamString(string item, string newValue)
         {
             // Opened outside the try, so a failure here propagates to the caller. Failures inside
             // the try are swallowed.
@@ -86,7 +86,7 @@ namespace VelviDor.Common.DataManipulation
                 config.AppSettings.Settings.Remove(item);
                 // Remove then Add replaces the value. Adding an existing key alone would append to
                 // it rather than overwrite it.
-                config.AppSettings.Settings.Add(item, new_value);
+                config.AppSettings.Settings.Add(item, newValue);
                 // Save changes
                 config.Save(ConfigurationSaveMode.Modified);
                 // Refreshes the cached section so later GetAppParamString calls see the new value.
@@ -102,21 +102,21 @@ namespace VelviDor.Common.DataManipulation
         {
             // Unlike the two-argument overload, this never writes to the configuration. A missing
             // or empty key gives "".
-            string str_value = "";
+            string result = "";
 
             try
             {
-                var readAppPath = ConfigurationManager.AppSettings.Get(item);
+                var settingValue = ConfigurationManager.AppSettings.Get(item);
 
-                if (readAppPath != null && readAppPath.Length > 0)
-                    str_value = readAppPath;
+                if (settingValue != null && settingValue.Length > 0)
+                    result = settingValue;
             }
             catch
             {
-                return str_value;
+                return result;
             }
 
-            return str_value;
+            return result;
         }
 
         #endregion
@@ -245,7 +245,7 @@ namespace VelviDor.Common.DataManipulation
         public static string GetRunDirectory(string pathToFile, string prefix)
         {
             //Path checking
-            string newPath = pathToFile;
+            string rootPath = pathToFile;
 
             // Folders are numbered from 1. Existing run1 and run3 make the next folder run4 (max
             // plus one), so gaps are never refilled.
@@ -255,7 +255,7 @@ namespace VelviDor.Common.DataManipulation
             {
                 // pathToFile must end with a separator, because folder paths are built by plain
                 // concatenation below.
-                directories = Directory.EnumerateDirectories(newPath, prefix + "*").ToList();
+                directories = Directory.EnumerateDirectories(rootPath, prefix + "*").ToList();
                 if (directories.Count == 0)
                 {
                     maxFolderNumber = 1;
@@ -276,13 +276,13 @@ namespace VelviDor.Common.DataManipulation
             {
                 // Only a missing root directory is handled. The user is told, the error is logged
                 // and null is returned, so callers must check for null.
-                string msg = string.Format(CultureInfo.CurrentCulture, Resources.MsgFolderDoesNotExistTemplate, newPath);
+                string msg = string.Format(CultureInfo.CurrentCulture, Resources.MsgFolderDoesNotExistTemplate, rootPath);
                 Log.LogError(e, msg);
                 UIHelper.ShowErrorMessage(msg);
                 return null;
             }
 
-            string runFolder = newPath + prefix + maxFolderNumber;
+            string runFolder = rootPath + prefix + maxFolderNumber;
             // Creating the folder right away reserves the number for the next call.
             Directory.CreateDirectory(runFolder);
 
