@@ -141,7 +141,7 @@ namespace VelviDor.Tests
                 // The dialog leads to the conversion of the folder chosen; closed, it changes nothing.
                 using (var closer = new DialogCloser())
                 {
-                    DataFrontEnd.ConvertBrukerDirectory_new();
+                    DataFrontEnd.SelectAndConvertBrukerDirectory();
                     Assert.NotEmpty(closer.Captions);
                 }
                 Assert.Equal(before, DataFrontEnd.path_to_converted);
@@ -164,7 +164,7 @@ namespace VelviDor.Tests
             }
         }
 
-        /// <summary>What the dialog of ConvertBrukerDirectory_new leads to for the folder chosen.</summary>
+        /// <summary>What the dialog of SelectAndConvertBrukerDirectory leads to for the folder chosen.</summary>
         private static void ConvertBrukerDirectory(string run)
         {
             typeof(DataFrontEnd).GetMethod("ConvertBrukerDirectory", BindingFlags.NonPublic | BindingFlags.Static)

@@ -105,7 +105,7 @@ namespace VelviDor.Tests
             Assert.Equal(Resources.BacStandard, DB.CalibrationTypes.Single(t => t.Id == 1).Name);
             Assert.Equal(1, DB.GetDbVersion(PathHelper.PathToExe + RInitParams.StaticDBFile));
             Assert.Equal("en", DB.GetStringParamFromStaticDB("lang"));
-            Assert.NotEmpty(DB.GetStringParamFromStaticDB2("calexp"));
+            Assert.NotEmpty(DB.GetCalibratorParamFromStaticDB("calexp"));
         }
 
         [Fact]

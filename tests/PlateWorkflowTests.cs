@@ -291,7 +291,7 @@ namespace VelviDor.Tests
             AssertResults(plate, CellState.Calibrated, CellState.CompleteGreen);
 
             // What MainWindow's Recalculate does.
-            DataFrontEnd.RecalculatioInProgress = true;
+            DataFrontEnd.RecalculationInProgress = true;
             DataFrontEnd.StopAcquAction = 0;
             foreach (var cell in plate.Cells.Where(c => c.CellState != CellState.EmptyPosition && c.CellState != CellState.CalibratorOk))
             {
@@ -308,7 +308,7 @@ namespace VelviDor.Tests
             Assert.True(File.GetLastWriteTimeUtc(scoreFile) > before);
             Assert.Contains(Klebsiella, BestSpecies(2));
             Assert.Contains(Staphylococcus, BestSpecies(3));
-            Assert.False(DataFrontEnd.RecalculatioInProgress);
+            Assert.False(DataFrontEnd.RecalculationInProgress);
         }
 
         [Fact]

@@ -21,8 +21,8 @@ namespace VelviDor.Tests
 
         public SpectrumCalcTests()
         {
-            Assert.True(DataFrontEnd.LoadLocalSettings(false));
-            DataFrontEnd.LoadSynonimsExclusions();
+            Assert.True(DataFrontEnd.LoadLibraries(false));
+            DataFrontEnd.LoadSynonymsExclusions();
             DataFrontEnd.LoadFCMZ();
         }
 
@@ -216,7 +216,7 @@ namespace VelviDor.Tests
                 DataFrontEnd.ConvertfromTexttoEncrypt(text, spdb);
                 SpecCalc.spectralLib = null;
 
-                Assert.True(DataFrontEnd.LoadLocalSettings(true));
+                Assert.True(DataFrontEnd.LoadLibraries(true));
                 Assert.Equal(new[] { "Bacillus subtilis LT4F00" }, SpecCalc.currentLib.get_slib().Keys);
                 Assert.Equal(new[] { Tuple.Create(3880.5, 100.0), Tuple.Create(4510.2, 35.0) },
                     LibraryPeaks("Bacillus subtilis LT4F00"));
@@ -225,7 +225,7 @@ namespace VelviDor.Tests
             {
                 File.WriteAllBytes(spdb, original);
                 SpecCalc.spectralLib = null;
-                DataFrontEnd.LoadLocalSettings(true);
+                DataFrontEnd.LoadLibraries(true);
             }
         }
 
@@ -239,7 +239,7 @@ namespace VelviDor.Tests
             {
                 using (var closer = new DialogCloser())
                 {
-                    Assert.False(DataFrontEnd.LoadLocalSettings(true));
+                    Assert.False(DataFrontEnd.LoadLibraries(true));
                     Assert.NotEmpty(closer.Captions);
                 }
                 Assert.Throws<CryptographicException>(() =>
@@ -248,7 +248,7 @@ namespace VelviDor.Tests
             finally
             {
                 File.WriteAllBytes(keyFile, key);
-                DataFrontEnd.LoadLocalSettings(true);
+                DataFrontEnd.LoadLibraries(true);
             }
         }
     }

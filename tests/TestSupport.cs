@@ -104,8 +104,8 @@ namespace VelviDor.Tests
         {
             using (new DialogCloser())
             {
-                Assert.True(DataFrontEnd.LoadLocalSettings(false));
-                DataFrontEnd.LoadSynonimsExclusions();
+                Assert.True(DataFrontEnd.LoadLibraries(false));
+                DataFrontEnd.LoadSynonymsExclusions();
                 DataFrontEnd.LoadFCMZ();
             }
         }

@@ -785,7 +785,7 @@ select plate_id,
         }
 
 
-        public static string GetStringParamFromStaticDB2(string field)
+        public static string GetCalibratorParamFromStaticDB(string field)
         {
             try
             {

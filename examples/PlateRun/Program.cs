@@ -28,11 +28,11 @@ namespace VelviDor.Examples.PlateRun
             Environment.CurrentDirectory = PathHelper.PathToExe;
             using (new System.Threading.Timer(state => CloseOpenForms(), null, 200, 200))
             {
-                if (!DataFrontEnd.LoadLocalSettings(false))
+                if (!DataFrontEnd.LoadLibraries(false))
                 {
                     return 1;
                 }
-                DataFrontEnd.LoadSynonimsExclusions();
+                DataFrontEnd.LoadSynonymsExclusions();
                 DataFrontEnd.LoadFCMZ();
 
                 // What the instrument will measure: the calibration strain in A01, samples from A02 on.

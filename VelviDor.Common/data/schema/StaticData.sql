@@ -13,7 +13,7 @@ create table Calibration_Types (
 insert into Calibration_Types (calibration_type_id, name) values (1, 'Bacterial standard');
 
 -- One row. DB.GetDbVersion reads version as int; GetStringParamFromStaticDB and
--- GetStringParamFromStaticDB2 read the other columns as text.
+-- GetCalibratorParamFromStaticDB read the other columns as text.
 create table Technical_Information (
     version      INT NOT NULL,
     version_date VARCHAR,

@@ -43,7 +43,7 @@ namespace Velvidor.Common.Calc
                 {
                     // calibrate in default protein locations, if at least one calibration protein was found
                     bool has_prot = true;
-                    List<double> const_list = SComparer.LoadCalibConstants1(default_prot_name);
+                    List<double> const_list = SComparer.LoadCalibConstants(default_prot_name);
 
                     if (const_list.Count != 3)
                     {
@@ -399,7 +399,7 @@ namespace Velvidor.Common.Calc
             {
                 throw new Exception("Couldn't parse spectral library.");
             }
-            List<double> calibrationConstants = SComparer.LoadCalibConstants1(@params["cal_path"]);
+            List<double> calibrationConstants = SComparer.LoadCalibConstants(@params["cal_path"]);
 
             double noiseWindow = DataFrontEnd.noise_value;
 
@@ -862,7 +862,7 @@ namespace Velvidor.Common.Calc
         {
             // If peak picking fails, the result is ("", 0). A library comparison failure is
             // rethrown instead.
-            List<double> calibrationConstants = SComparer.LoadCalibConstants1(cconst_file);
+            List<double> calibrationConstants = SComparer.LoadCalibConstants(cconst_file);
             try
             {
                 spectrum.peakPicking(70, 3000, calibrationConstants);

@@ -303,10 +303,10 @@ namespace Velvidor.Common.Calc
         }
 
         /// <summary>
-        /// Returns the coefficients in ascending power, the order calc_calibByConstatns expects.
+        /// Returns the coefficients in ascending power, the order calc_calibByConstants expects.
         /// When the mode flags are off, {0,1,0} is returned, which maps x to x unchanged.
         /// </summary>
-        public static List<double> LoadCalibConstants1(string cconst_path)
+        public static List<double> LoadCalibConstants(string cconst_path)
         {
             if (DataManipulation.DataFrontEnd.CreateXmlForSAI.Equals("1") && !(DataManipulation.DataFrontEnd.Method_Olig))
             {
@@ -393,7 +393,7 @@ namespace Velvidor.Common.Calc
         /// <summary>
         /// Evaluates Σ cconst[i]·x^i. An empty list gives 0.
         /// </summary>
-        public static double calc_calibByConstatns(double x, List<double> cconst)
+        public static double calc_calibByConstants(double x, List<double> cconst)
         {
             double result = 0;
             for (int i = 0; i < cconst.Count; i++)
@@ -539,7 +539,7 @@ namespace Velvidor.Common.Calc
 
                             for (int j = 0; j < observed.Count; j++)
                             {
-                                double recalc = calc_calibByConstatns(observed[j], lm);
+                                double recalc = calc_calibByConstants(observed[j], lm);
                                 // Example: reference 5000 and observed 4999 give 1/5000·10⁶ = 200
                                 // ppm.
                                 double ppm_orig = 1000000 / ms[j] * (ms[j] - observed[j]);

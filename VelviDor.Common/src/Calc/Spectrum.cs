@@ -255,7 +255,7 @@ namespace Velvidor.Common.Calc
         /// Reduces the spectrum to its peaks: points from minMass on, above the noise level, that
         /// are the highest within peakWidth points around them. The apex mass is refined over its
         /// two neighbours, recalibrated with the constants (ascending powers, see
-        /// SComparer.calc_calibByConstatns), and the intensities are scaled so the strongest peak
+        /// SComparer.calc_calibByConstants), and the intensities are scaled so the strongest peak
         /// is 100.
         /// </summary>
         public void peakPicking(int peakWidth, double minMass, List<double> calibrationConstants)
@@ -276,7 +276,7 @@ namespace Velvidor.Common.Calc
             intensities.Clear();
             foreach (var peak in found)
             {
-                add_one_point(SComparer.calc_calibByConstatns(peak.Item1, calibrationConstants), peak.Item2 * 100 / top, true, true);
+                add_one_point(SComparer.calc_calibByConstants(peak.Item1, calibrationConstants), peak.Item2 * 100 / top, true, true);
             }
             IsPeakList = true;
             IsNormalised = true;

@@ -119,7 +119,7 @@ namespace VelviDor.Common.DataManipulation
         /// Asks for a Bruker flex run folder and converts it (ConvertBrukerDirectory). Cancelled,
         /// nothing changes.
         /// </summary>
-        public static void ConvertBrukerDirectory_new()
+        public static void SelectAndConvertBrukerDirectory()
         {
             using (var browser = new System.Windows.Forms.FolderBrowserDialog())
             {

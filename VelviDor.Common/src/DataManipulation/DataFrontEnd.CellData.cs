@@ -265,7 +265,7 @@ namespace VelviDor.Common.DataManipulation
 		/// <summary>
 		/// Finds the absend in data base
 		/// </summary>
-		public static void FindAbsendInDataBase()
+		public static void FindAbsentInDataBase()
 		{
 			string file = "";
 
@@ -361,7 +361,7 @@ namespace VelviDor.Common.DataManipulation
 			while ((line = sr.ReadLine()) != null)
 			{
 
-					// Blank lines and lines of one character are skipped, as FindAbsendInDataBase
+					// Blank lines and lines of one character are skipped, as FindAbsentInDataBase
 					// skips them. A one-word line makes CompareNames throw later.
 					if (line.Length <= 1)
 						continue;
@@ -832,12 +832,12 @@ public static IEnumerable<Models.Pattern> GetBacteriaData(int plateRow, int plat
 						}
 
 							var pattern_id = lineSplit[0].Replace("\"","");
-							//adding synonims
+							//adding synonyms
 							var pattern_id_include = lineSplit[0].Replace("\"", "");
 
 
 
-							if ((_synonims != null) && (_synonims.Count > 0) )
+							if ((_synonyms != null) && (_synonyms.Count > 0) )
 							{
 								var words = pattern_id_include.Split(Helper.SpaceCharArray);
 								// The synonym lookup needs genus and species; only the third word,
@@ -845,7 +845,7 @@ public static IEnumerable<Models.Pattern> GetBacteriaData(int plateRow, int plat
 								// throws, which ends reading through the catch.
 								var genus_species = words[0] + " " + words[1];
 								string synonym;
-								if(_synonims.TryGetValue(genus_species,out synonym))
+								if(_synonyms.TryGetValue(genus_species,out synonym))
 								pattern_id_include = genus_species + "(" + synonym + ")" + (words.Length > 2 ? " " + words[2] : "");
 								
 							}

@@ -45,14 +45,14 @@ namespace VelviDor.Common.DataManipulation
 	private static Dictionary<string, Point[]> _bacteriaList = null;
 	public static Dictionary<string, Point[]> _user_bacteriaList = null;
 	private static Dictionary<string, string> _bacteria_ID = null;
-	private static Dictionary<string, string> _synonims = null;
+	private static Dictionary<string, string> _synonyms = null;
 	private static Dictionary<string, string> _fcmz = null;
 	public static List<List<string>> new_exclude = null;
 	public static List<List<string>> list_complex = null;
 	private static bool _useSaved = false;
 	public static bool StopButtonPressed = true;
 	public static bool AcquisitionInProgress = false;
-	public static bool RecalculatioInProgress = false;
+	public static bool RecalculationInProgress = false;
 	public static bool ArchiveWindowOpen = false;
 	public static bool RunCalibratorOnly = false;
 	public static bool Auto_Restarted = false;

@@ -73,8 +73,8 @@ namespace VelviDor.Common.DataManipulation
                         string synonym;
                         // The synonym, when present, goes between the species and the strain, for
                         // example "genus species (synonym)  strain".
-                        if (_synonims!=null && _synonims.Count>0)
-                        if (_synonims.TryGetValue(patternIdWithoutStrain, out synonym))
+                        if (_synonyms!=null && _synonyms.Count>0)
+                        if (_synonyms.TryGetValue(patternIdWithoutStrain, out synonym))
                             newname = newname + " (" + synonym + ") ";
 
                         if (idParts.Length > 2)
@@ -222,7 +222,7 @@ namespace VelviDor.Common.DataManipulation
             return File.Exists(archiveFilename);
         }
 
-        public static bool LoadLocalSettings(bool force_reload)
+        public static bool LoadLibraries(bool force_reload)
         {
             // DoEvents between steps lets the progress bar repaint while the libraries load on the
             // UI thread.
@@ -287,7 +287,7 @@ namespace VelviDor.Common.DataManipulation
         /// </summary>
         public static void SetPlateActive(string archiveFileDescriptor, bool analysisFinished)
         {
-            LoadLocalSettings(false);
+            LoadLibraries(false);
 
             if (_peakList == null)
             {
@@ -490,13 +490,13 @@ namespace VelviDor.Common.DataManipulation
         /// and complexes. Each collection is recreated first, so a missing file leaves it empty
         /// rather than stale. A bad line, or a duplicate synonym key, stops reading that file.
         /// </summary>
-        public static void LoadSynonimsExclusions()
+        public static void LoadSynonymsExclusions()
         {
-            _synonims = new Dictionary<string, string>();
-            var synonimsFile = Path.Combine(RInitParams.WorkingDir, synfn);
-            if (File.Exists(synonimsFile))
+            _synonyms = new Dictionary<string, string>();
+            var synonymsFile = Path.Combine(RInitParams.WorkingDir, synfn);
+            if (File.Exists(synonymsFile))
             {
-                using (StreamReader sr = new StreamReader(synonimsFile))
+                using (StreamReader sr = new StreamReader(synonymsFile))
                 {
                     sr.ReadLine();
                     var line = sr.ReadLine();
@@ -505,7 +505,7 @@ namespace VelviDor.Common.DataManipulation
                         try
                         {
                             var parts = line.Split(Helper.TabCharArray);
-                            _synonims.Add(parts[0], parts[1]);
+                            _synonyms.Add(parts[0], parts[1]);
                             line = sr.ReadLine();
                         }
                         catch
@@ -619,7 +619,7 @@ namespace VelviDor.Common.DataManipulation
         /// The last run is added after the loop. An empty input throws at First, and a genus that
         /// reappears after another one throws on Add.
         /// </summary>
-        private static Dictionary<string, int> PrintStatDB1(Dictionary<string, Point[]> result, bool b_print)
+        private static Dictionary<string, int> PrintGenusStatDB(Dictionary<string, Point[]> result, bool b_print)
         {
             string runGenus = null;
             Dictionary<string, int> stat_list = new Dictionary<string, int>();
@@ -658,9 +658,9 @@ namespace VelviDor.Common.DataManipulation
         }
 
         /// <summary>
-        /// Same run counting as PrintStatDB1, but keyed on "genus-species".
+        /// Same run counting as PrintGenusStatDB, but keyed on "genus-species".
         /// </summary>
-        private static Dictionary<string, int> PrintStatDB2(Dictionary<string, Point[]> result, bool b_print)
+        private static Dictionary<string, int> PrintSpeciesStatDB(Dictionary<string, Point[]> result, bool b_print)
         {
             string runGenusSpecies = null;
             Dictionary<string, int> stat_list = new Dictionary<string, int>();
@@ -813,13 +813,13 @@ namespace VelviDor.Common.DataManipulation
             int count3 = 0;
             int count4 = 0;
             Dictionary<string, int> bacteriaGenera = new Dictionary<string, int>();
-            bacteriaGenera = PrintStatDB1(_bacteriaList, false);
+            bacteriaGenera = PrintGenusStatDB(_bacteriaList, false);
             Dictionary<string, int> proteinGenera = new Dictionary<string, int>();
-            proteinGenera = PrintStatDB1(_proteinlist, false);
+            proteinGenera = PrintGenusStatDB(_proteinlist, false);
             Dictionary<string, int> bacteriaSpecies = new Dictionary<string, int>();
-            bacteriaSpecies = PrintStatDB2(_bacteriaList, false);
+            bacteriaSpecies = PrintSpeciesStatDB(_bacteriaList, false);
             Dictionary<string, int> proteinSpecies = new Dictionary<string, int>();
-            proteinSpecies = PrintStatDB2(_proteinlist, false);
+            proteinSpecies = PrintSpeciesStatDB(_proteinlist, false);
             foreach (var item in bacteriaGenera)
             {
                 foreach (var item1 in proteinGenera)

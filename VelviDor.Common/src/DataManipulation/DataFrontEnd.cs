@@ -604,7 +604,7 @@ namespace VelviDor.Common.DataManipulation
                     {
                         notAborted = false;
                         UIHelper.LibWrapper.SetForegroundWindow(mainwindowHandle);
-                        ResoreCalibratorBeforeExit();
+                        RestoreCalibratorBeforeExit();
                     }
                 }
                 else // Check the bacteria spectrum: save some data and calculate colors of the rectangles
@@ -683,7 +683,7 @@ namespace VelviDor.Common.DataManipulation
 
                         OnPlateAnalysisComplete();
                         AcquisitionInProgress = false;
-                        RecalculatioInProgress = false;
+                        RecalculationInProgress = false;
                         if (notAborted)
                         {
                             UIHelper.LibWrapper.SetForegroundWindow(mainwindowHandle);
@@ -697,7 +697,7 @@ namespace VelviDor.Common.DataManipulation
                             }
                             else
                             {
-                                ResoreCalibratorBeforeExit();
+                                RestoreCalibratorBeforeExit();
                             }
 
                             File.Copy(PathHelper.PathToExe + RInitParams.DynamicDBFile, 
@@ -716,7 +716,7 @@ namespace VelviDor.Common.DataManipulation
                                 // no further runs.
                                 StopAcquAction = 1;
                                 UIHelper.LibWrapper.SetForegroundWindow(mainwindowHandle);
-                                ResoreCalibratorBeforeExit();
+                                RestoreCalibratorBeforeExit();
                                 notAborted = false;
                             }
                         }
@@ -736,7 +736,7 @@ namespace VelviDor.Common.DataManipulation
                                 {
                                     StopAcquAction = 1;
                                     UIHelper.LibWrapper.SetForegroundWindow(mainwindowHandle);
-                                    ResoreCalibratorBeforeExit();
+                                    RestoreCalibratorBeforeExit();
                                     notAborted = false;
                                 }
                             }
@@ -867,7 +867,7 @@ namespace VelviDor.Common.DataManipulation
         /// Shows the failure message, with "#" replaced by new lines, restores the previous
         /// calibration, blocks further runs and raises the abort event.
         /// </summary>
-        public static void ResoreCalibratorBeforeExit()
+        public static void RestoreCalibratorBeforeExit()
         {
             UIHelper.ShowInfoMessage(Resources.MsgAnalysisCompletedButFailedResult.
 		Replace("#",System.Environment.NewLine));
@@ -911,7 +911,7 @@ namespace VelviDor.Common.DataManipulation
                 Directory.CreateDirectory(RInitParams.SpectraFromSAI);
             }
             AcquisitionInProgress = false;
-            RecalculatioInProgress = false;
+            RecalculationInProgress = false;
 
 
 	     PlateViewModel.ActivePlate.Changed = System.DateTime.Now; 

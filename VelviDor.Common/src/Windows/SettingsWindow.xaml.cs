@@ -34,8 +34,8 @@ namespace VelviDor.Common.Windows
             OrderByAlphabetBox.IsChecked = RInitParams.OrderByAlphabet.Equals("1");
             AutoRestartBox.IsChecked = DataFrontEnd.auto_restart_enabled;
 
-            CalibratorSerialText.Text = DB.GetStringParamFromStaticDB2("calser");
-            var expiry = DB.GetStringParamFromStaticDB2("calexp");
+            CalibratorSerialText.Text = DB.GetCalibratorParamFromStaticDB("calser");
+            var expiry = DB.GetCalibratorParamFromStaticDB("calexp");
             DateTime expiryDate;
             if (DateTime.TryParseExact(expiry, "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out expiryDate)
                 && expiryDate < DateTime.Today)

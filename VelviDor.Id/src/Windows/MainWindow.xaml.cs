@@ -46,7 +46,7 @@ namespace VelviDor.Id.Windows
         private PlateView _platePage;
 
         private bool first_run = true;
-        private bool _settingsLoaded = true;
+        private bool _librariesLoaded = true;
 
         public MainWindow()
         {
@@ -80,18 +80,18 @@ namespace VelviDor.Id.Windows
 
             DataFrontEnd.ShowProgressBar();
             // The progress bar range is 0..15, but only two increments happen here;
-            // LoadLocalSettings and the other loaders may advance it too.
+            // LoadLibraries and the other loaders may advance it too.
             DataFrontEnd.SetLimitsProgressBar(0, 15);
-            // If local settings fail to load, the window closes before InitializeComponent runs,
+            // If the libraries fail to load, the window closes before InitializeComponent runs,
             // so no named control exists. OnClosing then skips the confirmation because
-            // _settingsLoaded is false.
-            _settingsLoaded = DataFrontEnd.LoadLocalSettings(false);
-            if (!_settingsLoaded)
+            // _librariesLoaded is false.
+            _librariesLoaded = DataFrontEnd.LoadLibraries(false);
+            if (!_librariesLoaded)
             {
                 Close();
                 return;
             }
-            DataFrontEnd.LoadSynonimsExclusions();
+            DataFrontEnd.LoadSynonymsExclusions();
             DataFrontEnd.LoadFCMZ();
             DataFrontEnd.SetInitCalibratorStatus();
 
@@ -285,7 +285,7 @@ namespace VelviDor.Id.Windows
             DisplayPlate(PlateViewModel.New);
             SetRibbonState(RibbonState.NewPlate);
             DataFrontEnd.AcquisitionInProgress = false;
-            DataFrontEnd.RecalculatioInProgress = false;
+            DataFrontEnd.RecalculationInProgress = false;
 
             PlateModel1 model = new PlateModel1();
 
@@ -362,7 +362,7 @@ namespace VelviDor.Id.Windows
         {
             // In debug mode, or after a failed settings load, the window closes without asking for
             // confirmation.
-            if (DebugInfoConsole.IsDebugEnabled || !_settingsLoaded)
+            if (DebugInfoConsole.IsDebugEnabled || !_librariesLoaded)
             {
                 base.OnClosing(e);
                 DataFrontEnd.CloseRWindow();
@@ -753,7 +753,7 @@ namespace VelviDor.Id.Windows
                 PlatePage.ViewModel.Description = DateTime.Now.ToString("yyyy-MM-dd HH-mm");
                 SetRibbonState(RibbonState.NewPlate);
                 DataFrontEnd.AcquisitionInProgress = false;
-                DataFrontEnd.RecalculatioInProgress = false;
+                DataFrontEnd.RecalculationInProgress = false;
             }
             catch (Exception ex)
             {
@@ -822,7 +822,7 @@ namespace VelviDor.Id.Windows
         private void ShowArchiveWindow()
         {
             DataFrontEnd.AcquisitionInProgress = false;
-            DataFrontEnd.RecalculatioInProgress = false;
+            DataFrontEnd.RecalculationInProgress = false;
 
             var window = new ArchiveWindow { Owner = Application.Current.MainWindow };
             window.PlateSelected += (sender, e) =>
@@ -977,11 +977,11 @@ namespace VelviDor.Id.Windows
                 var settingsDialog = new SettingsWindow();
                 settingsDialog.ShowDialog();
 
-                // Local settings are reloaded only when the user-database choice changed in the
+                // The libraries are reloaded only when the user-database choice changed in the
                 // dialog.
                 if (DataFrontEnd.user_database != user_database_old)
                 {
-                    DataFrontEnd.LoadLocalSettings(true);
+                    DataFrontEnd.LoadLibraries(true);
                 }
 
 
@@ -1254,7 +1254,7 @@ namespace VelviDor.Id.Windows
                 return;
             }
 
-            DataFrontEnd.RecalculatioInProgress = true;
+            DataFrontEnd.RecalculationInProgress = true;
             DataFrontEnd.abort_acquisition = false;
             DataFrontEnd.StopAcquAction = 0;
 
@@ -1356,10 +1356,10 @@ namespace VelviDor.Id.Windows
             }
 
 
-            if (DataFrontEnd.RecalculatioInProgress)
+            if (DataFrontEnd.RecalculationInProgress)
             {
                 StopAnalysis();
-                DataFrontEnd.RecalculatioInProgress = false;
+                DataFrontEnd.RecalculationInProgress = false;
             }
             // The action is reset after every click, so the next stop starts at the dialog again.
             DataFrontEnd.StopAcquAction = 0;            // set level to start again
@@ -1453,14 +1453,14 @@ namespace VelviDor.Id.Windows
                     {
                         try
                         {
-                            DataFrontEnd.ConvertBrukerDirectory_new();
+                            DataFrontEnd.SelectAndConvertBrukerDirectory();
                             PlatePage.ViewModel.IsModified = false;
 
                             DisplayPlate(PlateViewModel.New);
 
                             SetRibbonState(RibbonState.NewPlate);
                             DataFrontEnd.AcquisitionInProgress = false;
-                            DataFrontEnd.RecalculatioInProgress = false;
+                            DataFrontEnd.RecalculationInProgress = false;
 
                             PlateModel1 model = new PlateModel1();
 
