@@ -402,6 +402,16 @@ namespace VelviDor.Common.DataManipulation
 
             _cellDeviceIdent.PlateCellState = CellState.R;
 
+            // A saved calibrator is not on the plate grid, so no cell event is raised for it. The
+            // event goes out before the run starts: the run reports its result on a worker thread,
+            // and an R event sent after that result would overwrite it in the plate view.
+            if (!_cellDeviceIdent.IsCalibrator || !SavedCalibratorUsed)
+            {
+                var args = new CellEventArgs(_cellDeviceIdent.PlateRow, _cellDeviceIdent.PlateColumn,
+                _cellDeviceIdent.PlateCellState);
+                OnCellEvent(args);
+            }
+
             if (_cellDeviceIdent.IsCalibrator)
             {
         
@@ -420,19 +430,6 @@ namespace VelviDor.Common.DataManipulation
 		
 	
 	    }
-         
-		
-		
-		// A saved calibrator is not on the plate grid, so no cell event is raised for it.
-		if (_cellDeviceIdent.IsCalibrator &&
-                SavedCalibratorUsed)
-            {
-                return;
-            }
-
-            var args = new CellEventArgs(_cellDeviceIdent.PlateRow, _cellDeviceIdent.PlateColumn,
-            _cellDeviceIdent.PlateCellState);
-            OnCellEvent(args);
         }
 
         /// <summary>
